@@ -1,0 +1,27 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace CybeDex.Enums
+{
+	/// <summary>
+	/// Undefined is last, used when no finer state applies.
+	/// </summary>
+	[Serializable]
+	public enum ConnectionSubStatus
+	{
+		[EnumMember]
+		Connecting,
+		[EnumMember]
+		Authenticating,
+		[EnumMember]
+		Configuring,
+		[EnumMember]
+		Connected,
+		[EnumMember]
+		Disconnecting,
+		[EnumMember]
+		Disconnected,
+		[EnumMember]
+		Undefined
+	}
+}

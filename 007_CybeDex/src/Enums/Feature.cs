@@ -1,0 +1,11 @@
+namespace CybeDex.Enums
+{
+	/// <summary>
+	/// Switches looked up through IFenlatecFeatureToggler.
+	/// </summary>
+	public enum Feature
+	{
+		PerAppVpn,
+		MixPanel
+	}
+}

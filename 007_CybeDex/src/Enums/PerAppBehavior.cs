@@ -1,0 +1,36 @@
+using System;
+using System.Runtime.Serialization;
+using System.ComponentModel;
+
+namespace CybeDex.Enums
+{
+	/// <summary>
+	/// Descriptions are the stored text values. AutoConnectVPN differs in case and spacing from the
+	/// others.
+	/// </summary>
+	[Serializable]
+	[DataContract]
+	public enum PerAppBehavior
+	{
+		[DataMember]
+		[EnumMember]
+		[Description("default")]
+		Default,
+		[DataMember]
+		[EnumMember]
+		[Description("bypass vpn")]
+		BypassVpn,
+		[DataMember]
+		[EnumMember]
+		[Description("vpn preferred")]
+		VpnPreferred,
+		[DataMember]
+		[EnumMember]
+		[Description("vpn required")]
+		VpnRequired,
+        [DataMember]
+        [EnumMember]
+        [Description("AutoConnectVPN")]
+        AutoConnectVPN
+    }
+}

@@ -1,0 +1,16 @@
+using System.Runtime.Serialization;
+
+namespace CybeDex.Enums
+{
+	/// <summary>
+	/// Selects which TAP driver's hardware id and inf are used.
+	/// </summary>
+	[DataContract]
+	public enum TapAdapterType
+	{
+		[EnumMember]
+		TAP_Windows,
+		[EnumMember]
+		TAP_VelneLor
+	}
+}

@@ -1,0 +1,51 @@
+using CybeDex.PInvoke.Enums;
+using System;
+using System.Runtime.InteropServices;
+
+namespace CybeDex.PInvoke.Structs
+{
+    /// <summary>
+    /// Pack=4 and CharSet.Auto must match the native layout. A wrong field order or padding shifts
+    /// every later field.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet=CharSet.Auto, Pack=4)]
+    public struct RASCONN
+    {
+        /// <summary>
+        /// Set this to the marshalled size before the call. The native side checks it to pick a
+        /// struct version.
+        /// </summary>
+        public int dwSize;
+        public IntPtr hrasconn;
+
+        /// <summary>
+        /// The buffer holds the name plus its terminator, so the longest usable name is one char
+        /// shorter.
+        /// </summary>
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxEntryName)]
+        public string szEntryName;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceType)]
+        public string szDeviceType;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceName)]
+        public string szDeviceName;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH)]
+        public string szPhonebook;
+
+        public int dwSubEntry;
+        public Guid guidEntry;
+        public int dwFlags;
+        /// <summary>
+        /// Sixteen bytes here, the same size as a Guid, so the offsets stay right even though the
+        /// field is typed as Guid.
+        /// </summary>
+        public Guid luid;
+
+        const int RAS_MaxDeviceName = 128;
+        const int RAS_MaxDeviceType = 16;
+        const int RAS_MaxEntryName = 256;
+        const int MAX_PATH = 260;
+    }
+}

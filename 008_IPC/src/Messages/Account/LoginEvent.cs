@@ -1,0 +1,11 @@
+namespace IPC.Messages.Account
+{
+    /// <summary>
+    /// Account sign-in transitions.
+    /// </summary>
+    public enum LoginEvent
+    {
+        Login,
+        Logout,
+    }
+}

@@ -1,0 +1,11 @@
+namespace DrasaVo.Core.Interfaces
+{
+    /// <summary>
+    /// Shows the blocking update overlay and releases its view model once it closes.
+    /// </summary>
+    public interface IForceAppUpdateHelper
+    {
+        void ShowForceAppUpdateModal();
+        void DisposeForceAppUpdateViewModel();
+    }
+}

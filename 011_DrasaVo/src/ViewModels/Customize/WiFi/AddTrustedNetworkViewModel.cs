@@ -1,0 +1,11 @@
+using Catel.MVVM;
+
+namespace DrasaVo.ViewModels.Customize.WiFi
+{
+    /// <summary>
+    /// Reuses the trusted-network screen unchanged.
+    /// </summary>
+    public class AddTrustedNetworkViewModel : PublicWiFiProtectionViewModel
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows;
+using DrasaVo.Extensions;
+
+namespace DrasaVo.Views.Legacy
+{
+    public partial class ProgressView
+    {
+        public ProgressView()
+        {
+            // Creates the elements named in ProgressView.xaml; they stay null until this runs.
+            this.InitializeComponent();
+        }
+    }
+}

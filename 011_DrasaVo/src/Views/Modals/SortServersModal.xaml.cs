@@ -1,0 +1,31 @@
+using System.Windows;
+using DrasaVo.Controls.Messages;
+
+namespace DrasaVo.Views.Modals
+{
+    public partial class SortServersModal
+    {
+        /// <summary>
+        /// Stays false unless the cancel handler runs, so other ways of closing count as not
+        /// canceled.
+        /// </summary>
+        public static readonly DependencyProperty CanceledProperty = DependencyProperty.Register("Canceled", typeof(bool), typeof(SortServersModal), new PropertyMetadata(false));
+
+        public bool Canceled
+        {
+            get { return (bool)GetValue(CanceledProperty); }
+            set { SetValue(CanceledProperty, value); }
+        }
+
+        public SortServersModal()
+        {
+            InitializeComponent();
+        }
+
+        private void HandleCancelPressed(object sender, RoutedEventArgs e)
+        {
+            Canceled = true;
+            Close();
+        }
+    }
+}

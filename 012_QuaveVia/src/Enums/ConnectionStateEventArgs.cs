@@ -1,0 +1,11 @@
+using QuaveVia.Classes;
+
+namespace QuaveVia.Enums
+{
+    /// <summary>
+    /// Names how a power event was detected.
+    /// </summary>
+    public enum PowerEventDetectionMethod { Win32, WMI }
+
+    public enum PowerEventType { Suspending, Resuming }
+}
