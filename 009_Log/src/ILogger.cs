@@ -7,7 +7,17 @@ namespace Log;
 /// Numeric order matters: Handle and the Sentry filter compare levels with &lt;= and &lt;, and
 /// Debug sits below Info.
 /// </summary>
-public enum AlertLevels { Debug = -1, Info = 0, Warn = 1, Error = 2, Fatal = 3 }
+public enum AlertLevels
+{
+    Debug = -1, Info = 0, Warn = 1, Error = 2, Fatal = 3,
+
+    // Other names that callers use, each the nearest of the five by meaning.
+    Trace = Debug, TRACE = Debug, TraceLocals = Debug, Verbose = Debug, DEV = Debug, ExtraLogging = Debug, None = Debug,
+    Information = Info, Informational = Info, INFO = Info, INFORM = Info, Change = Info, System = Info,
+    Warning = Warn, WARN = Warn, Medium = Warn,
+    ERROR = Error, SystemError = Error,
+    Critical = Fatal, CRITICAL = Fatal, Urgent = Fatal
+}
 
 public interface ILogger
 {

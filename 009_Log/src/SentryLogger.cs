@@ -243,7 +243,7 @@ public static class SentryLogger
             AlertLevels.Info => BreadcrumbLevel.Info,
             AlertLevels.Warn => BreadcrumbLevel.Warning,
             AlertLevels.Error => BreadcrumbLevel.Error,
-            AlertLevels.Fatal => BreadcrumbLevel.Critical,
+            AlertLevels.Fatal => BreadcrumbLevel.Fatal,
             _ => BreadcrumbLevel.Info
         };
     }
