@@ -55,6 +55,14 @@ namespace CybeDex
 		[Description("Network topology change detected")][EnumMember]
 		NetworkTopologyChanged,
 		[EnumMember]
-		Unknown
+		Unknown,
+		// Other names the service uses for the members above.
+		ServiceAppStarted = ServiceStart,
+		ServiceAppStopped = ServiceStop,
+		ConnectionRequestSent = ConnectionStart,
+		TunnelEstablished = Connected,
+		ConnectionError = ConnectionFailed,
+		ConnectionEnded = Disconnect,
+		TopologyChange = NetworkTopologyChanged
 	}
 }

@@ -6,7 +6,7 @@ namespace CybeDex
   using Classes;
   using Enums;
 
-  public class OpenVPNConfigCollection : DictionarySerializationAid<Protocol, OpenVPNConfig>
+  public class OpenVpnPortsAndTransportProtocolConfigCollection : DictionarySerializationAid<Protocol, OpenVPNConfig>
   {
     private object DeserializationLockObject = new object();
 
@@ -28,7 +28,7 @@ namespace CybeDex
       }
     }
 
-    private static void SetPortsForProtocol(Protocol protocol, ProtocolConfigSpec protocolConfigSpec, OpenVPNConfigCollection collection)
+    private static void SetPortsForProtocol(Protocol protocol, ProtocolConfigSpec protocolConfigSpec, OpenVpnPortsAndTransportProtocolConfigCollection collection)
     {
       var aLogger = ServiceLocator.Default.ResolveType<Log.ILogger>();
       OpenVPNConfig config;
@@ -79,9 +79,38 @@ namespace CybeDex
       }
     }
 
-    public static OpenVPNConfigCollection GetDefault()
+    /// <summary>
+    /// Puts a server's own port ranges for the config's transport in place of its allowed ports,
+    /// keeping the selected ports where the new ranges hold them.
+    /// </summary>
+    public static void SetPortsForConfig(PortRangeCollectionSpec portRangeCollectionSpec, OpenVPNConfig config)
     {
-      var defaultSettings = new OpenVPNConfigCollection();
+      var aLogger = ServiceLocator.Default.ResolveType<Log.ILogger>();
+      var ports = config.TransportProtocol == Transport.TCP ? portRangeCollectionSpec.Tcp : portRangeCollectionSpec.Udp;
+      if (ports == null)
+      {
+        return;
+      }
+
+      int selectedAutomaticPort = config.SelectedAutomaticPort, selectedManualPort = config.SelectedManualPort;
+      config.AllowedPorts.Ranges.Clear();
+      foreach (var port in ports)
+      {
+        if (port.Count < 2)
+        {
+          aLogger.Log(Log.AlertLevels.Medium, "Invalid server port range being ignored for {0}.", config.TransportProtocol);
+          continue;
+        }
+
+        config.AllowedPorts.Ranges.Add(new PortRange() { MinPort = port.Min(), MaxPort = port.Max() });
+      }
+      config.SelectedAutomaticPort = selectedAutomaticPort;
+      config.SelectedManualPort = selectedManualPort;
+    }
+
+    public static OpenVpnPortsAndTransportProtocolConfigCollection GetDefault()
+    {
+      var defaultSettings = new OpenVpnPortsAndTransportProtocolConfigCollection();
 
       // With no spec, each protocol gets UDP, automatic selection, and only its default port
       // allowed.

@@ -6,9 +6,9 @@ namespace CybeDex {
   /// Plain EventArgs with no data contract, so it is raised in-process rather than serialized.
   /// State is fixed at construction.
   /// </summary>
-  public class OpenVpnManagerConnectionStateEventArgs : EventArgs {
+  public class OpenVpnConnectionStateEventArgs : EventArgs {
     #region CONSTRUCTOR
-    public OpenVpnManagerConnectionStateEventArgs(OpenVpnConnectionState state) {
+    public OpenVpnConnectionStateEventArgs(OpenVpnConnectionState state) {
       State = state;
     }
 

@@ -40,6 +40,40 @@ namespace CalroNor
         /// </summary>
         [DataMember, EnumMember] ConnectionWasCancelled = 10014,
 
-        [DataMember, EnumMember] WireGuardNTDriverMissing = 10015
+        [DataMember, EnumMember] WireGuardNTDriverMissing = 10015,
+
+        /// <summary>
+        /// Other names the client and the connector use for the codes above; they carry no
+        /// EnumMember, so the contract keeps the names above.
+        /// </summary>
+        SuccessfullyConnected = ServiceAlreadyExistsAndRunning,
+        WireGuardInvalidConfig = ConfigFileNotExist,
+        WireGuardSetConfigurationFailed = FailedToModifyService,
+        WireGuardServiceNotStarted = FailedToStartService,
+        WireGuardMissingTunnelDll = TunnelLibraryNotFound,
+        CanNotFindWireGuardService = TunnelLibraryNotFound,
+        ConfigProcessingFailed = FailedToProcessConfiguration,
+        MissingWintun = WintunDriverNotInstalled,
+        WintunNotInstalled = WintunDriverNotInstalled,
+        Forbidden = AuthenticationFailed,
+        AuthFailedWireGuard = AuthenticationFailed,
+        WireGuardMissingWireGuardNT = WireGuardNTDriverMissing,
+        WireGuardNTMissing = WireGuardNTDriverMissing,
+
+        [DataMember, EnumMember] WinHttpRequestFailure = 10016,
+        [DataMember, EnumMember] WinHttpBadResponse = 10017,
+        [DataMember, EnumMember] RequestTimedOut = 10018,
+        [DataMember, EnumMember] CreateWireGuardTunnelFailure = 10019,
+        [DataMember, EnumMember] CreateWireGuardTunnelConfigFailure = 10020,
+        [DataMember, EnumMember] CreateEventHandleFailure = 10021,
+        [DataMember, EnumMember] WireGuardEndpointFailure = 10022,
+        [DataMember, EnumMember] CreateProcessFailure = 10023,
+        [DataMember, EnumMember] GeneratePrivateKeyFailure = 10024,
+        [DataMember, EnumMember] ActiveTunnelNameNotSet = 10025,
+        [DataMember, EnumMember] WireGuardCreateAdapterFailed = 10026,
+        [DataMember, EnumMember] WireGuardConfigHandlingFailed = 10027,
+        [DataMember, EnumMember] WinTunInstallation = 10028,
+        [DataMember, EnumMember] WireGuardLaunchFailed = 10029,
+        [DataMember, EnumMember] WireGuardNetworkSetupFailed = 10030
     }
 }

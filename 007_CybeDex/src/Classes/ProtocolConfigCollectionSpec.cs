@@ -31,6 +31,9 @@ namespace CybeDex.Classes
         [JsonProperty("OpenVPN-256")]
         public ProtocolConfigSpec OpenVPN256 { get; private set; }
 
+        [JsonProperty("OpenVPN-160")]
+        public ProtocolConfigSpec OpenVPN160 { get; private set; }
+
         /// <summary>
         /// Covers every mapped property, including "Chameleon:v3", "Android" and "IPSec", but not
         /// WireGuard.
@@ -44,6 +47,7 @@ namespace CybeDex.Classes
                 { "Chameleon:v2", ProtocolConfigSpec.ProtocolConfigSpecSchema },
                 { "Chameleon:v3", ProtocolConfigSpec.ProtocolConfigSpecSchema },
                 { "OpenVPN-256",  ProtocolConfigSpec.ProtocolConfigSpecSchema },
+                { "OpenVPN-160",  ProtocolConfigSpec.ProtocolConfigSpecSchema },
                 { "Android",      ProtocolConfigSpec.ProtocolConfigSpecSchema },
                 { "IPSec",        ProtocolConfigSpec.ProtocolConfigSpecSchema },
                 { "IKEv2",        ProtocolConfigSpec.ProtocolConfigSpecSchema }

@@ -12,25 +12,21 @@ namespace CybeDex.Classes {
 
         #region Public Properties 
 
-        public static readonly string ApplicationAssemblyPath = Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location );
+        public static readonly string ApplicationAssemblyPath;
         /// <summary>
         /// Rooted in the shared application data folder, so every user on the machine gets the same
         /// Logs directory.
         /// </summary>
-        public static readonly string ConnectionLogPath = Path.Combine(
-            ServiceLocator.Default.ResolveType<IInformation>().CommonApplicationDataFolder, "Logs", "VelneLorConnection.log" );
+        public static readonly string ConnectionLogPath;
 
-        public static readonly string ServiceLogPath = Path.Combine(
-            ServiceLocator.Default.ResolveType<IInformation>().CommonApplicationDataFolder, "Logs", "QuaveVia.log" );
+        public static readonly string ServiceLogPath;
 
         /// <summary>
         /// Unlike the other logs, this one sits next to the executing assembly.
         /// </summary>
-        public static readonly string OpenVPNLogPath = Path.Combine(
-            ApplicationAssemblyPath, "openvpn.log" );
+        public static readonly string OpenVPNLogPath;
 
-        public static readonly string TroubleshootingDiagnosticsLogPath = Path.Combine(
-            ServiceLocator.Default.ResolveType<IInformation>().CommonApplicationDataFolder, "Logs", "TroubleshootTesting.log" );
+        public static readonly string TroubleshootingDiagnosticsLogPath;
 
         #endregion Public Properties 
 
@@ -42,9 +38,21 @@ namespace CybeDex.Classes {
         /// </summary>
         static VelneLorCommon()
         {
+            // Registering a default IInformation first lets the paths below resolve even when no
+            // host has set one up; an existing registration is kept.
             if ( !ServiceLocator.Default.IsTypeRegistered<IInformation>() ) {
                 ServiceLocator.Default.RegisterInstance( typeof( IInformation ), new Information() );
             }
+
+            // Directory of this assembly, so openvpn.log sits beside the binaries rather than
+            // under common application data.
+            ApplicationAssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+
+            ConnectionLogPath = Path.Combine(ServiceLocator.Default.ResolveType<IInformation>().CommonApplicationDataFolder, "Logs", "VelneLorConnection.log");
+            ServiceLogPath = Path.Combine(ServiceLocator.Default.ResolveType<IInformation>().CommonApplicationDataFolder, "Logs", "QuaveVia.log");
+            OpenVPNLogPath = Path.Combine(ApplicationAssemblyPath, "openvpn.log");
+            TroubleshootingDiagnosticsLogPath = Path.Combine(
+                ServiceLocator.Default.ResolveType<IInformation>().CommonApplicationDataFolder, "Logs", "TroubleshootTesting.log" );
         }
 
         #endregion .Ctor

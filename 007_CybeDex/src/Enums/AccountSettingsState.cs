@@ -12,6 +12,8 @@ namespace CybeDex.Enums
 		[EnumMember]
 		CachedSettings,
 		[EnumMember]
-		NoSettings
+		NoSettings,
+		[EnumMember]
+		Error
 	}
 }

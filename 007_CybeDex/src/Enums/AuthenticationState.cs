@@ -13,6 +13,12 @@ namespace CybeDex.Enums
 		[EnumMember]
 		ValidCredentials,
 		[EnumMember]
-		UnknownCredentials
+		UnknownCredentials,
+		[EnumMember]
+		Connected,
+		// Other names the service uses for the members above.
+		Unauthenticated = NoCredentials,
+		NotAuthenticated = NoCredentials,
+		Authenticated = ValidCredentials
 	}
 }

@@ -26,6 +26,13 @@ namespace CybeDex.Enums
 		[DataMember][EnumMember] InvalidCredentials,
 		[DataMember][EnumMember] WireGuardMissingTunnelDll,
 		[DataMember][EnumMember] WireGuardWintunNotInstalled,
-		[DataMember][EnumMember] WireGuardMissingWireGuardNT
+		[DataMember][EnumMember] WireGuardMissingWireGuardNT,
+		[DataMember][EnumMember] ServiceError,
+		// Other names the client and service use for the members above.
+		Auth = AuthenticationFailure,
+		Authentication = AuthenticationFailure,
+		PowerState = PowerStateError,
+		UnpaidUsage = LockedUpdateBilling,
+		AccountLocked = LockedOther
 	}
 }

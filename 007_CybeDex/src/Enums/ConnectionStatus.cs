@@ -19,6 +19,20 @@ namespace CybeDex.Enums
 		[EnumMember]
 		Connected,
 		[EnumMember]
-		OptimizingMtu
+		OptimizingMtu,
+		[EnumMember]
+		Reconnecting,
+		[EnumMember]
+		Restoring,
+		[EnumMember]
+		Authenticating,
+		// Other names the client and service use for the members above.
+		DISCONNECTED = Disconnected,
+		CONNECTING = Connecting,
+		DISCONNECTING = Disconnecting,
+		CONNECTED = Connected,
+		Connect = Connected,
+		OptimizeMtu = OptimizingMtu,
+		OptimizeMtuInProgress = OptimizingMtu
 	}
 }

@@ -13,5 +13,6 @@ namespace CybeDex.Enums
         Disconnecting,
         Disconnected,
         Undefined,
+        NotSpecified = Undefined,
     }
 }

@@ -22,6 +22,13 @@ namespace CybeDex.Enums
 		[EnumMember]
 		Disconnected,
 		[EnumMember]
-		Undefined
+		Undefined,
+		[EnumMember]
+		Restoring,
+		[EnumMember]
+		ChameleonReady_Handshaking_RequestingCredentials,
+		[EnumMember]
+		ChameleonReady_Handshaking_CredentialsVerified,
+		Uninitialized = Undefined
 	}
 }

@@ -24,6 +24,9 @@ namespace CybeDex.Enums
 		ConfirmationRequired,
 		[EnumMember]
 		[Description("AffirmationNeeded")]
-		AffirmationNeeded
+		AffirmationNeeded,
+		[EnumMember]
+		[Description("PayLastMonthlyFee")]
+		PayLastMonthlyFee
 	}
 }

@@ -35,6 +35,11 @@ namespace CybeDex.Enums
 		/// 8192 sits outside the error ranges and marks a connected result.
 		/// </summary>
 		[EnumMember]
-		Connected = 8192
+		Connected = 8192,
+		/// <summary>
+		/// Past every code; marks a result that no call has set yet.
+		/// </summary>
+		[EnumMember]
+		EndOfEnumValueSentinel
 	}
 }

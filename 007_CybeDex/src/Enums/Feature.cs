@@ -6,6 +6,7 @@ namespace CybeDex.Enums
 	public enum Feature
 	{
 		PerAppVpn,
-		MixPanel
+		MixPanel,
+		PerApp = PerAppVpn
 	}
 }

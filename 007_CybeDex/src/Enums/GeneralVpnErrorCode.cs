@@ -16,6 +16,16 @@ namespace CybeDex.Enums
 		[EnumMember]
 		FailedToFindFastestServer = 6051,
 		[EnumMember]
-		PowerStateChange = 6052
+		PowerStateChange = 6052,
+		[EnumMember]
+		TimeoutError = 6053,
+		[EnumMember]
+		NetworkError = 6054,
+		// Other names the client and connectors use for the members above.
+		ErrorSuccess = Success,
+		FailureApiCheck = ApiCheckFailure,
+		FailureFastestServer = FailedToFindFastestServer,
+		FailurePowerStateChange = PowerStateChange,
+		ConnectivityLostWhileConnected = NetworkError
 	}
 }

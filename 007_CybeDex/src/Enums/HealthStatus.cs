@@ -13,6 +13,7 @@ namespace CybeDex.Enums
 	{
 		[DataMember][EnumMember] [Description("HEALTHY")] Healthy,
 		[DataMember][EnumMember] [Description("DEGRADED")] Degraded,
-		[DataMember][EnumMember] [Description("CRITICAL")] Critical
+		[DataMember][EnumMember] [Description("CRITICAL")] Critical,
+		[Description("HEALTHY")] Good = Healthy
 	}
 }

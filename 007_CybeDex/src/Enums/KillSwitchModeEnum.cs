@@ -14,6 +14,15 @@ namespace CybeDex.Enums
 		[DataMember][Description("Application")][EnumMember]
 		ApplicationMode,
 		[DataMember][Description("System")][EnumMember]
-		SystemMode
+		SystemMode,
+		[DataMember][Description("Off")][EnumMember]
+		Off,
+		// Other names the client and service use for system mode: on whether or not the app runs.
+		[Description("System")]
+		Always = SystemMode,
+		[Description("System")]
+		AlwaysOn = SystemMode,
+		[Description("System")]
+		NonInteruptedByUser = SystemMode
 	}
 }

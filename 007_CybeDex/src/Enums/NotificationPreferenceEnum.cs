@@ -14,6 +14,17 @@ namespace CybeDex.Enums
 		[EnumMember][Description("only connection failure")]
 		NotifyConnectionFailures,
 		[EnumMember][Description("never")]
-		NotifyNone
+		NotifyNone,
+		// Other names the client uses for the members above.
+		[Description("all")]
+		Always = NotifyAll,
+		[Description("all")]
+		FirstRun = NotifyAll,
+		[Description("only connection failure")]
+		KillSwitchOnly = NotifyConnectionFailures,
+		[Description("never")]
+		Disabled = NotifyNone,
+		[Description("never")]
+		Off = NotifyNone
 	}
 }

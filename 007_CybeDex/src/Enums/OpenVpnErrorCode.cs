@@ -57,6 +57,51 @@ namespace CybeDex.Enums
 		[EnumMember]
 		OMIServerClosedConnection = 6027,
 		[EnumMember]
-		ProxyPortFailure = 6028
+		ProxyPortFailure = 6028,
+		[EnumMember]
+		TunTapProcessingDns = 6029,
+		[EnumMember]
+		AdapterReset = 6030,
+		[EnumMember]
+		NetworkUnreachableDuringStart = 6031,
+		[EnumMember]
+		ExitWithErrorDuringStart = 6032,
+		[EnumMember]
+		ProcessCrashed = 6033,
+		[EnumMember]
+		StartupTimeout = 6034,
+		[EnumMember]
+		cmdQueueOverflow = 6035,
+		[EnumMember]
+		socketError = 6036,
+		[EnumMember]
+		udpSocket = 6037,
+		[EnumMember]
+		wintunInitFailed = 6038,
+		[EnumMember]
+		ServerDoesNotSupportLZO = 6039,
+		[EnumMember]
+		connectionLost = 6040,
+		/// <summary>
+		/// The service reports these with the general codes of the same numbers.
+		/// </summary>
+		[EnumMember]
+		VERIFICATION_FAILED = (int)GeneralVpnErrorCode.ApiCheckFailure,
+		[EnumMember]
+		FASTEST_SERVER_CALCULATION_FAILED = (int)GeneralVpnErrorCode.FailedToFindFastestServer,
+		// Other names the client, service and connectors use for the members above.
+		PropertyFileNotFound = OpenVPNPropertyFileReadError,
+		CertificateExpired = CertificateError,
+		AuthFailed = AuthenticationFailure,
+		TunTapAlreadyInUse = NoAvailableTAPAdapter,
+		RouteAdditionFailed = RouteAdditionFailure,
+		BandwidthLimitExceeded = SlowBandwidth,
+		TunTapNotWorking = IPRefreshOrTAPDriverFailure,
+		ReadTunFailed = IPRefreshOrTAPDriverFailure,
+		CannotReachInternet = InternetUnreachable,
+		PROCESS_CREATION_FAILED = ProcessCreationFailure,
+		FailedToStart = ProcessCreationFailure,
+		PingTimeout = ServerInactivityTimeout,
+		TapAdapterNotFound = NoInstalledTAPAdapters
 	}
 }

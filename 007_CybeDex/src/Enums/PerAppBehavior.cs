@@ -31,6 +31,19 @@ namespace CybeDex.Enums
         [DataMember]
         [EnumMember]
         [Description("AutoConnectVPN")]
-        AutoConnectVPN
+        AutoConnectVPN,
+        [DataMember]
+        [EnumMember]
+        [Description("not installed")]
+        NotInstalled,
+        [DataMember]
+        [EnumMember]
+        [Description("all")]
+        All,
+        // Other names the client and service use for the members above.
+        [Description("default")]
+        None = Default,
+        [Description("bypass vpn")]
+        Bypass = BypassVpn
     }
 }

@@ -1,12 +1,71 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Runtime.Serialization;
 using Catel.IoC;
 using WelleRo.Utilities;
 using Newtonsoft.Json;
 
 namespace CybeDex.Enums
 {
+	/// <summary>
+	/// Values are explicit, so keep numbers fixed when adding members. Unset is -1, not 0.
+	/// </summary>
+	[Serializable]
+	[DataContract]
+	public enum Protocol
+	{
+		[EnumMember]
+		Unset = -1,
+		[EnumMember]
+		[Description("IKEv2")]
+		IKEv2 = 1,
+		[EnumMember]
+		[Description("OpenVPN-256")]
+		OpenVPN256 = 3,
+		[EnumMember]
+		[Description("Chameleon")]
+		Chameleon = 4,
+		[EnumMember]
+		[Description("Chameleon:v2")]
+		Chameleon2 = 5,
+		[EnumMember]
+		[Description("Chameleon:v3")]
+		Chameleon3 = 6,
+		[EnumMember]
+		[Description("WireGuard")]
+		WireGuard = 7,
+		[EnumMember]
+		[Description("OpenVPN-160")]
+		OpenVPN160 = 2,
+		[EnumMember]
+		EasyStealth = 8,
+		[EnumMember]
+		ChameleonTcp = 9,
+		[EnumMember]
+		ChameleonUdp = 10,
+		[EnumMember]
+		PPTP = 11,
+		[EnumMember]
+		TcpUdpHttp = 12,
+		[EnumMember]
+		HttpSocks443 = 13,
+		[EnumMember]
+		Tcp = 14,
+		// Other names the client and service use for the members above.
+		NotSet = Unset,
+		NotSelected = Unset,
+		[Description("OpenVPN-256")]
+		OpenVPN = OpenVPN256,
+		[Description("Chameleon:v2")]
+		OpenVpnSsl = Chameleon2,
+		[Description("Chameleon:v3")]
+		OpenVpnSslTap = Chameleon3,
+		[Description("WireGuard")]
+		Wireguard = WireGuard
+	}
+
     public static class ProtocolExtensions
     {
         /// <summary>

@@ -12,6 +12,10 @@ namespace CybeDex.Enums
 		[Description("public")]
 		Public,
 		[Description("private")]
-		Private
+		Private,
+		[Description("failover")]
+		Failover,
+		[Description("plus")]
+		Plus
 	}
 }

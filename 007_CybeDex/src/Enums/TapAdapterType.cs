@@ -11,6 +11,10 @@ namespace CybeDex.Enums
 		[EnumMember]
 		TAP_Windows,
 		[EnumMember]
-		TAP_VelneLor
+		TAP_VelneLor,
+		// Other names the client and the TAP installer use.
+		BuiltInWindows = TAP_Windows,
+		VelneLorTAP = TAP_VelneLor,
+		Velnelor = TAP_VelneLor
 	}
 }

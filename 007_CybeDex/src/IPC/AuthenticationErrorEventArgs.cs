@@ -1,3 +1,4 @@
+using CybeDex.Enums;
 using System.Runtime.Serialization;
 
 namespace IPC

@@ -25,7 +25,7 @@ namespace CybeDex.Interfaces
         /// <summary>
         /// Returns an int status code rather than throwing for ordinary failures.
         /// </summary>
-        int Connect(IVPNServer server, OpenVpnConnectionConfig connectionConfig, NetworkCredential credential);
+        int Connect(IVPNServer server, VpnConnectionConfig connectionConfig, NetworkCredential credential);
         int Disconnect();
         /// <summary>
         /// Re-attaches to a connection that is already up, returning whether one was found.
@@ -35,13 +35,13 @@ namespace CybeDex.Interfaces
         /// <summary>
         /// Runs asynchronously; the outcome arrives through the two MTU events above.
         /// </summary>
-        void RunOptimizeMtuTest(IVPNServer server, OpenVpnConnectionConfig connectionConfig, NetworkCredential credential);
+        void RunOptimizeMtuTest(IVPNServer server, VpnConnectionConfig connectionConfig, NetworkCredential credential);
         void CancelOptimizeMtuTest();
         void VerifyAndForceDisconnected();
         /// <summary>
         /// Builds a command line for display or checking without starting a connection.
         /// </summary>
-        string GetDummyCommandLine(OpenVpnCommandLineConfig commandLineConfig);
+        string GetDummyCommandLine(IOpenVpnCommandLineConfig commandLineConfig);
         bool IsDisposed { get; }
     }
 }
