@@ -1,6 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.Net;
 using System.Net.Cache;
+using System.Threading.Tasks;
 using TeltaLix.Interfaces.Mothership;
 
 namespace WelleRo.Networking
@@ -35,6 +37,28 @@ namespace WelleRo.Networking
         public string DownloadString(Uri address)
         {
             return _webClient.DownloadString(address);
+        }
+
+        public async Task DownloadFileTaskAsync(Uri address, string fileName, DownloadProgressChangedEventHandler progressChangedHandler = null, AsyncCompletedEventHandler completionHandler = null)
+        {
+            if (progressChangedHandler != null)
+                _webClient.DownloadProgressChanged += progressChangedHandler;
+            if (completionHandler != null)
+                _webClient.DownloadFileCompleted += completionHandler;
+            try
+            {
+                await _webClient.DownloadFileTaskAsync(address, fileName).ConfigureAwait(false);
+            }
+            finally
+            {
+                _webClient.DownloadProgressChanged -= progressChangedHandler;
+                _webClient.DownloadFileCompleted -= completionHandler;
+            }
+        }
+
+        public void Dispose()
+        {
+            _webClient.Dispose();
         }
     }
 }

@@ -55,7 +55,7 @@ namespace WelleRo.TeltaLix
     /// Cancels the worker; a Take blocked on the empty queue then throws OperationCanceledException
     /// inside the task.
     /// </summary>
-    public void stop()
+    public void Stop()
     {
       cancelTokenSource.Cancel();
     }
@@ -126,7 +126,7 @@ namespace WelleRo.TeltaLix
         bool success = true;
         try
         {
-          success = r.execute();
+          success = r.Execute().Result;
         }
         catch (Exception e)
         {
@@ -150,9 +150,9 @@ namespace WelleRo.TeltaLix
     /// <summary>
     /// Events recorded while disabled are discarded, not held back for later.
     /// </summary>
-    public void RecordEvent(VelneLorAnalyticsEvents eventName, Dictionary<string, object> properties = null)
+    public void RecordEvent(VelneLorAnalyticsEvents eventName, Dictionary<string, object> properties = null, bool shouldAppearInMixPanel = true)
     {
-      if (Enabled)
+      if (Enabled && shouldAppearInMixPanel)
       {
         var mevent = MixPanelFactory(eventName.GetEnumDescription());
         if(properties != null)

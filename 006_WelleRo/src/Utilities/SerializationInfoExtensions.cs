@@ -78,5 +78,44 @@ namespace WelleRo.Utilities
                 return default(T);
             }
         }
+
+        /// <summary>
+        /// Gets the requested value type from the serialization info.
+        /// </summary>
+        /// <typeparam name="T">The type of the value.</typeparam>
+        /// <param name="info">The serialization info.</param>
+        /// <param name="name">The name of the value.</param>
+        /// <returns>The value.</returns>
+        public static T GetValueStruct<T>(this SerializationInfo info, string name)
+            where T : struct
+        {
+            if (info == null)
+            {
+                throw new ArgumentNullException(nameof(info));
+            }
+
+            return (T)info.GetValue(name, typeof(T));
+        }
+
+        /// <summary>
+        /// Gets the requested value type, or null when the name is absent or holds no such value.
+        /// </summary>
+        public static T? GetValueStructOrNull<T>(this SerializationInfo info, string name)
+            where T : struct
+        {
+            if (info == null)
+            {
+                throw new ArgumentNullException(nameof(info));
+            }
+
+            try
+            {
+                return info.GetValue(name, typeof(T)) as T?;
+            }
+            catch (Exception ex) when (ex is SerializationException || ex is InvalidCastException || ex is ArgumentNullException)
+            {
+                return null;
+            }
+        }
     }
 }

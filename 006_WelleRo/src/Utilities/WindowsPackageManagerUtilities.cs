@@ -2,8 +2,8 @@ namespace WelleRo.Utilities
 {
     using System;
     using System.Collections.Generic;
-    using Windows.ApplicationModel;
-    using Windows.Management.Deployment;
+    using global::Windows.ApplicationModel;
+    using global::Windows.Management.Deployment;
 
     /// <summary>
     /// Copies the installed Windows app packages into plain WindowsPackage objects.

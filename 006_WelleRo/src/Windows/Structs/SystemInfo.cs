@@ -1,0 +1,23 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace WelleRo.Windows.Structs
+{
+    /// <summary>
+    /// The Win32 SYSTEM_INFO layout with its first union read as dwOemId.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SystemInfo
+    {
+        public UInt32 dwOemId;
+        public UInt32 dwPageSize;
+        public IntPtr lpMinimumApplicationAddress;
+        public IntPtr lpMaximumApplicationAddress;
+        public UIntPtr dwActiveProcessorMask;
+        public UInt32 dwNumberOfProcessors;
+        public UInt32 dwProcessorType;
+        public UInt32 dwAllocationGranularity;
+        public UInt16 wProcessorLevel;
+        public UInt16 wProcessorRevision;
+    }
+}

@@ -1,0 +1,28 @@
+// Stand-in for the WinRT package-manager types (not served for net48): lists the packages
+// installed in the system's app package folder.
+
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Windows.ApplicationModel;
+
+namespace Windows.Management.Deployment
+{
+    public class PackageManager
+    {
+        public IEnumerable<Package> FindPackages()
+        {
+            var appsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps");
+            if (!Directory.Exists(appsFolder))
+            {
+                return Enumerable.Empty<Package>();
+            }
+
+            return Directory.GetDirectories(appsFolder)
+                .Where(folder => Path.GetFileName(folder).Split('_').Length == 5 && Version.TryParse(Path.GetFileName(folder).Split('_')[1], out _))
+                .Select(folder => new Package(folder))
+                .ToList();
+        }
+    }
+}
