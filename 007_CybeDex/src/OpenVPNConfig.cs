@@ -8,6 +8,7 @@ namespace CybeDex
   using System.Collections.Concurrent;
   using System.Runtime.Serialization;
   using Catel.IoC;
+  using Log;
   using CybeDex.Classes;
   using CybeDex.Enums;
 

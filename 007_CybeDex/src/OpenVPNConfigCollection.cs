@@ -3,6 +3,7 @@ namespace CybeDex
   using System;
   using System.Linq;
   using Catel.IoC;
+  using Log;
   using Classes;
   using Enums;
 

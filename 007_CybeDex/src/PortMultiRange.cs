@@ -37,6 +37,11 @@ namespace CybeDex
         [DataMember]
         public ObservableCollection<PortRange> Ranges { get; private set; } = new ObservableCollection<PortRange>();
 
+        public void Clear()
+        {
+            Ranges.Clear();
+        }
+
         public bool Contains(int port)
         {
             return Ranges.Any(range => range.MinPort <= port && port <= range.MaxPort);

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using TeltaLix;
 using WelleRo.TeltaLix;
 using Log;
 
@@ -30,7 +29,7 @@ namespace CybeDex
 
         [DataMember]public string NewVersionNumber { get; set; }
         [DataMember]public string UpgradePath { get; set; }
-        [DataMember]public Enums.ReleaseMode UpdateReleaseMode { get; set; }
+        [DataMember]public WelleRo.TeltaLix.Enums.ReleaseMode UpdateReleaseMode { get; set; }
         [DataMember]public bool IsForceUpdateRequired { get; set; }
     }
 }

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Windows.Media;
-using WelleRo.TeltaLixSIDLookupService.Models;
 using WelleRo.Utilities;
 using CybeDex.Enums;
 using CybeDex.Interfaces;
