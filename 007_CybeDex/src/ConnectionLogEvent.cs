@@ -57,12 +57,17 @@ namespace CybeDex
 		[EnumMember]
 		Unknown,
 		// Other names the service uses for the members above.
+		[Description("Service Start")]
 		ServiceAppStarted = ServiceStart,
+		[Description("Service Stop")]
 		ServiceAppStopped = ServiceStop,
+		[Description("Connection Start")]
 		ConnectionRequestSent = ConnectionStart,
 		TunnelEstablished = Connected,
+		[Description("Connection Failed")]
 		ConnectionError = ConnectionFailed,
 		ConnectionEnded = Disconnect,
+		[Description("Network topology change detected")]
 		TopologyChange = NetworkTopologyChanged
 	}
 }

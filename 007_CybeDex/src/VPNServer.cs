@@ -44,7 +44,7 @@ namespace CybeDex
         public static JsonSchema VpnServerSchema { get; } = new JsonSchema
         {
             Type = JsonSchemaType.Object,
-            Properties =
+            Properties = new Dictionary<string, JsonSchema>
             {
                 { "basename", new JsonSchema { Type = JsonSchemaType.String } },
                 { "country_code", new JsonSchema { Type = JsonSchemaType.String } },
@@ -54,7 +54,7 @@ namespace CybeDex
                 { "rank", new JsonSchema { Type = JsonSchemaType.String } },
                 { "region", new JsonSchema { Type = JsonSchemaType.String } },
                 { "hub", new JsonSchema { Type = JsonSchemaType.String } },
-                { "protocols", new JsonSchema { Type = JsonSchemaType.Array, Items = {new JsonSchema { Type = JsonSchemaType.String }} } },
+                { "protocols", new JsonSchema { Type = JsonSchemaType.Array, Items = new List<JsonSchema> {new JsonSchema { Type = JsonSchemaType.String }} } },
                 { "protocol_config", PerLocationProtocolConfigCollection.PerLocationProtocolConfigCollectionSchema },
                 { "status",  new JsonSchema { Type = JsonSchemaType.String } },
                 { "spoke_id",  new JsonSchema { Type = JsonSchemaType.String } }
