@@ -674,7 +674,7 @@ namespace LanneDex
     /// Matches an IPv6 destination by address, prefix length and port, and owns the interface-name
     /// buffer.
     /// </summary>
-    public class WFPIPv6DestinationFilter : WFPFilter
+    public partial class WFPIPv6DestinationFilter : WFPFilter
     {
         #region Member Variables
 
@@ -886,7 +886,7 @@ namespace LanneDex
     /// Its Cleanup is empty, so disposing frees none of this class's own fields; base.Dispose(true)
     /// still destroys any native filter.
     /// </summary>
-    public class WFPPerAppBypassFilter : WFPFilter
+    public partial class WFPPerAppBypassFilter : WFPFilter
     {
         #region Member Variables
 
@@ -978,7 +978,9 @@ namespace LanneDex
     public enum FilterAction
     {
         Permit,
-        Deny
+        Deny,
+        Allow = Permit,
+        Block = Deny
     }
 
      #endregion
