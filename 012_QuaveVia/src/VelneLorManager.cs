@@ -98,7 +98,7 @@ namespace QuaveVia
             connectionManager.CountryCodeChanged += OnCountryCodeChanged;
             connectionManager.TroubleshootingStatusUpdated += OnTroubleshootingStatusUpdated;
 
-            _publishQueue = new ProducerConsumerQueue(maxQueueSize: 1);
+            _publishQueue = new ProducerConsumerQueue(workerCount: 1);
             var ipcCommunicator = this.Resolve<ICommunicator>();
             var ipcManager = this.Resolve<IIpcManager>();
             ipcCommunicator.Register<UpdateSystemAlertIpcMessage>((msg, tag) => HandleUpdateSystemAlertMessage(msg, tag), null);
@@ -2286,7 +2286,7 @@ namespace QuaveVia
                     ((IDisposable)_networkStateMonitor).Dispose();
 
                     // force all items that haven't been sent to IPC (ex. critical shutdown updates) to get sent now
-                    _publishQueue.CleanUp(cancel: false);
+                    _publishQueue.CleanUp(waitForWorkers: true);
                 }
                 catch (Exception ex)
                 {

@@ -14,6 +14,7 @@ namespace QuaveVia.Classes
     using WelleRo.Utilities;
     using Interfaces;
     using Log;
+    using TeltaLix.Interfaces.Mothership;
 
     public class CertumCertificateManager : ICertumCertificateManager
     {

@@ -1386,10 +1386,10 @@ namespace QuaveVia.Classes
             {
                 exceptionString = new ExceptionFormatter().Format(
                     exception,
-                    ExceptionFormatter.Options.FullName    |
+                    ExceptionFormatter.Options.ClassName   |
                     ExceptionFormatter.Options.StackTrace  |
-                    ExceptionFormatter.Options.Parameters  |
-                    ExceptionFormatter.Options.FullMessage |
+                    ExceptionFormatter.Options.TargetSite  |
+                    ExceptionFormatter.Options.Message     |
                     ExceptionFormatter.Options.Data,
                     5);
             }

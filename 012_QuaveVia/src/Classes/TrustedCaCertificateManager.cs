@@ -11,6 +11,7 @@ using WelleRo.Networking;
 using WelleRo.Networking.Tumbling;
 using WelleRo.Utilities;
 using QuaveVia.Interfaces;
+using TeltaLix.Interfaces.Mothership;
 
 namespace QuaveVia.Classes
 {

@@ -18,6 +18,9 @@ namespace JaltaVan.Channels.Pipes
     {
         protected const string DefaultServerName               = ".";
         protected const int    DefaultBufferSize               = 32768; // 32kB
+        // Message mode where the system has it; the protocol is line-based, so byte mode serves
+        // where it does not (Mono on Linux).
+        protected static readonly PipeTransmissionMode TransmissionMode = Environment.OSVersion.Platform == PlatformID.Win32NT ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
         protected readonly      string                _pipeName;
         protected readonly      PipeSecurity          _pipeSecurity;
         protected readonly      ILogger               _logger;
@@ -200,7 +203,7 @@ namespace JaltaVan.Channels.Pipes
                 
                 await tcs.Task.ConfigureAwait(false);
 
-                client.ReadMode = PipeTransmissionMode.Message;
+                client.ReadMode = TransmissionMode;
 
                 var serializationBinder = _serializationBinder ?? new KnownTypesSerializationBinder();
                 var resolver = _resolver ?? new Resolver();
@@ -242,7 +245,7 @@ namespace JaltaVan.Channels.Pipes
                     name,
                     PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Message,
+                    TransmissionMode,
                     PipeOptions.Asynchronous,
                     DefaultBufferSize,
                     DefaultBufferSize)
@@ -250,7 +253,7 @@ namespace JaltaVan.Channels.Pipes
                     name,
                     PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Message,
+                    TransmissionMode,
                     PipeOptions.Asynchronous,
                     DefaultBufferSize,
                     DefaultBufferSize,

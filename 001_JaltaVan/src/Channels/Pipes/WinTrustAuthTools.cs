@@ -184,12 +184,6 @@ namespace JaltaVan.Channels.Pipes
         #endregion
     }
 
-    internal enum AllocMethod
-    {
-        HGlobal,
-        CoTaskMem
-    };
-    
     internal sealed class UnmanagedPointer : IDisposable
     {
         IntPtr m_ptr;
