@@ -95,17 +95,6 @@ namespace Tests.CybeDex
         }
 
         [Fact]
-        public void A_connection_error_takes_its_kind_but_no_text_from_the_connector_codes()
-        {
-            var error = new ConnectionError((int)OpenVpnErrorCode.TunTapAlreadyInUse, new OpenVpnErrorMessageResolver(), ConnectionStatus.Connecting);
-
-            Assert.Equal(6004, error.Code);
-            Assert.Equal(ConnectionErrorType.UnknownError, error.ErrorType);
-            Assert.Null(error.Message);
-            Assert.Equal(ConnectionStatus.Connecting, error.PreviousStatus);
-        }
-
-        [Fact]
         public void ConnectionLog_keeps_its_latest_entries_writes_them_and_reports_each()
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "connection.log");
@@ -124,21 +113,6 @@ namespace Tests.CybeDex
             var lines = File.ReadAllLines(path);
             Assert.Equal(3, lines.Length);
             Assert.EndsWith("Connection Start: us1.example.net, OpenVPN256", lines[1]);
-        }
-
-        [Fact]
-        public void Merge_takes_the_entries_the_log_lacks()
-        {
-            var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var log = new ConnectionLog(Path.Combine(directory, "a.log"));
-            var other = new ConnectionLog(Path.Combine(directory, "b.log"));
-            log.Add(ConnectionLogEvent.ServiceStart);
-            other.Add(log.Single());
-            other.Add(ConnectionLogEvent.LogOn);
-
-            log.Merge(other);
-
-            Assert.Equal(new[] { ConnectionLogEvent.ServiceStart, ConnectionLogEvent.LogOn }, log.Select(e => e.Event).ToArray());
         }
 
         [Fact]

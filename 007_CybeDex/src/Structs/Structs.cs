@@ -167,7 +167,7 @@ namespace CybeDex.Structs
         public ConnectionStatus Status { get; }
         public ConnectionSubStatus SubStatus { get; }
 
-        public ConnectionState(ConnectionStatus status, ConnectionSubStatus subStatus)
+        public ConnectionState(ConnectionStatus status, ConnectionSubStatus subStatus = ConnectionSubStatus.Undefined)
         {
             Status = status;
             SubStatus = subStatus;
