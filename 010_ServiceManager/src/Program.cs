@@ -58,6 +58,7 @@ namespace ServiceManager
             // by InitializeLog with the one matching the log path.
             ServiceLocator.Default.RegisterInstance<ILogger>(FileLogger.Instance);
             ServiceLocator.Default.RegisterInstance<IServiceControllerFactory>(new ServiceControllerFactory());
+            ServiceControlManagerSetting.Apply();
             InitializeLog(logPath);
         }
         private static void InitializeLog(string logPath)

@@ -71,6 +71,7 @@ namespace ServiceManager.Classes {
         private void Init()
         {
             // Initialize Service Locator services
+            ServiceControlManagerSetting.Apply();
             this.GetServiceLocator().RegisterTypeIfNotYetRegistered<IFileUtilities, FileUtilities>();
             this.GetServiceLocator().RegisterTypeIfNotYetRegistered<IInformation, Information>();
             this.GetServiceLocator().RegisterTypeIfNotYetRegistered<ILogger, ConsoleLogger>();
@@ -278,7 +279,7 @@ namespace ServiceManager.Classes {
             {
                 Arguments = String.Join(" ", args),
                 FileName = UtilityPath,
-                WorkingDirectory = UtilityPath,
+                WorkingDirectory = this.GetServiceLocator().ResolveType<IFileUtilities>().GetDirectoryName(UtilityPath),
                 UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Minimized,
                 Verb = "runas",
