@@ -52,7 +52,7 @@ namespace CybeDex
         private string TapHardwareId { get; }
         private string TapInfPath { get; }
 
-        private string DevconPath => Path.Combine(Path.GetDirectoryName(Information.ApplicationPath), @"OpenVPN\util\devcon.exe");
+        private string DevconPath => Path.Combine(Path.GetDirectoryName(Information.ApplicationPath), "OpenVPN", "util", "devcon.exe");
 
         public async Task<bool> CheckForTapInterface(CancellationToken cancelToken)
         {

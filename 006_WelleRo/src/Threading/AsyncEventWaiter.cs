@@ -14,12 +14,12 @@ namespace WelleRo.Threading
     {
         private TaskCompletionSource<object> TaskCompletionSource { get; }
 
-        public RoutedEventHandler RoutedSignalHandler { get; }
+        // Made on each read, so that the WPF handler type is loaded only by its WPF users.
+        public RoutedEventHandler RoutedSignalHandler => SignalOnRoutedEvent;
         public EventHandler SignalHandler { get; }
 
         public AsyncEventWaiter()
         {
-            RoutedSignalHandler = SignalOnRoutedEvent;
             SignalHandler = SignalOnEvent;
 
             TaskCompletionSource = new TaskCompletionSource<object>();
