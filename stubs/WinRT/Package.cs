@@ -32,7 +32,20 @@ namespace Windows.ApplicationModel
             IsFramework = string.Equals((string)manifest?.Descendants().FirstOrDefault(e => e.Name.LocalName == "Framework"), "true", StringComparison.OrdinalIgnoreCase);
             IsBundle = parts[3] == "~";
             IsResourcePackage = parts[3].Length > 0 && !IsBundle;
+            var properties = manifest?.Descendants().FirstOrDefault(e => e.Name.LocalName == "Properties")?.Elements();
+            DisplayName = (string)properties?.FirstOrDefault(e => e.Name.LocalName == "DisplayName");
+            var logo = (string)properties?.FirstOrDefault(e => e.Name.LocalName == "Logo");
+            Logo = logo == null ? null : new Uri(System.IO.Path.Combine(installedPath, logo));
         }
+
+        public string DisplayName { get; }
+
+        public string InstalledPath => InstalledLocation.Path;
+
+        /// <summary>
+        /// The manifest's logo file (without the scale the system would choose).
+        /// </summary>
+        public Uri Logo { get; }
 
         public PackageId Id { get; }
 

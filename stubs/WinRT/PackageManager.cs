@@ -24,5 +24,19 @@ namespace Windows.Management.Deployment
                 .Select(folder => new Package(folder))
                 .ToList();
         }
+
+        /// <summary>
+        /// The folder holds the packages of every user, so the user's id chooses nothing here.
+        /// </summary>
+        public IEnumerable<Package> FindPackagesForUserWithPackageTypes(string userSecurityId, PackageTypes packageTypes)
+        {
+            return FindPackages().Where(package => (packageTypes & PackageTypes.Main) != 0 && !package.IsFramework && !package.IsResourcePackage && !package.IsBundle);
+        }
+    }
+
+    [Flags]
+    public enum PackageTypes
+    {
+        Main = 1
     }
 }

@@ -17,12 +17,13 @@ namespace CybeDex.Classes
     public class ApplicationItem : IApplicationItem, INotifyPropertyChanged
     {
         /// <summary>
-        /// The icon is a WPF object and is left out of data-contract serialization.
+        /// The icon is a WPF ImageSource and is left out of data-contract serialization; it is held
+        /// as an object so that the service, where WPF is missing, can use this class.
         /// </summary>
         [IgnoreDataMember]
-        private ImageSource _appIcon;
+        private object _appIcon;
         [IgnoreDataMember]
-        public ImageSource AppIcon {
+        public object AppIcon {
             get { return _appIcon; }
             set {
                 _appIcon = value;

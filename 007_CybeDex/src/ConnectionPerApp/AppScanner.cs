@@ -36,8 +36,8 @@ namespace CybeDex.ConnectionPerApp {
         /// </summary>
         /// <param name="includeAppsIcon">Indicates whether the returned collection should include corresponding app icons</param>
         /// <returns>Collection of installed apps </returns>
-        public Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, ImageSource appIcon)> GetApplications( bool includeAppsIcon ) {
-            var apps = new Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, ImageSource appIcon)>();
+        public Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, object appIcon)> GetApplications( bool includeAppsIcon ) {
+            var apps = new Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, object appIcon)>();
 
             // If something fails partway, the apps found so far are still returned.
             try {
@@ -58,7 +58,7 @@ namespace CybeDex.ConnectionPerApp {
             return apps;
         }
 
-        void ProcessApp( ShellObject app, Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, ImageSource appIcon)> apps, bool includeAppsIcon ) {
+        void ProcessApp( ShellObject app, Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, object appIcon)> apps, bool includeAppsIcon ) {
             // An error with one entry is logged and skipped, so the scan keeps going.
             try {
                 var appName = app.ToString();
@@ -81,7 +81,7 @@ namespace CybeDex.ConnectionPerApp {
             }
         }
 
-        void ProcessUWPApp( string packageFullName, string appName, Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, ImageSource appIcon)> apps, bool includeAppsIcon ) {
+        void ProcessUWPApp( string packageFullName, string appName, Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, object appIcon)> apps, bool includeAppsIcon ) {
             // One package can show several tiles; only the first is kept.
             if ( apps.ContainsKey( packageFullName ) ) {
                 // Duplicate app entry for this package
@@ -108,11 +108,11 @@ namespace CybeDex.ConnectionPerApp {
             }
 
             // The icon is loaded at 32x32 only when asked for and when the logo file exists.
-            var logoSource = includeAppsIcon && fileSystemUtilities.FileExists( package.Logo.LocalPath ) ? imageUtilities.LoadImage( package.Logo.LocalPath, 32, 32 ) : null;
+            var logoSource = includeAppsIcon && fileSystemUtilities.FileExists( package.Logo.LocalPath ) ? LoadImage( package.Logo.LocalPath ) : null;
             apps[ packageFullName ] = ( appName, appExecutables, logoSource );
         }
 
-        void ProcessDesktopApp( ShellObject app, string appName, Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, ImageSource appIcon)> apps, bool includeAppsIcon ) {
+        void ProcessDesktopApp( ShellObject app, string appName, Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, object appIcon)> apps, bool includeAppsIcon ) {
             var appAUMID = app.Properties.GetProperty( "System.AppUserModel.ID" ).ValueAsObject?.ToString();
             if ( String.IsNullOrEmpty( appAUMID ) ) {
                 return;
@@ -142,11 +142,16 @@ namespace CybeDex.ConnectionPerApp {
                 // yet.
                 if ( isParsingNameAUMIDAndExecutablePath && !String.IsNullOrEmpty( appInstalledPath ) && !IsSystemFolder( appInstalledPath ) && appInstalledPath.EndsWith( ".exe", StringComparison.OrdinalIgnoreCase ) && fileSystemUtilities.FileExists( appInstalledPath ) && !apps.ContainsKey( appAUMID ) ) {
                     // Turns the shell's small icon handle into a 32x32 WPF bitmap.
-                    var logoSource = includeAppsIcon ? Imaging.CreateBitmapSourceFromHIcon( app.Thumbnail.SmallIcon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromWidthAndHeight( 32, 32 ) ) : null;
+                    var logoSource = includeAppsIcon ? LoadIcon( app ) : null;
                     apps[ appAUMID ] = ( appName, new HashSet<string> { appInstalledPath }, logoSource );
                 }
             }
         }
+
+        // The WPF images are made apart, so that a scan without icons runs where WPF is missing.
+        object LoadImage( string path ) => imageUtilities.LoadImage( path, 32, 32 );
+
+        object LoadIcon( ShellObject app ) => Imaging.CreateBitmapSourceFromHIcon( app.Thumbnail.SmallIcon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromWidthAndHeight( 32, 32 ) );
 
         bool IsSystemFolder(string path )
         {

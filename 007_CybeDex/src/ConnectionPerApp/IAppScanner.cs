@@ -6,9 +6,9 @@ namespace CybeDex.ConnectionPerApp
 	public interface IAppScanner
 	{
 		/// <summary>
-		/// Keyed by application. Each entry holds the publisher, every exe path found and an icon.
-		/// Icons are loaded only when includeAppsIcon is true.
+		/// Keyed by application. Each entry holds the display name, every exe path found and an
+		/// icon (a WPF ImageSource). Icons are loaded only when includeAppsIcon is true.
 		/// </summary>
-		Dictionary<string, (string Publisher, HashSet<string> ExePath, ImageSource ExeIcon)> GetApplications(bool includeAppsIcon);
+		Dictionary<string, (string appDisplayName, HashSet<string> appExecutables, object appIcon)> GetApplications(bool includeAppsIcon = false);
 	}
 }

@@ -38,12 +38,12 @@ namespace DrasaVo.ViewModels.Customize.ConnectionPerApp {
 
             var appScanner = this.Resolve<IAppScanner>();
             _installedApps = new(
-                appScanner.GetApplications(launchableOnly: true)
+                appScanner.GetApplications(includeAppsIcon: true)
                     .Select(app => new ApplicationItem {
                         AppIcon = app.Value.appIcon,
-                        ApplicationName = app.Value.appName,
+                        ApplicationName = app.Value.appDisplayName,
                         Key = app.Key,
-                        ApplicationExecutablePathList = app.Value.pathCollection.ToList(),
+                        ApplicationExecutablePathList = app.Value.appExecutables.ToList(),
                         ConnectionBehavior = PerAppBehavior.None
                     })
                     .ToList()
