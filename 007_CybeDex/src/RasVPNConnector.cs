@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Catel.IoC;
 using Log;
 using WelleRo.Diagnostics;
-using WelleRo.TeltaLix.Class.Base;
 using WelleRo.TeltaLix.Enums;
 using WelleRo.Networking;
 using WelleRo.Utilities;
@@ -29,8 +28,6 @@ using ServiceManager.Interfaces;
 using RASCONN = CybeDex.PInvoke.Structs.RASCONN;
 using Microsoft.Win32.SafeHandles;
 using CybeDex.Structs;
-using CalroNor.Classes;
-using Utils = WelleRo.Networking.Utils;
 using Dns = WelleRo.Networking.Dns;
 
 namespace CybeDex

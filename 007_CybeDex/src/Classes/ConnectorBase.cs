@@ -246,7 +246,7 @@ namespace CybeDex.Classes
         /// known yet, so the first specific cause is kept. For example, BadAuthentication followed
         /// by NetworkChange with overwriteReason false keeps BadAuthentication.
         /// </summary>
-        protected void SetTerminationReason(ConnectionTerminationAnalyticsReasons reason, string debugMessage, bool overwriteReason = true, bool overwriteDebugMessage = true)
+        protected void SetTerminationReason(ConnectionTerminationAnalyticsReasons reason, string debugMessage = null, bool overwriteReason = true, bool overwriteDebugMessage = true)
         {
             if (reason != ConnectionTerminationAnalyticsReasons.Unknown)
             {
