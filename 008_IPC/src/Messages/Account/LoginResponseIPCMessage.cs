@@ -33,6 +33,19 @@ namespace IPC.Messages.Account
             NoResponseFromServer = 6,
             [DataMember]
             ExpiredAccount = 7,
+            [DataMember]
+            NoVerification = 8,
+            [DataMember]
+            CancelSignup = 9,
+            [DataMember]
+            UpgradeRequired = 10,
+
+            // The interface's names for the results above.
+            UnknownError = UnknownFailure,
+            Failure = UnknownFailure,
+            Unverified = AccountUnconfirmed,
+            NoNetworkAccess = NoResponseFromServer,
+            AccountExpired = ExpiredAccount,
 
             // This is intentionally any arbitrary value that is equal only to Success
             // This value should never be used for an actual result; it's just to provide
