@@ -11,6 +11,10 @@ namespace CybeDex
 		string OpenVpnProcessName { get; }
 		string OpenVpnCertFilePath { get; }
 		string OpenVpnAppPath { get; }
+		/// <summary>
+		/// The port of openvpn's management interface on 127.0.0.1.
+		/// </summary>
+		int OpenVpnManagementPort { get; }
 		DefaultPortsDictionary DefaultPorts { get; }
 		string TapDescriptionPrefix { get; }
 		string TapHardwareId { get; }

@@ -65,6 +65,11 @@ namespace CybeDex
 		public const string TapCreateFailed = "CreateFile failed on TAP device";
 		public const string CannotReachInternetStr = "Cannot reach the internet";
 		public const string InitializationComplete = "Initialization Sequence Completed";
+		public const string InitializationCompleteWithErrors = "Initialization Sequence Completed With Errors";
+		/// <summary>
+		/// Logged by --mtu-test, followed by the [tried,actual] sizes of both directions.
+		/// </summary>
+		public const string MtuTestCompleted = "Empirical MTU test completed";
 
 		/// <summary>
 		/// Bare management prompt texts, without the PASSWORD: prefix the earlier constants

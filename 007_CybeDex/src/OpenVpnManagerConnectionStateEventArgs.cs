@@ -19,4 +19,22 @@ namespace CybeDex {
     public OpenVpnConnectionState State { get; private set; }
     #endregion //PROPERTIES
   }
+
+  /// <summary>
+  /// A state that ends or restarts the tunnel, with the reason the connector records for it. The
+  /// overwrite flags say whether the reason and message replace ones already recorded.
+  /// </summary>
+  public class OpenVPNConnectionTerminatedEventArgs : OpenVpnConnectionStateEventArgs {
+    public OpenVPNConnectionTerminatedEventArgs(OpenVpnConnectionState state, ConnectionTerminationAnalyticsReasons reason, string debugMessage, bool overwriteReason, bool overwriteDebugMessage) : base(state) {
+      Reason = reason;
+      DebugMessage = debugMessage;
+      OverwriteReason = overwriteReason;
+      OverwriteDebugMessage = overwriteDebugMessage;
+    }
+
+    public ConnectionTerminationAnalyticsReasons Reason { get; }
+    public string DebugMessage { get; }
+    public bool OverwriteReason { get; }
+    public bool OverwriteDebugMessage { get; }
+  }
 }

@@ -19,6 +19,7 @@ namespace CybeDex
 		public string OpenVpnProcessName => Setting(nameof(OpenVpnProcessName), "openvpn");
 		public string OpenVpnCertFilePath => Setting(nameof(OpenVpnCertFilePath), Path.Combine(VelneLorCommon.ApplicationAssemblyPath, "OpenVPN", "ca.crt"));
 		public string OpenVpnAppPath => Setting(nameof(OpenVpnAppPath), Path.Combine(VelneLorCommon.ApplicationAssemblyPath, "OpenVPN", "openvpn.exe"));
+		public int OpenVpnManagementPort => DefaultPort(nameof(OpenVpnManagementPort), 7505);
 
 		public DefaultPortsDictionary DefaultPorts => new DefaultPortsDictionary
 		{

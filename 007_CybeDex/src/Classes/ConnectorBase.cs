@@ -172,10 +172,14 @@ namespace CybeDex.Classes
         /// </summary>
         protected ConnectorBase()
         {
-            if (DesignerProperties.GetIsInDesignMode(new DependencyObject()))
+            // Mono has no WPF designer (nor its types): the check runs in a local function, which
+            // is compiled only where it is called.
+            if (Type.GetType("Mono.Runtime") == null && IsInDesignMode())
             {
                 this.GetServiceLocator().RegisterInstance<ILogger>(ConsoleLogger.Instance);
             }
+
+            static bool IsInDesignMode() => DesignerProperties.GetIsInDesignMode(new DependencyObject());
         }
 
         public abstract void Dispose();
@@ -246,7 +250,7 @@ namespace CybeDex.Classes
         /// known yet, so the first specific cause is kept. For example, BadAuthentication followed
         /// by NetworkChange with overwriteReason false keeps BadAuthentication.
         /// </summary>
-        protected void SetTerminationReason(ConnectionTerminationAnalyticsReasons reason, string debugMessage, bool overwriteReason = true, bool overwriteDebugMessage = true)
+        protected void SetTerminationReason(ConnectionTerminationAnalyticsReasons reason, string debugMessage = null, bool overwriteReason = true, bool overwriteDebugMessage = true)
         {
             if (reason != ConnectionTerminationAnalyticsReasons.Unknown)
             {

@@ -89,6 +89,20 @@ namespace CybeDex.Enums
         /// </summary>
         [EnumMember]
         [Description("password Auth {0}")]
-        AuthPassword
+        AuthPassword,
+
+        /// <summary>
+        /// Set the interval in seconds of the real-time bytecount notifications (0 turns them off)
+        /// </summary>
+        [EnumMember]
+        [Description("bytecount {0}")]
+        SetByteCountInterval,
+
+        /// <summary>
+        /// Show the process ID of the daemon
+        /// </summary>
+        [EnumMember]
+        [Description("pid")]
+        GetProcessId
     }
 }
