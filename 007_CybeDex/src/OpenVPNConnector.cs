@@ -6,11 +6,8 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using Catel.Threading;
-using WelleRo.Collections;
 using WelleRo.TeltaLix.Enums;
 using WelleRo.Networking;
-using WelleRo.Properties;
-using WelleRo.RipVPNBinary;
 using WelleRo.Threading;
 using WelleRo.Utilities;
 using CybeDex.Classes;
@@ -126,10 +123,10 @@ namespace CybeDex
 
                     switch (Protocol)
                     {
-                        case Protocol.TcpUdpHttp:
-                        case Protocol.HttpSocks443:
-                        case Protocol.Tcp:
-                        case Protocol.Wireguard:
+                        case Protocol.OpenVPN256:
+                        case Protocol.Chameleon:
+                        case Protocol.Chameleon2:
+                        case Protocol.Chameleon3:
                             status = (int) CreateOpenVPN(server, serverPort, transportProtocol, cancelToken).Result;
                             break;
                         // An unsupported protocol resets Protocol to Unset and returns a fixed
@@ -204,10 +201,10 @@ namespace CybeDex
 
             switch (Protocol)
             {
-                case Protocol.TcpUdpHttp:
-                case Protocol.HttpSocks443:
-                case Protocol.Tcp:
-                case Protocol.Wireguard:
+                case Protocol.OpenVPN256:
+                case Protocol.Chameleon:
+                case Protocol.Chameleon2:
+                case Protocol.Chameleon3:
                     // The MTU test itself runs with CancellationToken.None inside CreateOpenVPN.
                     // This token only guards the setup steps before it.
                     using (new ScopedSynchronizationContext())
@@ -332,6 +329,29 @@ namespace CybeDex
 
             // False is returned when there is no manager.
             return (_openVpnManager?.IsOpenVpnProcessActive() ?? false);
+        }
+
+        public override void KillOpenVpn()
+        {
+            // Every process by the configured openvpn name is killed, not only this connector's.
+            var processName = _openVpnProcessname ?? this.Resolve<IVpnAppConfigEntries>().OpenVpnProcessName;
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName(processName))
+            {
+                using (process)
+                {
+                    var logText = $"OpenVPN connector killing {processName} process {process.Id}";
+                    Logger.Log(Log.AlertLevels.Warn, logText);
+
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // It has exited already.
+                    }
+                }
+            }
         }
 
         #endregion
@@ -623,7 +643,7 @@ namespace CybeDex
 
             // Losing connectivity while connected is routed through the normal error path with a
             // custom code, which also disconnects.
-            OnConnectionError(new ConnectionErrorEventArgs((int)CustomOpenVpnError.ConnectivityLostWhileConnected, new GeneralVpnErrorMessageResolver(), ConnectionStatus.Connected));
+            OnConnectionError(new ConnectionErrorEventArgs((int)GeneralVpnErrorCode.ConnectivityLostWhileConnected, new GeneralVpnErrorMessageResolver(), ConnectionStatus.Connected));
         }
         private void OpenVpnManager_OpenVpnErrorEvent(object sender, OpenVpnManagerErrorEventArgs args)
         {
