@@ -246,7 +246,6 @@ namespace CybeDex
 
             _disposed = true;
             CloseManagement();
-            _process?.Dispose();
         }
 
         #endregion
@@ -617,11 +616,7 @@ namespace CybeDex
                 // actual size of the two directions.
                 var sizes = Regex.Matches(message, @"\[(\d+),(\d+)\]").Cast<Match>().Select(match => int.Parse(match.Groups[2].Value)).ToList();
                 _errorRaised = true;
-                if (sizes.Count > 0)
-                    RaiseEvent(() => OpenVpnMtuOptimizeCompletedEvent?.Invoke(this, new GetOptimizedMtuCompletedEventArgs { OptimizedMtu = sizes.Min() }));
-                else
-                    RaiseEvent(() => OpenVpnMtuOptimizeErrorEvent?.Invoke(this, new GetOptimizedMtuErrorEventArgs()));
-                _ = Disconnect();
+                _ = FinishMtuTest(sizes.Count > 0 ? sizes.Min() : (int?)null);
                 return;
             }
 
@@ -631,6 +626,18 @@ namespace CybeDex
                 Logger.Log(AlertLevels.Error, "openvpn: " + message);
                 ReportError(error.Value);
             }
+        }
+
+        /// <summary>
+        /// Stops the test's openvpn, then reports the MTU, so a connect may follow at once.
+        /// </summary>
+        private async Task FinishMtuTest(int? mtu)
+        {
+            await Disconnect().ConfigureAwait(false);
+            if (mtu != null)
+                RaiseEvent(() => OpenVpnMtuOptimizeCompletedEvent?.Invoke(this, new GetOptimizedMtuCompletedEventArgs { OptimizedMtu = mtu.Value }));
+            else
+                RaiseEvent(() => OpenVpnMtuOptimizeErrorEvent?.Invoke(this, new GetOptimizedMtuErrorEventArgs()));
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace CybeDex
 				case Protocol.Chameleon2:
 				case Protocol.Chameleon3:
 				{
-					return new ChameleonConnector(protocol);
+					return new OpenVPNConnector(protocol);
 				}
 				case Protocol.WireGuard:
 				{

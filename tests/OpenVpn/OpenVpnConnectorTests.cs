@@ -12,6 +12,7 @@ using CybeDex;
 using CybeDex.Classes;
 using CybeDex.Enums;
 using CybeDex.Interfaces;
+using CybeDex.RouteManagement;
 using CybeDex.Structs;
 using Log;
 using Newtonsoft.Json;
@@ -41,6 +42,7 @@ namespace Tests.OpenVpn
             locator.RegisterInstance<IConnectivityMonitor>(new ConnectivityMonitor());
             locator.RegisterInstance<IAvailability>(new Availability());
             locator.RegisterInstance<IOpenVPNInterfaceManagerFactory>(new OpenVPNInterfaceManagerFactory());
+            locator.RegisterInstance<IRouteHelper>(new RouteHelper());
             _vpnServer.Start();
         }
 
@@ -124,11 +126,51 @@ namespace Tests.OpenVpn
             WaitFor<ConnectionState>(state => state.Status == ConnectionStatus.Disconnected);
         }
 
+        [Fact]
+        public void The_MTU_test_reports_the_MTU_openvpn_measured()
+        {
+            Answer("OK");
+            var config = Config();
+            config.PortsAndTransportProtocolConfig.AllowedPorts.Ranges.Add(new PortRange { MinPort = Port, MaxPort = Port });
+            var connector = Connector();
+            var measured = new TaskCompletionSource<int>();
+            connector.GetOptimizedMtuCompletedEvent += (sender, args) => measured.TrySetResult(args.OptimizedMtu);
+
+            connector.RunOptimizeMtuTest(Server(Port), config, new NetworkCredential("user1", "pass1"));
+
+            Assert.True(measured.Task.Wait(Timeout));
+            Assert.Equal(1500, measured.Task.Result);
+        }
+
+        [Theory]
+        [InlineData(Protocol.OpenVPN256, typeof(OpenVPNConnector))]
+        [InlineData(Protocol.Chameleon, typeof(OpenVPNConnector))]
+        [InlineData(Protocol.Chameleon2, typeof(OpenVPNConnector))]
+        [InlineData(Protocol.Chameleon3, typeof(OpenVPNConnector))]
+        [InlineData(Protocol.IKEv2, typeof(RasVPNConnector))]
+        [InlineData(Protocol.WireGuard, typeof(WireGuardVPNConnector))]
+        [InlineData(Protocol.Unset, null)]
+        public void The_factory_gives_each_protocol_its_connector(Protocol protocol, Type expected)
+        {
+            var factory = new VpnConnectorFactory();
+            if (expected == null)
+            {
+                Assert.Throws<NotSupportedException>(() => factory.GetVPNConnector(protocol));
+                return;
+            }
+
+            using (var connector = factory.GetVPNConnector(protocol))
+            {
+                Assert.IsType(expected, connector);
+                Assert.Equal(protocol, connector.Protocol);
+            }
+        }
+
         private int Port => ((IPEndPoint)_vpnServer.LocalEndpoint).Port;
 
         private IVpnConnector Connector()
         {
-            var connector = new OpenVPNConnector(Protocol.OpenVPN256);
+            var connector = new VpnConnectorFactory().GetVPNConnector(Protocol.OpenVPN256);
             connector.StateChanging += (sender, args) => _reports.Add(args.NewState);
             connector.ConnectionError += (sender, args) => _reports.Add(args.ConnectionError);
             _connectors.Add(connector);
