@@ -283,7 +283,7 @@ namespace CybeDex
                 startInfo.HideConsoleWindow();
                 _process = Process.Start(startInfo);
             }
-            catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception || e is FileNotFoundException)
+            catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception)
             {
                 Logger.Log(AlertLevels.Error, $"OpenVPN manager failed to start {config.OpenVpnAppPath}", e);
             }
