@@ -179,7 +179,7 @@ namespace CybeDex
                 Logger.Log(AlertLevels.Info, "OpenVPN manager signalling openvpn to exit");
                 await Reply(SendCommand(Command(OpenVpnOmiCommands.SendSignal, "SIGTERM")), CancellationToken.None).ConfigureAwait(false);
                 await process.WaitForExitAsync(ExitTimeout, CancellationToken.None).ConfigureAwait(false);
-                if (!process.HasExited)
+                if (IsOpenVpnProcessActive())
                 {
                     Logger.Log(AlertLevels.Warn, "OpenVPN manager killing openvpn, which did not exit on its signal");
                     process.Kill();
