@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CybeDex.Classes;
 using CybeDex.Enums;
 using CybeDex.Interfaces;
 
@@ -23,5 +24,9 @@ namespace CybeDex
 		public int VPNTest { get; set; }
 		public string AccountLevelDescription { get; set; }
 		public Dictionary<string, string> URLs { get; set; }
+		public string UserID { get; set; }
+		public VpnInformationSpec VpnInformation { get; set; }
+		public bool IsNonrecurringAccountExpired { get; set; }
+		public ulong RemainingBytes { get; set; }
 	}
 }

@@ -110,6 +110,15 @@ namespace CybeDex.Enums
             }
         }
 
+        /// <summary>
+        /// Puts the protocols in the order of the preferred list; those not on it follow, in the
+        /// order given.
+        /// </summary>
+        public static IEnumerable<Protocol> OrderByPreference(this IEnumerable<Protocol> protocols)
+        {
+            return protocols.OrderBy(protocol => PreferedProtocolList.TakeWhile(preferred => preferred != protocol).Count());
+        }
+
         public static string ToFriendlyString(this Protocol protocol)
         {
             // Protocols with no entry in the table return null rather than a name.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CybeDex.Classes;
 using CybeDex.Enums;
 
 namespace CybeDex.Interfaces
@@ -20,5 +21,9 @@ namespace CybeDex.Interfaces
         int VPNTest { get; }
         string AccountLevelDescription { get; }
         Dictionary<string, string> URLs { get; }
+        string UserID { get; }
+        VpnInformationSpec VpnInformation { get; }
+        bool IsNonrecurringAccountExpired { get; }
+        ulong RemainingBytes { get; }
     }
 }
