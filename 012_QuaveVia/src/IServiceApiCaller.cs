@@ -15,7 +15,7 @@ namespace QuaveVia
         /// <summary>
         /// The flag is passed through to the connection self call.
         /// </summary>
-        Task<string> CallConnectionSelfApi(bool tumble);
+        Task<string> CallConnectionSelfApi(bool tumble = false);
         Task<string> CallUsageApi(NetworkCredential credentials);
         Task<string> CallUpdatesApi();
         /// <summary>

@@ -1,6 +1,7 @@
 using WelleRo.Utilities;
 using LanneDex;
 using System;
+using Log;
 
 namespace QuaveVia
 {

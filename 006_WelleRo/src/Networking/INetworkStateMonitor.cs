@@ -5,7 +5,7 @@ namespace WelleRo.Networking {
     /// <summary>
     /// Watches the machine's adapters: their throughput, state and address changes.
     /// </summary>
-    public interface INetworkStateMonitor {
+    public interface INetworkStateMonitor : IDisposable {
         bool IsRunning { get; }
 
         event EventHandler<List<TopologyChangeDetails>> TopologyChangeDetected;

@@ -67,7 +67,9 @@ namespace WelleRo.Threading
                     MonitorCts = new CancellationTokenSource();
                     // The continuation only calls Stop if this is still the current task, so a
                     // loop that ended late cannot tear down a newer run.
-                    MonitorTask = MonitorAsync(MonitorCts.Token, _monitorTrigger).ContinueWith(finishedTask =>
+                    // MonitorTask is the loop itself, so Stop can wait for it while holding the lock.
+                    MonitorTask = MonitorAsync(MonitorCts.Token, _monitorTrigger);
+                    MonitorTask.ContinueWith(finishedTask =>
                     {
                         lock (_syncLockObject)
                         {

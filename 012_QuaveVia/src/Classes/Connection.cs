@@ -276,11 +276,11 @@ namespace QuaveVia.Classes
                     ConnectionLog.Add(ConnectionLogEvent.ConnectionRequestSent, $"{Server.Fqdn}, {Protocol}");
 
                     var connectionState = ConnectionManager.CurrentState.Status;
-                    // Only a manager in the Preconnecting state may start a tunnel; any other
-                    // state fails this attempt.
-                    if (connectionState != ConnectionStatus.Preconnecting)
+                    // Only a manager in the Connecting state (which its Connect sets) may start a
+                    // tunnel; any other state fails this attempt.
+                    if (connectionState != ConnectionStatus.Connecting)
                     {
-                        HandleConnectionError($"Connect called while connection state is {connectionState} rather than preconnecting.");
+                        HandleConnectionError($"Connect called while connection state is {connectionState} rather than connecting.");
                         return false;
                     }
 
@@ -613,7 +613,7 @@ namespace QuaveVia.Classes
 
                     try
                     {
-                        Logger.Log($"Connection {ConnectionId}: Verifying tunnel via {nameof(ConnectionSelfAPI)} : Attempt {attempt}");
+                        Logger.Log($"Connection {ConnectionId}: Verifying tunnel via {nameof(IServiceApiCaller.CallConnectionSelfApi)} : Attempt {attempt}");
 
                         response = await this.Resolve<IServiceApiCaller>().CallConnectionSelfApi().ConfigureAwait(false);
                     }

@@ -41,4 +41,23 @@ namespace QuaveVia.Classes
         public IntPtr workingDirectory;
         public IntPtr packageFullName;
     }
+
+    /// <summary>
+    /// Native layout of a container's capabilities: a count and a pointer to that many
+    /// SID_AND_ATTRIBUTES.
+    /// </summary>
+    internal struct INET_FIREWALL_AC_CAPABILITIES
+    {
+        public uint count;
+        public IntPtr capabilities;
+    }
+
+    /// <summary>
+    /// Native layout of a container's binaries: a count and a pointer to that many path strings.
+    /// </summary>
+    internal struct INET_FIREWALL_AC_BINARIES
+    {
+        public uint count;
+        public IntPtr binaries;
+    }
 }

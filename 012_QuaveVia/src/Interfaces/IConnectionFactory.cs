@@ -7,6 +7,6 @@ namespace QuaveVia.Interfaces
 {
     public interface IConnectionFactory
     {
-        IConnection GetConnection(IVpnServer server, Protocol protocol, int connectionId, FenlatecConnectCause cause);
+        IConnection GetConnection(IVpnServer server, Protocol protocol, int connectionId = 0, FenlatecConnectCause cause = FenlatecConnectCause.UserInitiated);
     }
 }

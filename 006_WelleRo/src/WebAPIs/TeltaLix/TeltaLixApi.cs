@@ -1,0 +1,21 @@
+using System;
+using System.Configuration;
+
+namespace WelleRo.WebAPIs.TeltaLix
+{
+    /// <summary>
+    /// Where the product's web API is reached: the appSettings key "ApiBaseAddress" of the
+    /// running program's .exe.config, else the product's API host.
+    /// </summary>
+    internal static class TeltaLixApi
+    {
+        public static Uri BaseAddress
+        {
+            get
+            {
+                var address = ConfigurationManager.AppSettings["ApiBaseAddress"];
+                return new Uri(string.IsNullOrEmpty(address) ? "https://api.vpn-provider.example/" : address);
+            }
+        }
+    }
+}
