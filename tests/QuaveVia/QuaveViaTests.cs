@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Catel.IoC;
+using CybeDex;
+using CybeDex.Enums;
+using CybeDex.Interfaces;
+using Log;
+using QuaveVia;
+using QuaveVia.Classes;
+using QuaveVia.Troubleshooting;
+using WelleRo.TeltaLix.Enums;
+using WelleRo.Utilities;
+using WelleRo.Utilities.Diagnostics;
+using Xunit;
+
+namespace Tests.QuaveVia
+{
+    public class QuaveViaTests
+    {
+        public QuaveViaTests()
+        {
+            ServiceLocator.Default.RegisterInstanceIfTypeNotRegistered<ILogger>(ConsoleLogger.Instance);
+        }
+
+        private static VPNServer Server(string name, string basename, string ip, int rank)
+        {
+            return new VPNServer(name + ".example.net", basename, ip, name, rank, "US", "Any", null,
+                new List<Protocol> { Protocol.OpenVPN256 }, HealthStatus.Healthy, null);
+        }
+
+        [Fact]
+        public void FastestServerCalculator_takes_the_best_ranked_server_of_the_first_hub_to_answer()
+        {
+            // The limited broadcast address gives no reply (nothing is sent without SO_BROADCAST).
+            var hubs = new List<IVpnServer> { Server("hub-b", "b", "255.255.255.255", 0), Server("hub-a", "a", "127.0.0.1", 0) };
+            var servers = new List<IVpnServer> { Server("a1", "a", "10.0.0.1", 3), Server("a2", "a", "10.0.0.2", 1), Server("b1", "b", "10.0.0.3", 0) };
+
+            var fastest = new FastestServerCalculator().GetFastestServer(hubs, servers, 1, Protocol.OpenVPN256);
+
+            Assert.Equal("a2", fastest.Location);
+        }
+
+        [Fact]
+        public async Task AutoReconnectManager_backs_off_and_gives_up_after_five_automatic_reconnects_in_a_row()
+        {
+            var manager = new AutoReconnectManager();
+            var watch = Stopwatch.StartNew();
+            var first = Task.Run(() => manager.ProcessConnectAllowed(FenlatecConnectCause.AutoReconnect, FenlatecConnectCause.AutoReconnect));
+            Thread.Sleep(300);
+
+            Assert.False(manager.ProcessConnectAllowed(FenlatecConnectCause.AutoReconnect, FenlatecConnectCause.AutoReconnect));
+            Assert.True(await first);
+            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(1));
+
+            for (var i = 0; i < 4; i++)
+                Assert.True(manager.ProcessConnectAllowed(FenlatecConnectCause.WifiAutoReconnect, null));
+            Assert.False(manager.ProcessConnectAllowed(FenlatecConnectCause.AutoReconnect, FenlatecConnectCause.WifiAutoReconnect));
+            Assert.True(manager.ProcessConnectAllowed(FenlatecConnectCause.UserInitiated, FenlatecConnectCause.WifiAutoReconnect));
+        }
+
+        [Fact]
+        public async Task Troubleshooter_tries_the_other_protocols_in_the_preferred_order_until_one_connects()
+        {
+            var tried = new List<Protocol>();
+            Tuple<Status, IList<Tuple<Protocol, Status>>> lastStatus = null;
+            var accountProtocols = new List<Protocol> { Protocol.IKEv2, Protocol.WireGuard, Protocol.Chameleon, Protocol.OpenVPN256, Protocol.Chameleon3 };
+
+            var found = await new FenlatecTroubleshooter().TroubleshootConnection(Protocol.OpenVPN256, accountProtocols,
+                protocol => { tried.Add(protocol); return Task.FromResult(protocol == Protocol.IKEv2); },
+                (sender, status) => lastStatus = status);
+
+            Assert.Equal(Protocol.IKEv2, found);
+            Assert.Equal(new[] { Protocol.Chameleon3, Protocol.Chameleon, Protocol.IKEv2 }, tried.ToArray());
+            Assert.Equal(Status.Succeeded, lastStatus.Item1);
+            Assert.Equal(new[] { Status.Failed, Status.Failed, Status.Succeeded, Status.Initial }, lastStatus.Item2.Select(result => result.Item2).ToArray());
+        }
+    }
+}
