@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 using WelleRo.Networking;
 using WelleRo.TeltaLix.Enums;
@@ -8,24 +7,21 @@ using CybeDex.Enums;
 namespace CybeDex.Interfaces
 {
     /// <summary>
-    /// The product analytics the service records: settings, alerts, each connection's start and
-    /// end, and troubleshooting results.
+    /// The service's analytics as the connectors and the service call it: alerts, settings, the
+    /// start and end of a connection and the result of troubleshooting.
     /// </summary>
     public interface IVelneLorAnalytics
     {
-        IPAddress IP { get; set; }
-        string Realm { get; set; }
-        bool Enabled { get; set; }
         IPAddress PublicIP { get; set; }
 
-        void Stop();
-        void RecordEvent(VelneLorAnalyticsEvents eventName, Dictionary<string, object> properties = null, bool shouldAppearInMixPanel = true);
         void RecordSettings();
-        void RecordAnalyticsSettingEvent(bool value);
-        void RecordConnectionEndedEvent(IVpnServer server, Protocol protocol, bool fastestServerUsed, int port, ConnectionTerminationAnalyticsReasons terminationReason, string debugMessage, BandwidthSnapshot throughput, TimeSpan timeToDisconnect);
-        void RecordConnectionStarted(IVpnServer server, Protocol protocol, bool fastestServerUsed, FenlatecConnectCause cause, int port, bool connectionResult, ConnectionAnalyticsResults resultMessage, string debugMessage, TimeSpan timeToConnect, string tag);
+
         void RecordAlert(string alertText, string stackTrace = "");
+
+        void RecordConnectionEndedEvent(IVpnServer server, Protocol protocol, bool fastestServerUsed, int port, ConnectionTerminationAnalyticsReasons terminationReason, string debugMessage, BandwidthSnapshot throughput, TimeSpan timeToDisconnect);
+
+        void RecordConnectionStarted(IVpnServer server, Protocol protocol, bool fastestServerUsed, FenlatecConnectCause cause, int port, bool connectionResult, ConnectionAnalyticsResults resultMessage, string debugMessage, TimeSpan timeToConnect, string tag);
+
         void RecordAutomaticTroubleshooting(Protocol originalProtocol, Protocol? successfulProtocol);
-        void SendSavedEvents();
     }
 }
