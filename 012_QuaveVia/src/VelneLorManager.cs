@@ -15,6 +15,7 @@ using System.ComponentModel;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Globalization;
+using Dns = System.Net.Dns;
 
 using Newtonsoft.Json;
 
