@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -8,14 +9,20 @@ using Catel.IoC;
 using CybeDex;
 using CybeDex.Enums;
 using CybeDex.Interfaces;
+using CybeDex.Structs;
 using Log;
 using QuaveVia;
 using QuaveVia.Classes;
+using QuaveVia.Interfaces;
+using QuaveVia.Properties;
+using QuaveVia.TestMode;
 using QuaveVia.Troubleshooting;
+using WelleRo.Networking;
 using WelleRo.TeltaLix.Enums;
 using WelleRo.Utilities;
 using WelleRo.Utilities.Diagnostics;
 using Xunit;
+using IServiceSettings = QuaveVia.Properties.IServiceSettings;
 
 namespace Tests.QuaveVia
 {
@@ -77,6 +84,46 @@ namespace Tests.QuaveVia
             Assert.Equal(new[] { Protocol.Chameleon3, Protocol.Chameleon, Protocol.IKEv2 }, tried.ToArray());
             Assert.Equal(Status.Succeeded, lastStatus.Item1);
             Assert.Equal(new[] { Status.Failed, Status.Failed, Status.Succeeded, Status.Initial }, lastStatus.Item2.Select(result => result.Item2).ToArray());
+        }
+    
+        [Fact]
+        public async Task FenlatecConnectionManager_connects_and_disconnects_a_test_mode_tunnel_and_reports_each_state()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var backend = new FakeBackend { Server = Server("nyc1", "nyc", "10.0.0.1", 1), Protocol = Protocol.IKEv2 };
+            var locator = ServiceLocator.Default;
+            locator.RegisterInstance<IVpnAppConfigEntries>(new VpnAppConfigEntries());
+            locator.RegisterInstanceIfTypeNotRegistered<IAvailability>(new Availability());
+            locator.RegisterInstanceIfTypeNotRegistered<IFileUtilities>(new FileUtilities());
+            locator.RegisterInstance<IServiceSettings>(new ServiceSettings(Path.Combine(folder, "settings.json")) { FastestServerSelected = false });
+            locator.RegisterInstance<IServicePropertiesManager>(new ServicePropertiesManager());
+            locator.RegisterInstance<IConnectionLog>(new ConnectionLog(Path.Combine(folder, "connection.log")));
+            locator.RegisterInstance<IPersistentConnectionState>(new PersistentConnectionState(Path.Combine(folder, "state.json")));
+            locator.RegisterInstance<IConnectionFactory>(new ConnectionFactory());
+            locator.RegisterInstance<IVpnConnectorFactory>(new TestModeVpnConnectorFactory());
+            locator.RegisterInstance<IVelneLorAnalytics>(new TestModeAnalytics());
+            locator.RegisterInstance<IConnectionSelfMonitor>(new ConnectionSelfMonitor());
+            locator.RegisterInstance<IPowerStatusMonitor>(new PowerStatusMonitor());
+            locator.RegisterInstance<INetworkStateMonitorFactory>(new NetworkStateMonitorFactory());
+            locator.RegisterInstance<IAuthManager>(backend);
+            locator.RegisterInstance<IServiceApiCaller>(backend);
+            locator.RegisterInstance<IKillSwitchManager>(backend);
+            locator.RegisterInstance<IVelneLorManager>(backend);
+
+            using (var manager = new FenlatecConnectionManager())
+            {
+                locator.RegisterInstance<IFenlatecConnectionManager>(manager);
+                var states = new List<ConnectionStatus>();
+                manager.ConnectionStateChanged += e => { lock (states) if (states.LastOrDefault() != e.NewStates.Status || states.Count == 0) states.Add(e.NewStates.Status); };
+
+                Assert.True(await manager.Connect(FenlatecConnectCause.MainScreenConnectButton));
+                Assert.True(manager.IsConnected);
+                Assert.Equal("nyc1", manager.CurrentConnection.Server.Location);
+                Assert.True(await manager.Disconnect(FenlatecDisconnectCause.MainScreenDisconnectButton));
+
+                Assert.Equal(ConnectionState.Disconnected, manager.CurrentState);
+                Assert.Equal(new[] { ConnectionStatus.Connecting, ConnectionStatus.Connected, ConnectionStatus.Disconnecting, ConnectionStatus.Disconnected }, states.ToArray());
+            }
         }
     }
 }

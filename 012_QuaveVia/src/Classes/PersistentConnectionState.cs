@@ -5,6 +5,7 @@ using Catel.IoC;
 using CybeDex;
 using CybeDex.Enums;
 using CybeDex.Interfaces;
+using Log;
 using Newtonsoft.Json;
 using WelleRo.TeltaLix;
 using WelleRo.TeltaLix.Enums;
@@ -34,16 +35,24 @@ namespace QuaveVia.Classes
         }
 
         /// <summary>
-        /// Writes the state last updated. The state is written at once, in the order of the calls.
+        /// Writes the state last updated. The state is written at once, in the order of the calls;
+        /// a failed write is logged and leaves the connection alone.
         /// </summary>
         public Task Set()
         {
             lock (_lock)
             {
-                if (_state != null)
+                try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(_filename));
-                    File.WriteAllText(_filename, JsonConvert.SerializeObject(_state));
+                    if (_state != null)
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(_filename));
+                        File.WriteAllText(_filename, JsonConvert.SerializeObject(_state));
+                    }
+                }
+                catch (Exception e)
+                {
+                    this.ResolveOrDefault<ILogger>()?.Log(AlertLevels.Warn, $"Could not keep the connection state: {e.Message}");
                 }
             }
             return Task.CompletedTask;
