@@ -52,15 +52,18 @@ namespace Tests.QuaveVia
         }
 
         [Fact]
-        public async Task AutoReconnectManager_backs_off_and_gives_up_after_five_automatic_reconnects_in_a_row()
+        public void AutoReconnectManager_backs_off_and_gives_up_after_five_automatic_reconnects_in_a_row()
         {
             var manager = new AutoReconnectManager();
             var watch = Stopwatch.StartNew();
-            var first = Task.Run(() => manager.ProcessConnectAllowed(FenlatecConnectCause.AutoReconnect, FenlatecConnectCause.AutoReconnect));
+            var firstAllowed = false;
+            var first = new Thread(() => firstAllowed = manager.ProcessConnectAllowed(FenlatecConnectCause.AutoReconnect, FenlatecConnectCause.AutoReconnect));
+            first.Start();
             Thread.Sleep(300);
 
             Assert.False(manager.ProcessConnectAllowed(FenlatecConnectCause.AutoReconnect, FenlatecConnectCause.AutoReconnect));
-            Assert.True(await first);
+            first.Join();
+            Assert.True(firstAllowed);
             Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(1));
 
             for (var i = 0; i < 4; i++)
