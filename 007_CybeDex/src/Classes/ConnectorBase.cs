@@ -172,10 +172,14 @@ namespace CybeDex.Classes
         /// </summary>
         protected ConnectorBase()
         {
-            if (DesignerProperties.GetIsInDesignMode(new DependencyObject()))
+            // Mono has no WPF designer (nor its types): the check runs in a local function, which
+            // is compiled only where it is called.
+            if (Type.GetType("Mono.Runtime") == null && IsInDesignMode())
             {
                 this.GetServiceLocator().RegisterInstance<ILogger>(ConsoleLogger.Instance);
             }
+
+            static bool IsInDesignMode() => DesignerProperties.GetIsInDesignMode(new DependencyObject());
         }
 
         public abstract void Dispose();
