@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
+using Catel.IoC;
 using CybeDex;
 using CybeDex.Classes;
 using CybeDex.Enums;
@@ -15,11 +16,11 @@ using WelleRo.WebAPIs.TeltaLix;
 namespace Tests.QuaveVia
 {
     /// <summary>
-    /// The service's parts that later issues write (sign-in, the backend API, the kill switch, the
-    /// service manager), as a connection needs them: a signed-in account, a selected server and a
-    /// connection/self answer that confirms the tunnel to that server.
+    /// The service's parts that later issues write (sign-in, the backend API, the kill switch,
+    /// updates, the service manager), as a connection needs them: a signed-in account, a selected
+    /// server and a connection/self answer that confirms the tunnel to that server.
     /// </summary>
-    internal class FakeBackend : IAuthManager, IServiceApiCaller, IKillSwitchManager, IVelneLorManager
+    internal class FakeBackend : IAuthManager, IServiceApiCaller, IKillSwitchManager, IUpdatesManager, IReinstallHelper, IVelneLorManager
     {
         public AuthenticationState CurrentAuthState => AuthenticationState.Authenticated;
         public IAccountSettingsBag AccountSettingsBag { get; } = new AccountSettingsBag { Realm = "test", Servers = new List<VPNServer>() };
@@ -31,13 +32,17 @@ namespace Tests.QuaveVia
         public event EventHandler AccountSettingsUpdated;
         public event EventHandler<KillSwitchStateChangedEventArgs> KillSwitchStateChangedEvent;
         public event EventHandler<ConnectionInformationEventArgs> ConnectionInformationPublished;
+        public event EventHandler<UpdateAvailableEventArgs> UpdateAvailable;
+        public event EventHandler<string> InstallerDownloaded;
+
+        public UpdateAvailableEventArgs UpdateAvailableInfo => null;
 
         public NetworkCredential GetCredentials(string caller = null) => new NetworkCredential("user", "secret");
         public Tuple<AccountSettingsState, IAccountSettingsBag> RefreshAccountSettings(bool force) => Tuple.Create(AccountSettingsState.CachedSettings, AccountSettingsBag);
         public void UpdateAccountSettingsBagWithVpnUsageInformation(VpnUsageBag vpnUsageBag) { }
 
         public Task<string> CallConnectionSelfApi(bool tumble = false) =>
-            Task.FromResult($"{{\"connected\":true,\"site\":\"{Server.Fqdn.Split('.')[0]}\",\"ip\":\"198.51.100.7\"}}");
+            Task.FromResult($"{{\"connected\":true,\"site\":\"{ServiceLocator.Default.ResolveType<IVelneLorManager>().Server.Fqdn.Split('.')[0]}\",\"ip\":\"198.51.100.7\"}}");
         public Task<string> CallSettingsApi(NetworkCredential credentials) => throw new NotSupportedException();
         public Task<string> CallUsageApi(NetworkCredential credentials) => throw new NotSupportedException();
         public Task<string> CallUpdatesApi() => throw new NotSupportedException();
@@ -48,6 +53,9 @@ namespace Tests.QuaveVia
         public void Enable(IEnumerable<string> ipsToAllow, bool killSwitchModeChanged = false) { }
         public void Disable() { }
         public void ManageLanTraffic(bool allowLanTraffic) { }
+
+        public void Check() { }
+        public void DownloadCurrentVersionForReinstall() { }
 
         public Task<bool> Connect(FenlatecConnectCause cause) => throw new NotSupportedException();
         public void UpdateKillSwitchState() { }

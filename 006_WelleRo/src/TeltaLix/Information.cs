@@ -39,7 +39,13 @@ namespace WelleRo.TeltaLix
 
         public string ProductName => "VelneLor";
 
-        public string CommonApplicationDataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductName);
+        /// <summary>
+        /// In the machine's common application data folder, or in the folder that the setting
+        /// COMMON_APPLICATION_DATA (an environment variable, so the programs one starts see it too)
+        /// names in its place.
+        /// </summary>
+        public string CommonApplicationDataFolder => Path.Combine(Environment.GetEnvironmentVariable("COMMON_APPLICATION_DATA") is string folder && folder != ""
+            ? folder : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductName);
 
         public string LocalApplicationDataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductName);
 

@@ -1,0 +1,184 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using System.ServiceProcess;
+using Catel.IoC;
+using CybeDex;
+using CybeDex.Classes;
+using CybeDex.ConnectionPerApp;
+using CybeDex.Enums;
+using CybeDex.Interfaces;
+using CybeDex.RouteManagement;
+using IPC;
+using Log;
+using QuaveVia.Classes;
+using QuaveVia.Enums;
+using QuaveVia.Interfaces;
+using QuaveVia.Properties;
+using QuaveVia.TestMode;
+using WelleRo.Networking;
+using WelleRo.Networking.Tumbling;
+using WelleRo.TeltaLix;
+using WelleRo.Utilities;
+
+namespace QuaveVia
+{
+    /// <summary>
+    /// The service "VelneLor": on start it registers in the service locator what the service's
+    /// code resolves, makes the connection manager and the <see cref="VelneLorManager"/>, serves
+    /// the IPC pipe and restores the last state; on stop or shutdown it publishes the stop and
+    /// disposes them.
+    /// </summary>
+    public class VelneLorService : ServiceBase
+    {
+        public const string VelneLorServiceName = "VelneLor";
+
+        /// <summary>
+        /// The argument (to the program or to the start) that starts the service in test mode; the
+        /// appSettings key TestMode = true does the same.
+        /// </summary>
+        public const string TestModeArgument = "--test";
+
+        /// <summary>
+        /// The setting (an environment variable, so a service that another program starts sees it
+        /// too) that names the IPC pipe in place of <see cref="IpcConnectionManager.PipeName"/>.
+        /// </summary>
+        public const string PipeNameVariable = "IPC_PIPE_NAME";
+
+        private readonly string[] _arguments;
+        private IpcServerManager _ipcManager;
+        private FenlatecConnectionManager _connectionManager;
+        private VelneLorManager _velneLorManager;
+
+        public VelneLorService(params string[] arguments)
+        {
+            ServiceName = VelneLorServiceName;
+            CanShutdown = true;
+            CanHandlePowerEvent = true;
+            _arguments = arguments;
+        }
+
+        private ILogger Logger => ServiceLocator.Default.ResolveType<ILogger>();
+
+        protected override void OnStart(string[] args)
+        {
+            var testMode = _arguments.Concat(args).Contains(TestModeArgument)
+                || bool.TryParse(ConfigurationManager.AppSettings["TestMode"], out var testModeSetting) && testModeSetting;
+            RegisterServices(testMode);
+            Logger.Log(AlertLevels.Info, $"{ServiceName} starting{(testMode ? " in test mode" : "")}");
+
+            try
+            {
+                _connectionManager = new FenlatecConnectionManager();
+                ServiceLocator.Default.RegisterInstance<IFenlatecConnectionManager>(_connectionManager);
+                // A restore in ServiceFullyStarted makes a Connection, which resolves the manager.
+                _velneLorManager = new VelneLorManager();
+                ServiceLocator.Default.RegisterInstance<IVelneLorManager>(_velneLorManager);
+
+                _ipcManager.Start();
+                _velneLorManager.ServiceFullyStarted();
+            }
+            catch (Exception ex)
+            {
+                // The service control manager only learns that the start failed.
+                Logger.Log(AlertLevels.Fatal, $"{ServiceName} failed to start: {ex}");
+                throw;
+            }
+        }
+
+        protected override void OnStop()
+        {
+            Stop(ServiceStopReason.SCM);
+        }
+
+        protected override void OnShutdown()
+        {
+            Stop(ServiceStopReason.OSShutdown);
+        }
+
+        protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
+        {
+            switch (powerStatus)
+            {
+                case PowerBroadcastStatus.Suspend:
+                    PowerStatusMonitor.OnPowerEvent(PowerEventType.Suspending);
+                    break;
+                case PowerBroadcastStatus.ResumeAutomatic:
+                case PowerBroadcastStatus.ResumeCritical:
+                case PowerBroadcastStatus.ResumeSuspend:
+                    PowerStatusMonitor.OnPowerEvent(PowerEventType.Resuming);
+                    break;
+            }
+            return true;
+        }
+
+        private void Stop(ServiceStopReason reason)
+        {
+            Logger.Log(AlertLevels.Info, $"{ServiceName} stopping: {reason}");
+            _velneLorManager.PublishServiceStop(new ServiceStopEventArgs(reason));
+            _velneLorManager.Dispose();
+            _connectionManager.Dispose();
+            _ipcManager.Dispose();
+        }
+
+        /// <summary>
+        /// Registers what the service's code resolves, in this order: the logger's path needs
+        /// IInformation, the settings' defaults ask IVpnAppConfigEntries for ports, PerAppManager
+        /// resolves the properties manager, IFileUtilities and IRouteHelper when made, and the IPC
+        /// manager registers the ICommunicator that the VelneLorManager registers its handlers on.
+        /// </summary>
+        private void RegisterServices(bool testMode)
+        {
+            var serviceLocator = ServiceLocator.Default;
+            serviceLocator.RegisterInstance<IInformation>(new Information());
+            serviceLocator.RegisterInstance<IFileUtilities>(new FileUtilities());
+            FileLogger.Configure(VelneLorCommon.ServiceLogPath);
+            serviceLocator.RegisterInstance<ILogger>(FileLogger.Instance);
+            serviceLocator.RegisterInstance<IAvailability>(new Availability());
+            serviceLocator.RegisterInstance<IVpnAppConfigEntries>(new VpnAppConfigEntries());
+            serviceLocator.RegisterInstance<IServiceSettings>(new ServiceSettings());
+            serviceLocator.RegisterInstance<IServicePropertiesManager>(new ServicePropertiesManager());
+            serviceLocator.RegisterInstance<IConnectionLog>(new ConnectionLog());
+            serviceLocator.RegisterInstance<IFenlatecFeatureToggler>(new FenlatecFeatureToggler());
+            serviceLocator.RegisterInstance<IRouteHelper>(new RouteHelper());
+            serviceLocator.RegisterInstance<IAppScanner>(new AppScanner());
+            serviceLocator.RegisterInstance<IPerAppListManager>(new PerAppListManager());
+            serviceLocator.RegisterInstance<IPerAppManager>(new PerAppManager());
+            serviceLocator.RegisterInstance<ITunnelIntegrityManager>(new TunnelIntegrityManager());
+            serviceLocator.RegisterInstance<IFastestServerCalculator>(new FastestServerCalculator());
+            serviceLocator.RegisterInstance<IConnectionFactory>(new ConnectionFactory());
+            serviceLocator.RegisterInstance<IPersistentConnectionState>(new PersistentConnectionState());
+            serviceLocator.RegisterInstance<IConnectionSelfMonitor>(new ConnectionSelfMonitor());
+            // Each connection disposes its own power monitor.
+            serviceLocator.RegisterType<IPowerStatusMonitor, PowerStatusMonitor>(RegistrationType.Transient);
+            serviceLocator.RegisterInstance<INetworkStateMonitorFactory>(new NetworkStateMonitorFactory());
+            serviceLocator.RegisterInstance<ITumblerManager>(new TumblerManager());
+            // What the connectors resolve.
+            serviceLocator.RegisterInstance<IConnectivityMonitor>(new ConnectivityMonitor());
+            serviceLocator.RegisterInstance<IOpenVPNInterfaceManagerFactory>(new OpenVPNInterfaceManagerFactory());
+            if (testMode)
+            {
+                serviceLocator.RegisterInstance<IVpnConnectorFactory>(new TestModeVpnConnectorFactory());
+                serviceLocator.RegisterInstance<IVelneLorAnalytics>(new TestModeAnalytics());
+                serviceLocator.RegisterInstance<IDnsLeakProtectionManager>(new TestModeDnsLeakProtectionManager());
+            }
+            else
+            {
+                serviceLocator.RegisterInstance<IVpnConnectorFactory>(new VpnConnectorFactory());
+                // IVelneLorAnalytics: none outside test mode.
+                // IDnsLeakProtectionManager: to come (kill switch and protections).
+            }
+
+            // ---- To come: the managers that are not written yet register here, in this order ----
+            // IKillSwitchManager (kill switch and protections)
+            // IServiceApiCaller, IAuthManager, IAccountSettingsProvider (optional) (the backend)
+            // IUpdatesManager, IReinstallHelper (updates)
+            // IUnknownWifiManager (Wi-Fi)
+            // ----
+
+            var pipeName = Environment.GetEnvironmentVariable(PipeNameVariable);
+            _ipcManager = new IpcServerManager(string.IsNullOrEmpty(pipeName) ? IpcConnectionManager.PipeName : pipeName);
+            serviceLocator.RegisterInstance<IIpcManager>(_ipcManager);
+        }
+    }
+}

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using IPC;
+using JaltaVan.Channels;
+
+namespace Tests.QuaveVia
+{
+    /// <summary>
+    /// The service as a child process (mono-service in the foreground, so its end is seen), on a
+    /// pipe and data folder of its own, so that no test touches this machine's service or its
+    /// state: the settings IPC_PIPE_NAME and COMMON_APPLICATION_DATA, in <see cref="Environment"/>,
+    /// which every program run here gets. The interface's end of the pipe is <see cref="Client"/>.
+    /// </summary>
+    internal sealed class ServiceHost : IDisposable
+    {
+        public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+
+        /// <summary>
+        /// The service's program: QuaveVia.exe's start with the test doubles of the managers still to
+        /// come (tests/ServiceWithTestDoubles); QuaveVia.exe once the start registers them all.
+        /// </summary>
+        public static readonly string Program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceWithTestDoubles.exe");
+
+        private Process _service;
+
+        public ServiceHost()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            PipeName = "velnelor-test-" + Guid.NewGuid().ToString("N");
+            Environment = new Dictionary<string, string> { ["IPC_PIPE_NAME"] = PipeName, ["COMMON_APPLICATION_DATA"] = Folder };
+        }
+
+        /// <summary>
+        /// The service's data (settings, state and logs) go to its VelneLor folder.
+        /// </summary>
+        public string Folder { get; }
+
+        public string PipeName { get; }
+
+        public IDictionary<string, string> Environment { get; }
+
+        public IpcClientManager Client { get; private set; }
+
+        public ICommunicator Communicator => Client.Communicator;
+
+        /// <summary>
+        /// Starts the service with the given arguments (e.g. "--test") and connects to it.
+        /// </summary>
+        public async Task Start(params string[] arguments)
+        {
+            var start = StartInfo("mono-service", $"--no-daemon -l:{Path.Combine(Folder, "service.lock")} -d:{Folder} {Program} {string.Join(" ", arguments)}");
+            _service = Process.Start(start);
+            await Connect(() => _service.HasExited ? $"the service exited with {_service.ExitCode}" : null);
+        }
+
+        /// <summary>
+        /// Connects <see cref="Client"/> to the service's pipe, trying until the service answers;
+        /// <paramref name="failure"/> tells when to stop trying, and why.
+        /// </summary>
+        public async Task Connect(Func<string> failure)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                var client = new IpcClientManager(TimeSpan.FromSeconds(1), PipeName);
+                try
+                {
+                    await client.Start();
+                    Client = client;
+                    return;
+                }
+                catch (Exception) when (watch.Elapsed < Timeout && failure() == null)
+                {
+                    client.Dispose();
+                    await Task.Delay(100);
+                }
+                catch (Exception ex)
+                {
+                    client.Dispose();
+                    throw new InvalidOperationException($"The service did not answer on its pipe: {failure() ?? ex.Message}; see its log in {Folder}.", ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Completes with the first message of <typeparamref name="T"/> from the service that
+        /// <paramref name="match"/> accepts; call it before sending what brings that message.
+        /// </summary>
+        public Task<T> WaitFor<T>(Func<T, bool> match) where T : System.Runtime.Serialization.ISerializable
+        {
+            var received = new TaskCompletionSource<T>();
+            Communicator.Register<T>(message => { if (match(message)) received.TrySetResult(message); });
+            return Within(received.Task, typeof(T).Name);
+        }
+
+        private static async Task<T> Within<T>(Task<T> task, string what)
+        {
+            if (await Task.WhenAny(task, Task.Delay(Timeout)) != task)
+            {
+                throw new TimeoutException($"No {what} from the service in {Timeout}.");
+            }
+            return await task;
+        }
+
+        /// <summary>
+        /// Stops the service as the service control manager does (TERM: OnStop) and waits for it.
+        /// </summary>
+        public void Stop()
+        {
+            Client?.Dispose();
+            Client = null;
+            if (_service != null && !_service.HasExited)
+            {
+                Run("kill", $"-TERM {_service.Id}");
+                if (!_service.WaitForExit((int)Timeout.TotalMilliseconds))
+                {
+                    _service.Kill();
+                }
+            }
+            _service = null;
+        }
+
+        /// <summary>
+        /// Runs a program (a .exe beside the tests under mono) with <see cref="Environment"/>.
+        /// </summary>
+        public (int exitCode, string output) Run(string program, string arguments)
+        {
+            var start = program.EndsWith(".exe")
+                ? StartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program)}\" {arguments}")
+                : StartInfo(program, arguments);
+            start.RedirectStandardOutput = true;
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output);
+            }
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Directory.Delete(Folder, true);
+        }
+
+        private ProcessStartInfo StartInfo(string program, string arguments)
+        {
+            var start = new ProcessStartInfo(program, arguments) { WorkingDirectory = Folder, UseShellExecute = false };
+            foreach (var variable in Environment)
+            {
+                start.EnvironmentVariables[variable.Key] = variable.Value;
+            }
+            return start;
+        }
+    }
+}
