@@ -83,7 +83,7 @@ namespace CalroNor
             string longServiceName = $"{WireGuardConstants.LongName} connected to {serverName}";
             string executablePath = GetExecutablePath();
             // The quotes keep paths with spaces as single arguments, for example "C:\Program
-            // Files\App\App.exe" /service "C:\cfg\wg0.conf". The service runs this same assembly
+            // Files\App\App.exe" /service "C:\cfg\wg0.conf". The service runs the host program
             // with /service.
             string binaryPath = "\"" + executablePath + "\" /service " + "\"" + configFile + "\"";
 
@@ -435,7 +435,9 @@ namespace CalroNor
         {
             string runningPath = string.Empty;
 
-            Assembly currentAssembly = Assembly.GetExecutingAssembly();
+            // The program's assembly (QuaveVia.exe), whose Main runs the tunnel service; this
+            // library's own assembly cannot be run.
+            Assembly currentAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
             if (currentAssembly != null)
             {
                 runningPath = currentAssembly.Location;
