@@ -165,7 +165,8 @@ namespace QuaveVia
             else
             {
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new VpnConnectorFactory());
-                // IVelneLorAnalytics: none outside test mode.
+                // IVelneLorAnalytics: none outside test mode (the tree holds no MixPanel token nor
+                // the events these calls map to); its callers log the failed call and go on.
                 // IDnsLeakProtectionManager: to come (kill switch and protections).
             }
 
