@@ -166,7 +166,7 @@ namespace QuaveVia
             {
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new VpnConnectorFactory());
                 // IVelneLorAnalytics: none outside test mode (the tree holds no MixPanel token nor
-                // the events these calls map to); its callers log the failed call and go on.
+                // the events these calls would be sent as).
                 // IDnsLeakProtectionManager: to come (kill switch and protections).
             }
 
