@@ -156,17 +156,17 @@ namespace QuaveVia
             // What the connectors resolve.
             serviceLocator.RegisterInstance<IConnectivityMonitor>(new ConnectivityMonitor());
             serviceLocator.RegisterInstance<IOpenVPNInterfaceManagerFactory>(new OpenVPNInterfaceManagerFactory());
+            // No analytics service is in the tree (no MixPanel token, no event names): the
+            // project's own no-op analytics stands in for it in both modes.
+            serviceLocator.RegisterInstance<IVelneLorAnalytics>(new TestModeAnalytics());
             if (testMode)
             {
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new TestModeVpnConnectorFactory());
-                serviceLocator.RegisterInstance<IVelneLorAnalytics>(new TestModeAnalytics());
                 serviceLocator.RegisterInstance<IDnsLeakProtectionManager>(new TestModeDnsLeakProtectionManager());
             }
             else
             {
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new VpnConnectorFactory());
-                // IVelneLorAnalytics: none outside test mode (the tree holds no MixPanel token nor
-                // the events these calls would be sent as).
                 // IDnsLeakProtectionManager: to come (kill switch and protections).
             }
 
