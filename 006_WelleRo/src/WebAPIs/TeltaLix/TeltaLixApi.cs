@@ -7,7 +7,7 @@ namespace WelleRo.WebAPIs.TeltaLix
     /// Where the product's web API is reached: the appSettings key "ApiBaseAddress" of the
     /// running program's .exe.config, else the product's API host.
     /// </summary>
-    internal static class TeltaLixApi
+    public static class TeltaLixApi
     {
         public static Uri BaseAddress
         {
