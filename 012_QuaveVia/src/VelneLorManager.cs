@@ -1937,8 +1937,9 @@ namespace QuaveVia
                 {
                     try
                     {
-                        this.Resolve<IVelneLorAnalytics>().RecordSettings();
+                        // Marked first, so a failed record waits for the next day too.
                         this.Resolve<IServiceSettings>().SettingsStatusAnalyticsLastSent = DateTime.UtcNow;
+                        this.Resolve<IVelneLorAnalytics>().RecordSettings();
                     }
                     catch (Exception ex)
                     {

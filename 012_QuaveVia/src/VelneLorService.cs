@@ -161,18 +161,20 @@ namespace QuaveVia
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new TestModeVpnConnectorFactory());
                 serviceLocator.RegisterInstance<IVelneLorAnalytics>(new TestModeAnalytics());
                 serviceLocator.RegisterInstance<IDnsLeakProtectionManager>(new TestModeDnsLeakProtectionManager());
+                serviceLocator.RegisterInstance<IServiceApiCaller>(new TestModeServiceApiCaller());
             }
             else
             {
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new VpnConnectorFactory());
+                serviceLocator.RegisterInstance<IServiceApiCaller>(new ServiceApiCaller());
                 // IVelneLorAnalytics: none outside test mode (the tree holds no MixPanel token nor
                 // the events these calls would be sent as).
                 // IDnsLeakProtectionManager: to come (kill switch and protections).
             }
+            serviceLocator.RegisterInstance<IAccountSettingsProvider>(new AccountSettingsProvider());
 
             // ---- To come: the managers that are not written yet register here, in this order ----
             // IKillSwitchManager (kill switch and protections)
-            // IServiceApiCaller, IAuthManager, IAccountSettingsProvider (optional) (the backend)
             // IUpdatesManager, IReinstallHelper (updates)
             // IUnknownWifiManager (Wi-Fi)
             // ----
@@ -180,6 +182,8 @@ namespace QuaveVia
             var pipeName = Environment.GetEnvironmentVariable(PipeNameVariable);
             _ipcManager = new IpcServerManager(string.IsNullOrEmpty(pipeName) ? IpcConnectionManager.PipeName : pipeName);
             serviceLocator.RegisterInstance<IIpcManager>(_ipcManager);
+            // It registers its handlers on the ICommunicator, and signs in the saved user.
+            serviceLocator.RegisterInstance<IAuthManager>(new AuthManager());
         }
     }
 }

@@ -11,7 +11,7 @@
 // connection/self answers from that server, as a request leaving through the tunnel would be seen.
 // Every request and tunnel is written to the standard output, one line each.
 //
-//   mono bin/api/api.exe [--port <HTTP port, 8080>] [--vpn-port <port of every server>] [--data <folder>]
+//   mono bin/api/api.exe [--port <HTTP port, 8480>] [--vpn-port <port of every server>] [--data <folder>]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,7 +65,7 @@ namespace ApiStandIn
             }
 
             var http = new HttpListener();
-            var address = $"http://127.0.0.1:{(options.TryGetValue("port", out var httpPort) ? httpPort : "8080")}/";
+            var address = $"http://127.0.0.1:{(options.TryGetValue("port", out var httpPort) ? httpPort : "8480")}/";
             http.Prefixes.Add(address);
             http.Start();
             Output($"api listening on {address}");

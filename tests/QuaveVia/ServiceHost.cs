@@ -11,8 +11,8 @@ namespace Tests.QuaveVia
     /// <summary>
     /// The service as a child process (mono-service in the foreground, so its end is seen), on a
     /// pipe and data folder of its own, so that no test touches this machine's service or its
-    /// state: the settings IPC_PIPE_NAME and COMMON_APPLICATION_DATA, in <see cref="Environment"/>,
-    /// which every program run here gets. The interface's end of the pipe is <see cref="Client"/>.
+    /// state: the settings IPC_PIPE_NAME, COMMON_APPLICATION_DATA and API_BASE_ADDRESS, in
+    /// <see cref="Environment"/>, which every program run here gets. The interface's end of the pipe is <see cref="Client"/>.
     /// </summary>
     internal sealed class ServiceHost : IDisposable
     {
@@ -31,7 +31,10 @@ namespace Tests.QuaveVia
             Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             PipeName = "velnelor-test-" + Guid.NewGuid().ToString("N");
-            Environment = new Dictionary<string, string> { ["IPC_PIPE_NAME"] = PipeName, ["COMMON_APPLICATION_DATA"] = Folder };
+            // The web API at a free port of this machine, where nothing answers unless a test
+            // starts the backend stand-in there.
+            Environment = new Dictionary<string, string> { ["IPC_PIPE_NAME"] = PipeName, ["COMMON_APPLICATION_DATA"] = Folder,
+                ["API_BASE_ADDRESS"] = $"http://127.0.0.1:{BackendStandIn.FreePort()}/" };
         }
 
         /// <summary>

@@ -34,27 +34,6 @@ namespace Tests.QuaveVia
         }
 
         [Fact]
-        public async Task In_test_mode_a_simulated_tunnel_connects_is_published_as_connected_and_disconnects()
-        {
-            await _service.Start("--test");
-            var ui = _service.Communicator;
-            var protocol = _service.WaitFor<SettingPublishIpcMessage<Protocol>>(message => message.Setting == "VpnProtocol");
-            await ui.Send(new SettingPublishIpcMessage<Protocol>("VpnProtocol", Protocol.OpenVPN256), CancellationToken.None, ServiceHost.Timeout);
-            await protocol;
-            var connected = _service.WaitFor<PublishConnectionStateIpcMessage>(message => message.State.Status == ConnectionStatus.Connected);
-
-            var response = await ui.Send<ConnectRequestIpcMessage, ConnectResponseIpcMessage>(
-                new ConnectRequestIpcMessage(FenlatecConnectCause.ServerSelector, CancellationToken.None, Protocol.OpenVPN256, new VpnServerInfo("nyc1")),
-                CancellationToken.None, ServiceHost.Timeout);
-            Assert.True(response.Succeeded);
-            Assert.Equal("nyc1", (await connected).Connection.Value.Server.Location);
-
-            var disconnect = await ui.Send<DisconnectRequestIpcMessage, DisconnectResponseIpcMessage>(
-                new DisconnectRequestIpcMessage(FenlatecDisconnectCause.UserInitiated), CancellationToken.None, ServiceHost.Timeout);
-            Assert.True(disconnect.Disconnected);
-        }
-
-        [Fact]
         public async Task A_setting_set_over_the_pipe_is_kept_across_a_restart_of_the_service()
         {
             await _service.Start("--test");

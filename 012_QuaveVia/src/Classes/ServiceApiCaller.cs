@@ -33,7 +33,7 @@ namespace QuaveVia.Classes
         /// {"connected":..., "site":..., "ip":..., "country_code":...} of the tunnel the request
         /// leaves by; with tumble, through the tumbler registered for the API's address.
         /// </summary>
-        public Task<string> CallConnectionSelfApi(bool tumble = false)
+        public virtual Task<string> CallConnectionSelfApi(bool tumble = false)
         {
             var address = Address("connection/self");
             return tumble ? this.Resolve<ITumblerManager>().TryRequestAsyncTask(address, uri => GetAsync(uri)) : GetAsync(address);

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Tests.QuaveVia
+{
+    /// <summary>
+    /// The backend stand-in (bin/api/api.exe, stubs/api) as a child process, on a free HTTP port
+    /// and with its VPN servers on one free port; <see cref="Address"/> is its web API's address
+    /// for the service's setting API_BASE_ADDRESS. Its output lines can be waited for.
+    /// </summary>
+    internal sealed class BackendStandIn : IDisposable
+    {
+        private static readonly string Program = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin", "api", "api.exe"));
+        private readonly List<string> _lines = new List<string>();
+        private readonly Process _process;
+
+        public BackendStandIn()
+        {
+            Address = $"http://127.0.0.1:{FreePort()}/";
+            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {FreePort()}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (sender, line) =>
+            {
+                lock (_lines)
+                {
+                    _lines.Add(line.Data);
+                    Monitor.PulseAll(_lines);
+                }
+            };
+            _process.BeginOutputReadLine();
+            WaitForLine("api listening on");
+        }
+
+        public string Address { get; }
+
+        /// <summary>
+        /// Waits for an output line that holds the text (within the service's timeout).
+        /// </summary>
+        public void WaitForLine(string text)
+        {
+            var deadline = DateTime.UtcNow + ServiceHost.Timeout;
+            lock (_lines)
+            {
+                while (!HasLine(text))
+                {
+                    if (DateTime.UtcNow > deadline || _process.HasExited)
+                        throw new TimeoutException($"The backend stand-in wrote no \"{text}\"; it wrote:\n{string.Join("\n", _lines)}");
+                    Monitor.Wait(_lines, TimeSpan.FromMilliseconds(200));
+                }
+            }
+        }
+
+        public bool HasLine(string text)
+        {
+            lock (_lines)
+                return _lines.Any(line => line != null && line.Contains(text));
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+            _process.Dispose();
+        }
+    }
+}
