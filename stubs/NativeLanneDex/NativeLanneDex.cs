@@ -1,9 +1,12 @@
 // Stand-in for the native C++ half of LanneDex: its structs and global functions over the Windows
 // Filtering Platform, which this host lacks. The functions that the managed half calls keep each
 // manager's engine (session, provider, sublayer) and its filters in memory; WfpState lists the
-// engines now installed.
+// engines now installed, and writes them to the file that WFP_STANDIN_STATE names, if set, on
+// every change (so another process can see them).
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 
@@ -55,6 +58,28 @@ namespace NativeLanneDex
         /// The engines now installed; lock the list to read it.
         /// </summary>
         public static readonly List<NativeEngine> InstalledEngines = new List<NativeEngine>();
+
+        /// <summary>
+        /// Writes one line per installed engine ("engine" and its session name) followed by one
+        /// line per filter ("filter" and its fields); called with the list locked.
+        /// </summary>
+        internal static void Write()
+        {
+            string path = Environment.GetEnvironmentVariable("WFP_STANDIN_STATE");
+            if (string.IsNullOrEmpty(path))
+                return;
+            var lines = new List<string>();
+            foreach (NativeEngine engine in InstalledEngines)
+            {
+                lines.Add("engine " + engine.SessionName);
+                lines.AddRange(engine.Filters.Select(f => string.Join(" ", "filter", f.Action == 0x1001 ? "block" : "permit", f.Weight,
+                    f.Address, f.Mask, f.PrefixLength, f.Port, f.ApplicationPath, f.LocalAddress)));
+            }
+            File.WriteAllLines(path + ".tmp", lines);
+            if (File.Exists(path))
+                File.Delete(path);
+            File.Move(path + ".tmp", path);
+        }
     }
 }
 
@@ -180,6 +205,7 @@ public static unsafe class Module1
             NativeEngine engine = Managers[(IntPtr)manager];
             if (!WfpState.InstalledEngines.Contains(engine))
                 WfpState.InstalledEngines.Add(engine);
+            WfpState.Write();
         }
     }
 
@@ -193,6 +219,7 @@ public static unsafe class Module1
             NativeEngine engine = Managers[(IntPtr)manager];
             engine.Filters.Clear();
             WfpState.InstalledEngines.Remove(engine);
+            WfpState.Write();
         }
     }
 
@@ -204,6 +231,7 @@ public static unsafe class Module1
             if (!Filters.TryGetValue((IntPtr)filter, out native))
                 return E_INVALIDARG;
             Managers[(IntPtr)manager].Filters.Add(native);
+            WfpState.Write();
             return 0;
         }
     }
@@ -214,7 +242,10 @@ public static unsafe class Module1
         {
             NativeFilter native;
             if (Filters.TryGetValue((IntPtr)filter, out native) && Managers[(IntPtr)manager].Filters.Remove(native))
+            {
+                WfpState.Write();
                 return 0;
+            }
             return FWP_E_FILTER_NOT_FOUND;
         }
     }
