@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Linq;
+using System.Reflection;
 using System.ServiceProcess;
 using Catel.IoC;
 using CybeDex;
@@ -140,6 +141,11 @@ namespace QuaveVia
             serviceLocator.RegisterInstance<IServicePropertiesManager>(new ServicePropertiesManager());
             serviceLocator.RegisterInstance<IConnectionLog>(new ConnectionLog());
             serviceLocator.RegisterInstance<IFenlatecFeatureToggler>(new FenlatecFeatureToggler());
+            // The setting IP_HELPER (an environment variable) names an assembly that stands in for
+            // the IP Helper API (iphlpapi) with its INativeIpHelperRouteMethods.
+            var ipHelper = Environment.GetEnvironmentVariable("IP_HELPER");
+            serviceLocator.RegisterInstance<INativeIpHelperRouteMethods>(string.IsNullOrEmpty(ipHelper) ? new NativeIpHelperRouteMethods()
+                : (INativeIpHelperRouteMethods)Activator.CreateInstance(Assembly.Load(ipHelper).GetTypes().First(typeof(INativeIpHelperRouteMethods).IsAssignableFrom)));
             serviceLocator.RegisterInstance<IRouteHelper>(new RouteHelper());
             serviceLocator.RegisterInstance<IAppScanner>(new AppScanner());
             serviceLocator.RegisterInstance<IPerAppListManager>(new PerAppListManager());
@@ -166,11 +172,12 @@ namespace QuaveVia
             {
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new VpnConnectorFactory());
                 // IVelneLorAnalytics: none outside test mode.
-                // IDnsLeakProtectionManager: to come (kill switch and protections).
+                serviceLocator.RegisterInstance<IDnsLeakProtectionManager>(new DnsLeakProtectionManager());
             }
 
+            serviceLocator.RegisterInstance<IKillSwitchManager>(new KillSwitchManager());
+
             // ---- To come: the managers that are not written yet register here, in this order ----
-            // IKillSwitchManager (kill switch and protections)
             // IServiceApiCaller, IAuthManager, IAccountSettingsProvider (optional) (the backend)
             // IUpdatesManager, IReinstallHelper (updates)
             // IUnknownWifiManager (Wi-Fi)

@@ -75,10 +75,12 @@ namespace NativeLanneDex
                 lines.AddRange(engine.Filters.Select(f => string.Join(" ", "filter", f.Action == 0x1001 ? "block" : "permit", f.Weight,
                     f.Address, f.Mask, f.PrefixLength, f.Port, f.ApplicationPath, f.LocalAddress)));
             }
+            // Replaced whole, so a reader never sees half a state.
             File.WriteAllLines(path + ".tmp", lines);
             if (File.Exists(path))
-                File.Delete(path);
-            File.Move(path + ".tmp", path);
+                File.Replace(path + ".tmp", path, null);
+            else
+                File.Move(path + ".tmp", path);
         }
     }
 }
