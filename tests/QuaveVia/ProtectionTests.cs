@@ -4,7 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CybeDex.Enums;
+using CybeDex.Structs;
 using IPC.Messages;
+using IPC.Messages.Connections;
+using IPC.Messages.PerApp;
+using WelleRo.TeltaLix.Enums;
 using Xunit;
 
 namespace Tests.QuaveVia
@@ -53,6 +58,79 @@ namespace Tests.QuaveVia
             await Set("KillLanTrafficEnabled", true);
 
             await Filters("KillSwitch", current => current.SequenceEqual(filters.Take(4)));
+        }
+
+        [Fact]
+        public async Task The_per_app_list_sent_is_merged_into_the_saved_one_and_given_back()
+        {
+            await _service.Start("--test");
+            var mail = NewFile("mail.exe");
+
+            await PerApp(App("Browser", PerAppBehavior.Bypass, "/no/browser.exe"), App("Mail", PerAppBehavior.Default, mail), App("Editor", PerAppBehavior.Bypass, "/no/editor.exe"));
+            await PerApp(App("Browser", PerAppBehavior.VpnRequired, "/no/browser.exe"), App("Chat", PerAppBehavior.Bypass, "/no/chat.exe"));
+            var list = await PerApp();
+
+            // Editor is gone: not in the second list, and its program does not exist.
+            // ToString on both sides: a value with two names (Default and None) prints as either.
+            Assert.Equal(new[] { $"Browser {PerAppBehavior.VpnRequired}", $"Mail {PerAppBehavior.Default}", $"Chat {PerAppBehavior.Bypass}" },
+                list.PerApps.Select(app => $"{app.ApplicationName} {Enum.Parse(typeof(PerAppBehavior), app.ConnectionMode)}"));
+        }
+
+        [Fact]
+        public async Task While_connected_the_apps_set_to_bypass_have_bypass_filters()
+        {
+            await _service.Start("--test");
+            var browser = NewFile("browser.exe");
+            await PerApp(App("Browser", PerAppBehavior.Bypass, browser), App("Mail", PerAppBehavior.VpnRequired, NewFile("mail.exe")));
+            await Set("PerAppManagementEnabled", true);
+
+            await Connect();
+
+            var filter = Assert.Single(await Filters("PerApp", current => current.Length > 0));
+            Assert.StartsWith("filter permit 15 ", filter);
+            Assert.Contains($" {browser} ", filter);
+            await Disconnect();
+            Assert.Empty(await Filters("PerApp", current => current.Length == 0));
+        }
+
+        private static ApplicationItemInfo App(string name, PerAppBehavior behavior, string program)
+        {
+            return new ApplicationItemInfo(name, behavior, new[] { program });
+        }
+
+        private string NewFile(string name)
+        {
+            var path = Path.Combine(_service.Folder, name);
+            File.WriteAllText(path, "");
+            return path;
+        }
+
+        /// <summary>
+        /// Sends the apps' settings, or asks for the saved list without apps, as the interface does.
+        /// </summary>
+        private Task<PerAppResponseIpcMessage> PerApp(params ApplicationItemInfo[] apps)
+        {
+            var ui = _service.Communicator;
+            return ui.Send<PerAppRequestIpcMessage, PerAppResponseIpcMessage>(apps.Length > 0 ? new PerAppRequestIpcMessage(apps) : PerAppRequestIpcMessage.Request,
+                CancellationToken.None, ServiceHost.Timeout, ui.GetNewTag());
+        }
+
+        private async Task Connect()
+        {
+            await Set("VpnProtocol", Protocol.OpenVPN256);
+            var connected = _service.WaitFor<PublishConnectionStateIpcMessage>(message => message.State.Status == ConnectionStatus.Connected);
+            var response = await _service.Communicator.Send<ConnectRequestIpcMessage, ConnectResponseIpcMessage>(
+                new ConnectRequestIpcMessage(FenlatecConnectCause.ServerSelector, CancellationToken.None, Protocol.OpenVPN256, new VpnServerInfo("nyc1")),
+                CancellationToken.None, ServiceHost.Timeout);
+            Assert.True(response.Succeeded);
+            await connected;
+        }
+
+        private async Task Disconnect()
+        {
+            var response = await _service.Communicator.Send<DisconnectRequestIpcMessage, DisconnectResponseIpcMessage>(
+                new DisconnectRequestIpcMessage(FenlatecDisconnectCause.UserInitiated), CancellationToken.None, ServiceHost.Timeout);
+            Assert.True(response.Disconnected);
         }
 
         private async Task Set<T>(string setting, T value)
