@@ -2,14 +2,21 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Catel.IoC;
+using CybeDex;
 using CybeDex.Enums;
 using CybeDex.Structs;
 using IPC.Messages;
 using IPC.Messages.Connections;
 using IPC.Messages.PerApp;
+using Log;
+using Newtonsoft.Json.Linq;
 using WelleRo.TeltaLix.Enums;
+using WelleRo.Utilities;
 using Xunit;
 
 namespace Tests.QuaveVia
@@ -40,24 +47,71 @@ namespace Tests.QuaveVia
         {
             await _service.Start("--test");
 
-            await Set("KillSwitchEnabled", true);
-            var filters = await Filters("KillSwitch", current => current.Length > 0);
-
-            Assert.Equal(new[]
+            var blockAllButLoopbackAndServer = new[]
             {
                 "filter block 1 0.0.0.0 0.0.0.0 0 -1",
                 "filter block 1 ::  0 -1",
                 "filter permit 10 127.0.0.1 255.0.0.0 0 -1",
-                "filter permit 10 127.0.0.1 255.255.255.255 0 -1",
+                "filter permit 10 127.0.0.1 255.255.255.255 0 -1"
+            };
+            var permitLan = new[]
+            {
                 "filter permit 10 10.0.0.0 255.0.0.0 0 -1",
                 "filter permit 10 172.16.0.0 255.240.0.0 0 -1",
                 "filter permit 10 192.168.0.0 255.255.0.0 0 -1",
                 "filter permit 10 169.254.0.0 255.255.0.0 0 -1"
-            }, filters);
+            };
+
+            await Set("KillSwitchEnabled", true);
+            await Filters("KillSwitch", current => current.SequenceEqual(blockAllButLoopbackAndServer.Concat(permitLan)));
 
             await Set("KillLanTrafficEnabled", true);
+            await Filters("KillSwitch", current => current.SequenceEqual(blockAllButLoopbackAndServer));
+        }
 
-            await Filters("KillSwitch", current => current.SequenceEqual(filters.Take(4)));
+        [Fact]
+        public async Task While_connected_over_OpenVPN_DNS_leak_protection_blocks_DNS_outside_the_tunnel()
+        {
+            var vpnServer = new TcpListener(IPAddress.Loopback, 0);
+            vpnServer.Start();
+            var accepted = Answer(vpnServer);
+            var port = ((IPEndPoint)vpnServer.LocalEndpoint).Port;
+            ServiceLocator.Default.RegisterInstanceIfTypeNotRegistered<ILogger>(ConsoleLogger.Instance);
+            ServiceLocator.Default.RegisterInstanceIfTypeNotRegistered<IVpnAppConfigEntries>(new VpnAppConfigEntries());
+            var ports = OpenVpnPortsAndTransportProtocolConfigCollection.GetDefault();
+            ports[Protocol.OpenVPN256].AllowedPorts.Ranges.Clear();
+            ports[Protocol.OpenVPN256].AllowedPorts.Ranges.Add(new PortRange { MinPort = port, MaxPort = port });
+            ports[Protocol.OpenVPN256].TransportProtocol = Transport.TCP;
+            // The server's port is a saved setting (the IPC does not carry this setting's type yet).
+            Directory.CreateDirectory(Path.Combine(_service.Folder, "VelneLor"));
+            File.WriteAllText(Path.Combine(_service.Folder, "VelneLor", "ServiceSettings.json"),
+                new JObject { ["OpenVpnPortsAndTransportProtocolConfigs"] = JToken.FromObject(ports) }.ToString());
+            await _service.Start();
+
+            await Connect();
+
+            // No tunnel adapter here, so no DNS server is let through.
+            await Filters("DnsLeakProtection", current => current.SequenceEqual(new[] { "filter block 1 0.0.0.0 0.0.0.0 0 53", "filter block 1 ::  0 53" }));
+            await Disconnect();
+            await Filters("DnsLeakProtection", current => current.Length == 0);
+            (await accepted).Dispose();
+            vpnServer.Stop();
+        }
+
+        /// <summary>
+        /// Plays the VPN server for the stand-in openvpn: reads the user and password lines and
+        /// accepts; the connection is the tunnel.
+        /// </summary>
+        private static async Task<TcpClient> Answer(TcpListener vpnServer)
+        {
+            var client = await vpnServer.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var reader = new StreamReader(stream);
+            await reader.ReadLineAsync();
+            await reader.ReadLineAsync();
+            var answer = System.Text.Encoding.ASCII.GetBytes("OK\n");
+            await stream.WriteAsync(answer, 0, answer.Length);
+            return client;
         }
 
         [Fact]
@@ -90,7 +144,7 @@ namespace Tests.QuaveVia
             Assert.StartsWith("filter permit 15 ", filter);
             Assert.Contains($" {browser} ", filter);
             await Disconnect();
-            Assert.Empty(await Filters("PerApp", current => current.Length == 0));
+            await Filters("PerApp", current => current.Length == 0);
         }
 
         private static ApplicationItemInfo App(string name, PerAppBehavior behavior, string program)
@@ -142,7 +196,8 @@ namespace Tests.QuaveVia
 
         /// <summary>
         /// The filters of the feature's engine ("engine VelneLor-&lt;feature&gt;-Manager", then one
-        /// line per filter), once <paramref name="until"/> accepts them; none while it is not installed.
+        /// line per filter), once <paramref name="until"/> accepts them (fails when they stay
+        /// otherwise); none while it is not installed.
         /// </summary>
         private async Task<string[]> Filters(string feature, Func<string[], bool> until)
         {
