@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using System.IO;
 using CalroNor;
@@ -44,15 +45,18 @@ namespace CybeDex
 		public string WireGuardLogFile => Setting(nameof(WireGuardLogFile), Path.Combine(LogFolder, "WireGuard.log"));
 		public string WireGuardConfigFile => Setting(nameof(WireGuardConfigFile), Path.Combine(Path.GetDirectoryName(LogFolder), "VelneLorWireGuard.conf"));
 
+		/// <summary>
+		/// An environment variable of the key's name comes before the appSettings entry.
+		/// </summary>
 		private static string Setting(string key, string defaultValue)
 		{
-			var value = ConfigurationManager.AppSettings[key];
+			var value = Environment.GetEnvironmentVariable(key) ?? ConfigurationManager.AppSettings[key];
 			return string.IsNullOrEmpty(value) ? defaultValue : value;
 		}
 
 		private static int DefaultPort(string key, int defaultPort)
 		{
-			return int.TryParse(ConfigurationManager.AppSettings[key], out var port) ? port : defaultPort;
+			return int.TryParse(Setting(key, null), out var port) ? port : defaultPort;
 		}
 	}
 }

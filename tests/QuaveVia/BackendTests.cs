@@ -55,7 +55,7 @@ namespace Tests.QuaveVia
             await _service.Start();
             var loginEvent = _service.WaitFor<LoginEventIpcMessage>(message => message.Event == LoginEvent.Login);
 
-            var response = await Login(Password);
+            var response = await _service.Login(Password);
 
             Assert.Equal(LoginResponseIpcMessage.LoginResult.Success, response.Result);
             Assert.Equal(new[] { "Amsterdam 1", "Amsterdam 2", "New York" }, response.AccountSettings.Servers.Select(server => server.Location));
@@ -67,7 +67,7 @@ namespace Tests.QuaveVia
         {
             await _service.Start();
 
-            var response = await Login("wrong");
+            var response = await _service.Login("wrong");
 
             Assert.Equal(LoginResponseIpcMessage.LoginResult.InvalidCredentials, response.Result);
             Assert.Null(response.AccountSettings);
@@ -79,14 +79,14 @@ namespace Tests.QuaveVia
             _service.Environment["API_BASE_ADDRESS"] = $"http://127.0.0.1:{BackendStandIn.FreePort()}/";
             await _service.Start();
 
-            Assert.Equal(LoginResponseIpcMessage.LoginResult.NoResponseFromServer, (await Login(Password)).Result);
+            Assert.Equal(LoginResponseIpcMessage.LoginResult.NoResponseFromServer, (await _service.Login(Password)).Result);
         }
 
         [Fact]
         public async Task The_account_state_names_the_user_still_signed_in_after_a_restart()
         {
             await _service.Start();
-            await Login(Password);
+            await _service.Login(Password);
             _service.Stop();
             await _service.Start();
 
@@ -101,7 +101,7 @@ namespace Tests.QuaveVia
         public async Task The_server_list_and_its_refresh_give_the_accounts_servers()
         {
             await _service.Start();
-            await Login(Password);
+            await _service.Login(Password);
             var ui = _service.Communicator;
 
             var list = await ui.Send<PublishServerListIpcMessage, PublishServerListIpcMessage>(
@@ -119,7 +119,7 @@ namespace Tests.QuaveVia
         public async Task Pinging_the_servers_reports_each_server()
         {
             await _service.Start();
-            var servers = (await Login(Password)).AccountSettings.Servers.Select(server => new VpnServerInfo(server)).ToList();
+            var servers = (await _service.Login(Password)).AccountSettings.Servers.Select(server => new VpnServerInfo(server)).ToList();
             var ui = _service.Communicator;
             var pinged = _service.WaitFor<ServerPingedIpcMessage>(message => message.Server.Location == "New York" && message.PingResult.Success);
 
@@ -165,7 +165,7 @@ namespace Tests.QuaveVia
         public async Task In_test_mode_a_simulated_tunnel_connects_is_published_as_connected_and_disconnects()
         {
             await _service.Start("--test");
-            await Login(Password);
+            await _service.Login(Password);
             await SetProtocol(Protocol.OpenVPN256);
             var connected = _service.WaitFor<PublishConnectionStateIpcMessage>(message => message.State.Status == ConnectionStatus.Connected);
 
@@ -218,19 +218,10 @@ namespace Tests.QuaveVia
             _backend.WaitForLine("password reset alice: mail sent");
         }
 
-        private async Task<LoginResponseIpcMessage> Login(string password)
-        {
-            var secure = new SecureString();
-            password.ToList().ForEach(secure.AppendChar);
-            var ui = _service.Communicator;
-            return await ui.Send<LoginRequestIpcMessage, LoginResponseIpcMessage>(
-                new LoginRequestIpcMessage("alice", secure), CancellationToken.None, ServiceHost.Timeout, ui.GetNewTag());
-        }
-
         private async Task SignInWithOpenVpn()
         {
             await _service.Start();
-            await Login(Password);
+            await _service.Login(Password);
             await SetProtocol(Protocol.OpenVPN256);
         }
 

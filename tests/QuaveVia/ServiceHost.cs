@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Security;
+using System.Threading;
 using System.Threading.Tasks;
 using IPC;
+using IPC.Messages.Account;
 using JaltaVan.Channels;
 
 namespace Tests.QuaveVia
@@ -11,7 +15,8 @@ namespace Tests.QuaveVia
     /// <summary>
     /// The service as a child process (mono-service in the foreground, so its end is seen), on a
     /// pipe and data folder of its own, so that no test touches this machine's service or its
-    /// state: the settings IPC_PIPE_NAME, COMMON_APPLICATION_DATA and API_BASE_ADDRESS, in
+    /// state: the settings IPC_PIPE_NAME, COMMON_APPLICATION_DATA, API_BASE_ADDRESS and
+    /// OpenVpnManagementPort, in
     /// <see cref="Environment"/>, which every program run here gets. The interface's end of the pipe is <see cref="Client"/>.
     /// </summary>
     internal sealed class ServiceHost : IDisposable
@@ -34,7 +39,8 @@ namespace Tests.QuaveVia
             // The web API at a free port of this machine, where nothing answers unless a test
             // starts the backend stand-in there.
             Environment = new Dictionary<string, string> { ["IPC_PIPE_NAME"] = PipeName, ["COMMON_APPLICATION_DATA"] = Folder,
-                ["API_BASE_ADDRESS"] = $"http://127.0.0.1:{BackendStandIn.FreePort()}/" };
+                ["API_BASE_ADDRESS"] = $"http://127.0.0.1:{BackendStandIn.FreePort()}/",
+                ["OpenVpnManagementPort"] = BackendStandIn.FreePort().ToString() };
         }
 
         /// <summary>
@@ -56,8 +62,14 @@ namespace Tests.QuaveVia
         public async Task Start(params string[] arguments)
         {
             var start = StartInfo("mono-service", $"--no-daemon -l:{Path.Combine(Folder, "service.lock")} -d:{Folder} {Program} {string.Join(" ", arguments)}");
+            start.RedirectStandardOutput = start.RedirectStandardError = true;
+            var output = new System.Text.StringBuilder();
             _service = Process.Start(start);
-            await Connect(() => _service.HasExited ? $"the service exited with {_service.ExitCode}" : null);
+            _service.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+            _service.ErrorDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+            _service.BeginOutputReadLine();
+            _service.BeginErrorReadLine();
+            await Connect(() => _service.HasExited ? $"the service exited with {_service.ExitCode}: {output}" : null);
         }
 
         /// <summary>
@@ -93,6 +105,17 @@ namespace Tests.QuaveVia
         /// Completes with the first message of <typeparamref name="T"/> from the service that
         /// <paramref name="match"/> accepts; call it before sending what brings that message.
         /// </summary>
+        /// <summary>
+        /// Signs in as the backend stand-in's user "alice", as the interface does.
+        /// </summary>
+        public Task<LoginResponseIpcMessage> Login(string password = "correct horse")
+        {
+            var secure = new SecureString();
+            password.ToList().ForEach(secure.AppendChar);
+            return Communicator.Send<LoginRequestIpcMessage, LoginResponseIpcMessage>(
+                new LoginRequestIpcMessage("alice", secure), CancellationToken.None, Timeout, Communicator.GetNewTag());
+        }
+
         public Task<T> WaitFor<T>(Func<T, bool> match) where T : System.Runtime.Serialization.ISerializable
         {
             var received = new TaskCompletionSource<T>();
@@ -123,6 +146,9 @@ namespace Tests.QuaveVia
                 {
                     _service.Kill();
                 }
+                // A TERM that comes before mono-service handles it ends the process at once and
+                // leaves its lock file, which would keep the next start from running.
+                File.Delete(Path.Combine(Folder, "service.lock"));
             }
             _service = null;
         }
