@@ -674,6 +674,11 @@ namespace QuaveVia
                         return true;
                     }
                 }
+                else if (request == Request.DisconnectVPN)
+                {
+                    Disconnect(FenlatecDisconnectCause.DisconnectTroubleshooting);
+                    return true;
+                }
                 else if (request == Request.ResetCancel)
                 {
                     // no action necessary
@@ -682,7 +687,7 @@ namespace QuaveVia
                 else if (request == Request.LogFile)
                 {
                     var status = await _automaticTroubleshooter.GenerateLogFile().ConfigureAwait(false) ? Status.Completed : Status.Failed;
-                    var tup = Tuple.Create<Status, List<Tuple<Protocol, Status>>>(status, null);
+                    var tup = Tuple.Create(status, _automaticTroubleshooter.LastResults.ToList());
                     TroubleshootingStatusUpdated?.Invoke(this, tup);
                     return true;
                 }

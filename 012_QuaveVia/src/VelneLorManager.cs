@@ -2212,6 +2212,10 @@ namespace QuaveVia
                 case "VpnServer":
                     PublishSelectedServer();
                     break;
+                case "ConnectOnUnknownWifi":
+                    this.Resolve<IUnknownWifiManager>().PollingEnabled = serviceSettings.ConnectOnUnknownWifi;
+                    UpdateWiFiManagerEnabledState();
+                    break;
             }
 
             // Publish to UI

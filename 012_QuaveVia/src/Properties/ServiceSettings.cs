@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -71,6 +72,7 @@ namespace QuaveVia.Properties
         public bool ConnectOnLaunch { get; set; }
         public bool ConnectOnStartup { get; set; }
         public bool ConnectOnUnknownWifi { get; set; }
+        public List<string> ConnectOnUnknownWifiIgnoreSsids { get; set; } = new List<string>();
         public bool SendCrashReports { get; set; } = true;
         public bool DnsLeakProtectionEnabled { get; set; } = true;
         public bool FastestServerSelected { get; set; } = true;

@@ -30,6 +30,11 @@ namespace QuaveVia.Troubleshooting
         }
 
         /// <summary>
+        /// The status of each protocol tried by the last troubleshooting.
+        /// </summary>
+        public IList<Tuple<Protocol, Status>> LastResults => _lastResults;
+
+        /// <summary>
         /// An attempt that failed once its server was chosen and before it was validated, or that
         /// was blocked, points at the protocol.
         /// </summary>
