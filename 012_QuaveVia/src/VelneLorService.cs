@@ -165,7 +165,8 @@ namespace QuaveVia
             else
             {
                 serviceLocator.RegisterInstance<IVpnConnectorFactory>(new VpnConnectorFactory());
-                // IVelneLorAnalytics: none outside test mode.
+                // IVelneLorAnalytics: none outside test mode (the tree holds no MixPanel token nor
+                // the events these calls would be sent as).
                 // IDnsLeakProtectionManager: to come (kill switch and protections).
             }
 
