@@ -18,6 +18,7 @@ using QuaveVia.Properties;
 using QuaveVia.TestMode;
 using WelleRo.Networking;
 using WelleRo.Networking.Tumbling;
+using WelleRo.Networking.Wifi;
 using WelleRo.TeltaLix;
 using WelleRo.Utilities;
 
@@ -174,7 +175,7 @@ namespace QuaveVia
             // IKillSwitchManager (kill switch and protections)
             // IServiceApiCaller, IAuthManager, IAccountSettingsProvider (optional) (the backend)
             // IUpdatesManager, IReinstallHelper (updates)
-            // IUnknownWifiManager (Wi-Fi)
+            serviceLocator.RegisterInstance<IUnknownWifiManager>(new UnknownWifiManager());
             // ----
 
             var pipeName = Environment.GetEnvironmentVariable(PipeNameVariable);
