@@ -12,10 +12,12 @@ namespace Tests.QuaveVia
 {
     /// <summary>
     /// The started service's Wi-Fi jobs, through the pipe as the interface asks for them, on the
-    /// stand-in netsh (in bin/, put on the service's PATH) and its networks in a state file.
+    /// stand-in netsh (in bin/, put on the service's PATH) and its networks in a state file; a
+    /// network is joined only while signed in, on the backend stand-in.
     /// </summary>
     public class WifiTests : IDisposable
     {
+        private readonly BackendStandIn _backend = new BackendStandIn();
         private readonly ServiceHost _service = new ServiceHost();
         private readonly string _networks;
 
@@ -23,6 +25,7 @@ namespace Tests.QuaveVia
         {
             _networks = Path.Combine(_service.Folder, "wifi.txt");
             var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin"));
+            _service.Environment["API_BASE_ADDRESS"] = _backend.Address;
             _service.Environment["WIFI_STANDIN_STATE"] = _networks;
             _service.Environment["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
             File.WriteAllLines(_networks, new[] { "profile Home", "profile Office" });
@@ -31,6 +34,7 @@ namespace Tests.QuaveVia
         public void Dispose()
         {
             _service.Dispose();
+            _backend.Dispose();
         }
 
         [Fact]
@@ -63,11 +67,11 @@ namespace Tests.QuaveVia
         public async Task Joining_an_unknown_network_connects()
         {
             await ConnectOnUnknownWifi();
-            var attempt = _service.WaitFor<PublishConnectionStateIpcMessage>(message => message.State.Status != ConnectionStatus.Disconnected);
+            var connected = _service.WaitFor<PublishConnectionStateIpcMessage>(message => message.State.Status == ConnectionStatus.Connected);
 
             File.AppendAllLines(_networks, new[] { "connected Cafe" });
 
-            await attempt;
+            await connected;
         }
 
         [Fact]
@@ -88,6 +92,7 @@ namespace Tests.QuaveVia
         private async Task ConnectOnUnknownWifi()
         {
             await _service.Start("--test");
+            await AlertTroubleshootingTests.SignIn(_service, Protocol.OpenVPN256);
             var echo = _service.WaitFor<SettingPublishIpcMessage<bool>>(message => message.Setting == "ConnectOnUnknownWifi");
             await _service.Communicator.Send(new SettingPublishIpcMessage<bool>("ConnectOnUnknownWifi", true), CancellationToken.None, ServiceHost.Timeout);
             Assert.True((await echo).Value);
