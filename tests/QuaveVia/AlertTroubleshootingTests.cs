@@ -34,8 +34,13 @@ namespace Tests.QuaveVia
             _service.Environment["API_BASE_ADDRESS"] = _backend.Address;
         }
 
+        /// <summary>
+        /// A connection is ended first: a stopped service leaves its openvpn running.
+        /// </summary>
         public void Dispose()
         {
+            _service.Client?.Communicator.Send<DisconnectRequestIpcMessage, DisconnectResponseIpcMessage>(
+                new DisconnectRequestIpcMessage(FenlatecDisconnectCause.UserInitiated), CancellationToken.None, ServiceHost.Timeout).Wait();
             _service.Dispose();
             _backend.Dispose();
         }
