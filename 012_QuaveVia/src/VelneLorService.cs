@@ -19,6 +19,7 @@ using QuaveVia.Properties;
 using QuaveVia.TestMode;
 using WelleRo.Networking;
 using WelleRo.Networking.Tumbling;
+using WelleRo.Networking.Wifi;
 using WelleRo.TeltaLix;
 using WelleRo.Utilities;
 
@@ -183,7 +184,7 @@ namespace QuaveVia
 
             // ---- To come: the managers that are not written yet register here, in this order ----
             // IUpdatesManager, IReinstallHelper (updates)
-            // IUnknownWifiManager (Wi-Fi)
+            serviceLocator.RegisterInstance<IUnknownWifiManager>(new UnknownWifiManager());
             // ----
 
             var pipeName = Environment.GetEnvironmentVariable(PipeNameVariable);
