@@ -31,5 +31,7 @@ namespace CybeDex
         [DataMember]public string UpgradePath { get; set; }
         [DataMember]public WelleRo.TeltaLix.Enums.ReleaseMode UpdateReleaseMode { get; set; }
         [DataMember]public bool IsForceUpdateRequired { get; set; }
+        [DataMember]public bool IsOSSupported { get; set; }
+        [DataMember]public SerializableReleaseSpec AvailableRelease { get; set; }
     }
 }

@@ -159,6 +159,7 @@ namespace QuaveVia
 
             // updates
             this.Resolve<IUpdatesManager>().UpdateAvailable += _updatesManager_UpdateAvailable;
+            ipcManager.Connected += () => this.Resolve<IUpdatesManager>().Check();
             this.Resolve<IReinstallHelper>().InstallerDownloaded += _reinstaller_InstallerDownloaded;
 
             // authentication
