@@ -20,6 +20,7 @@ using WelleRo.Networking;
 using WelleRo.Networking.Tumbling;
 using WelleRo.TeltaLix;
 using WelleRo.Utilities;
+using WelleRo.WindowsUtils;
 
 namespace QuaveVia
 {
@@ -170,10 +171,15 @@ namespace QuaveVia
                 // IDnsLeakProtectionManager: to come (kill switch and protections).
             }
 
+            var updatesManager = new UpdatesManager();
+            serviceLocator.RegisterInstance<IUpdatesManager>(updatesManager);
+            serviceLocator.RegisterInstance<IReinstallHelper>(updatesManager);
+            // The crash reports' contact form tells the system's version.
+            serviceLocator.RegisterInstance<IWindowsInformation>(new WindowsInformation());
+
             // ---- To come: the managers that are not written yet register here, in this order ----
             // IKillSwitchManager (kill switch and protections)
             // IServiceApiCaller, IAuthManager, IAccountSettingsProvider (optional) (the backend)
-            // IUpdatesManager, IReinstallHelper (updates)
             // IUnknownWifiManager (Wi-Fi)
             // ----
 
