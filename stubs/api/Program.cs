@@ -3,7 +3,8 @@
 // WelleRo's usage and contact calls) from the data files in data/ beside it: users.json (each
 // account: user name, password and account settings), servers.json (the VPN servers, at their
 // addresses on 127.0.0.x with their ports, and the hubs pinged for the fastest server),
-// alert.json (the system alert) and releases.json (the releases on offer).
+// alert.json (the system alert), releases.json (the release feed, {"Releases":[...]}, each
+// release's UpgradeUrl relative to this server) and downloads/ (the releases' installers).
 // It also plays each VPN server for the stand-in openvpn: it listens on the server's TCP ports at
 // the server's address, reads "<user>\n<password>\n" (the service appends "|w<distribution>" to
 // the user name), checks them against its users and answers "OK" or "AUTH_FAILED". An accepted
@@ -19,6 +20,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -33,13 +35,14 @@ namespace ApiStandIn
         private static JObject _servers;
         private static JObject _alert;
         private static JToken _releases;
+        private static string _data;
 
         private static int Main(string[] args)
         {
             var options = new Dictionary<string, string>();
             for (var i = 0; i + 1 < args.Length; i += 2)
                 options[args[i].TrimStart('-')] = args[i + 1];
-            var data = options.TryGetValue("data", out var folder) ? folder : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+            var data = _data = options.TryGetValue("data", out var folder) ? folder : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
             _users = JArray.Parse(File.ReadAllText(Path.Combine(data, "users.json")));
             _servers = JObject.Parse(File.ReadAllText(Path.Combine(data, "servers.json")));
             _alert = JObject.Parse(File.ReadAllText(Path.Combine(data, "alert.json")));
@@ -101,7 +104,9 @@ namespace ApiStandIn
                     answer = new JObject { ["locations"] = _servers["locations"] };
                     break;
                 case "GET /vpn/releases":
-                    answer = _releases;
+                    answer = _releases.DeepClone();
+                    foreach (var url in answer.SelectTokens("Releases[*].UpgradeUrl").ToList())
+                        url.Replace(new Uri(request.Url, "/" + (string)url).ToString());
                     break;
                 case "GET /system/alert":
                     answer = _alert;
@@ -118,8 +123,23 @@ namespace ApiStandIn
                     break;
                 case "POST /contact":
                     answer = new JObject { ["received"] = body.Length };
+                    Output($"contact {FormField(body, "type")} from {FormField(body, "userid")} with " +
+                        string.Join(", ", Regex.Matches(body, "name=\"attachment\"; filename=\"([^\"]*)\"").Cast<Match>().Select(file => file.Groups[1].Value)));
                     break;
                 default:
+                    if (route.StartsWith("GET /downloads/"))
+                    {
+                        var file = Path.Combine(_data, "downloads", Path.GetFileName(request.Url.AbsolutePath));
+                        if (File.Exists(file))
+                        {
+                            Output($"{route} 200");
+                            context.Response.ContentType = "application/octet-stream";
+                            var content = File.ReadAllBytes(file);
+                            context.Response.OutputStream.Write(content, 0, content.Length);
+                            context.Response.Close();
+                            return;
+                        }
+                    }
                     answer = null;
                     status = 404;
                     break;
@@ -143,6 +163,12 @@ namespace ApiStandIn
             var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(new[] { ':' }, 2);
             return FindUser(credentials[0], credentials.Length > 1 ? credentials[1] : null);
         }
+
+        /// <summary>
+        /// The value of a text field of a multipart form, or null.
+        /// </summary>
+        private static string FormField(string form, string name) =>
+            Regex.Match(form, $"name=\"{name}\"\r\n\r\n([^\r]*)\r\n") is Match field && field.Success ? field.Groups[1].Value : null;
 
         private static JObject FindUser(string username, string password) =>
             _users.OfType<JObject>().FirstOrDefault(account => (string)account["username"] == username && (string)account["password"] == password);

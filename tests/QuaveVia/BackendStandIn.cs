@@ -19,11 +19,27 @@ namespace Tests.QuaveVia
         private static readonly string Program = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin", "api", "api.exe"));
         private readonly List<string> _lines = new List<string>();
         private readonly Process _process;
+        private readonly string _data;
 
-        public BackendStandIn()
+        /// <param name="editData">Edits a copy of the stand-in's data folder that it is then given.</param>
+        public BackendStandIn(Action<string> editData = null)
         {
             Address = $"http://127.0.0.1:{FreePort()}/";
-            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {FreePort()}")
+            var data = "";
+            if (editData != null)
+            {
+                _data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                var original = Path.Combine(Path.GetDirectoryName(Program), "data");
+                foreach (var file in Directory.GetFiles(original, "*", SearchOption.AllDirectories))
+                {
+                    var copy = _data + file.Substring(original.Length);
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file, copy);
+                }
+                editData(_data);
+                data = $" --data \"{_data}\"";
+            }
+            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {FreePort()}{data}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -80,6 +96,8 @@ namespace Tests.QuaveVia
             _process.Kill();
             _process.WaitForExit();
             _process.Dispose();
+            if (_data != null)
+                Directory.Delete(_data, true);
         }
     }
 }

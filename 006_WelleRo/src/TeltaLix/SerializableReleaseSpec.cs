@@ -1,4 +1,6 @@
 using WelleRo.TeltaLix.Enums;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 
@@ -45,8 +47,10 @@ namespace WelleRo.TeltaLix
         public ReleaseMode ReleaseMode { get; set; }
 
         /// <summary>
-        /// Gets or sets the version.
+        /// Gets or sets the version (as its text in JSON, which has no constructor to make a
+        /// Version with).
         /// </summary>
+        [JsonConverter(typeof(VersionConverter))]
         public Version Version { get; set; }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace QuaveVia.Classes
         public Task<string> CallUsageApi(NetworkCredential credentials) => GetAsync(Address("vpn/usage"), credentials);
 
         /// <summary>
-        /// The releases on offer, a JSON array of ReleaseSpec.
+        /// The release feed, {"Releases":[...]} (WebUpdateObject, each release a ReleaseSpec).
         /// </summary>
         public Task<string> CallUpdatesApi() => GetAsync(Address("vpn/releases"));
 
