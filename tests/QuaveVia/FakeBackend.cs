@@ -10,6 +10,7 @@ using CybeDex.Interfaces;
 using IPC;
 using QuaveVia;
 using QuaveVia.Classes;
+using WelleRo.Networking.Wifi;
 using WelleRo.TeltaLix.Enums;
 using WelleRo.WebAPIs.TeltaLix;
 
@@ -17,10 +18,11 @@ namespace Tests.QuaveVia
 {
     /// <summary>
     /// The service's parts that later issues write (sign-in, the backend API, the kill switch,
-    /// updates, the service manager), as a connection needs them: a signed-in account, a selected
-    /// server and a connection/self answer that confirms the tunnel to that server.
+    /// Wi-Fi, the service manager), as a connection needs them: a signed-in account, a selected
+    /// server, a connection/self answer that confirms the tunnel to that server and no unknown
+    /// Wi-Fi network.
     /// </summary>
-    internal class FakeBackend : IAuthManager, IServiceApiCaller, IKillSwitchManager, IUpdatesManager, IReinstallHelper, IVelneLorManager
+    internal class FakeBackend : IAuthManager, IServiceApiCaller, IKillSwitchManager, IUnknownWifiManager, IVelneLorManager
     {
         public AuthenticationState CurrentAuthState => AuthenticationState.Authenticated;
         public IAccountSettingsBag AccountSettingsBag { get; } = new AccountSettingsBag { Realm = "test", Servers = new List<VPNServer>() };
@@ -32,10 +34,12 @@ namespace Tests.QuaveVia
         public event EventHandler AccountSettingsUpdated;
         public event EventHandler<KillSwitchStateChangedEventArgs> KillSwitchStateChangedEvent;
         public event EventHandler<ConnectionInformationEventArgs> ConnectionInformationPublished;
-        public event EventHandler<UpdateAvailableEventArgs> UpdateAvailable;
-        public event EventHandler<string> InstallerDownloaded;
+        public event EventHandler<UnknownSsidConnectedEventArgs> UnknownSsidConnected;
 
-        public UpdateAvailableEventArgs UpdateAvailableInfo => null;
+        public bool PollingEnabled { get; set; }
+        public bool IsEnabled { get; set; }
+        public IList<string> KnownSsids { get; set; } = new List<string>();
+        public bool ConnectedToUnknownSsid => false;
 
         public NetworkCredential GetCredentials(string caller = null) => new NetworkCredential("user", "secret");
         public Tuple<AccountSettingsState, IAccountSettingsBag> RefreshAccountSettings(bool force) => Tuple.Create(AccountSettingsState.CachedSettings, AccountSettingsBag);
@@ -54,8 +58,7 @@ namespace Tests.QuaveVia
         public void Disable() { }
         public void ManageLanTraffic(bool allowLanTraffic) { }
 
-        public void Check() { }
-        public void DownloadCurrentVersionForReinstall() { }
+        public void InitWifi() { }
 
         public Task<bool> Connect(FenlatecConnectCause cause) => throw new NotSupportedException();
         public void UpdateKillSwitchState() { }

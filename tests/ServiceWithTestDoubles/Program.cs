@@ -2,6 +2,7 @@ using Catel.IoC;
 using QuaveVia;
 using QuaveVia.Classes;
 using Tests.QuaveVia;
+using WelleRo.Networking.Wifi;
 
 namespace Tests.ServiceWithTestDoubles
 {
@@ -17,8 +18,7 @@ namespace Tests.ServiceWithTestDoubles
             var backend = new FakeBackend();
             var locator = ServiceLocator.Default;
             locator.RegisterInstance<IKillSwitchManager>(backend);
-            locator.RegisterInstance<IUpdatesManager>(backend);
-            locator.RegisterInstance<IReinstallHelper>(backend);
+            locator.RegisterInstance<IUnknownWifiManager>(backend);
 
             global::QuaveVia.Program.Main(args);
         }

@@ -10,6 +10,7 @@ namespace WelleRo.TeltaLix.Enums
         {
             switch (cause)
             {
+                case FenlatecDisconnectCause.UserInitiated:
                 case FenlatecDisconnectCause.MainScreenDisconnectButton:
                 case FenlatecDisconnectCause.TaskTray:
                 case FenlatecDisconnectCause.JumpList:
