@@ -22,6 +22,7 @@ using WelleRo.Networking.Tumbling;
 using WelleRo.Networking.Wifi;
 using WelleRo.TeltaLix;
 using WelleRo.Utilities;
+using WelleRo.WindowsUtils;
 
 namespace QuaveVia
 {
@@ -181,9 +182,11 @@ namespace QuaveVia
             serviceLocator.RegisterInstance<IAccountSettingsProvider>(new AccountSettingsProvider());
 
             serviceLocator.RegisterInstance<IKillSwitchManager>(new KillSwitchManager());
-
-            // ---- To come: the managers that are not written yet register here, in this order ----
-            // IUpdatesManager, IReinstallHelper (updates)
+            var updatesManager = new UpdatesManager();
+            serviceLocator.RegisterInstance<IUpdatesManager>(updatesManager);
+            serviceLocator.RegisterInstance<IReinstallHelper>(updatesManager);
+            // The crash reports' contact form tells the system's version.
+            serviceLocator.RegisterInstance<IWindowsInformation>(new WindowsInformation());
             serviceLocator.RegisterInstance<IUnknownWifiManager>(new UnknownWifiManager());
             // ----
 

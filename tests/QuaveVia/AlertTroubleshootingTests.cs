@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using Catel.IoC;
@@ -122,11 +121,8 @@ namespace Tests.QuaveVia
         internal static async Task SignIn(ServiceHost service, Protocol protocol)
         {
             ServiceLocator.Default.RegisterInstance<ICrypto>(new Crypto());
-            var password = new SecureString();
-            "correct horse".ToList().ForEach(password.AppendChar);
+            await service.Login();
             var ui = service.Communicator;
-            await ui.Send<LoginRequestIpcMessage, LoginResponseIpcMessage>(
-                new LoginRequestIpcMessage("alice", password), CancellationToken.None, ServiceHost.Timeout, ui.GetNewTag());
             var echo = service.WaitFor<SettingPublishIpcMessage<Protocol>>(message => message.Setting == "VpnProtocol");
             await ui.Send(new SettingPublishIpcMessage<Protocol>("VpnProtocol", protocol), CancellationToken.None, ServiceHost.Timeout);
             await echo;
