@@ -10,19 +10,17 @@ using CybeDex.Interfaces;
 using IPC;
 using QuaveVia;
 using QuaveVia.Classes;
-using WelleRo.Networking.Wifi;
 using WelleRo.TeltaLix.Enums;
 using WelleRo.WebAPIs.TeltaLix;
 
 namespace Tests.QuaveVia
 {
     /// <summary>
-    /// The service's parts that later issues write (sign-in, the backend API, the kill switch,
-    /// Wi-Fi, the service manager), as a connection needs them: a signed-in account, a selected
-    /// server, a connection/self answer that confirms the tunnel to that server and no unknown
-    /// Wi-Fi network.
+    /// The service's parts around a connection (sign-in, the backend API, the kill switch, the
+    /// service manager), as a connection needs them: a signed-in account, a selected server and a
+    /// connection/self answer that confirms the tunnel to that server.
     /// </summary>
-    internal class FakeBackend : IAuthManager, IServiceApiCaller, IKillSwitchManager, IUnknownWifiManager, IVelneLorManager
+    internal class FakeBackend : IAuthManager, IServiceApiCaller, IKillSwitchManager, IVelneLorManager
     {
         public AuthenticationState CurrentAuthState => AuthenticationState.Authenticated;
         public IAccountSettingsBag AccountSettingsBag { get; } = new AccountSettingsBag { Realm = "test", Servers = new List<VPNServer>() };
@@ -34,12 +32,6 @@ namespace Tests.QuaveVia
         public event EventHandler AccountSettingsUpdated;
         public event EventHandler<KillSwitchStateChangedEventArgs> KillSwitchStateChangedEvent;
         public event EventHandler<ConnectionInformationEventArgs> ConnectionInformationPublished;
-        public event EventHandler<UnknownSsidConnectedEventArgs> UnknownSsidConnected;
-
-        public bool PollingEnabled { get; set; }
-        public bool IsEnabled { get; set; }
-        public IList<string> KnownSsids { get; set; } = new List<string>();
-        public bool ConnectedToUnknownSsid => false;
 
         public NetworkCredential GetCredentials(string caller = null) => new NetworkCredential("user", "secret");
         public Tuple<AccountSettingsState, IAccountSettingsBag> RefreshAccountSettings(bool force) => Tuple.Create(AccountSettingsState.CachedSettings, AccountSettingsBag);
@@ -57,8 +49,6 @@ namespace Tests.QuaveVia
         public void Enable(IEnumerable<string> ipsToAllow, bool killSwitchModeChanged = false) { }
         public void Disable() { }
         public void ManageLanTraffic(bool allowLanTraffic) { }
-
-        public void InitWifi() { }
 
         public Task<bool> Connect(FenlatecConnectCause cause) => throw new NotSupportedException();
         public void UpdateKillSwitchState() { }

@@ -24,10 +24,9 @@ namespace Tests.QuaveVia
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// The service's program: QuaveVia.exe's start with the test doubles of the managers still to
-        /// come (tests/ServiceWithTestDoubles); QuaveVia.exe once the start registers them all.
+        /// The service's program, QuaveVia.exe beside the tests.
         /// </summary>
-        public static readonly string Program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceWithTestDoubles.exe");
+        public static readonly string Program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuaveVia.exe");
 
         private Process _service;
 

@@ -67,7 +67,7 @@ namespace Tests.ServiceManager
             Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuaveVia.exe"), Service.BinaryPathName);
         }
 
-        [Fact(Skip = SkipUntilTheManagersAreRegistered)]
+        [Fact]
         public async Task Start_runs_the_service_which_answers_on_its_pipe()
         {
             ServiceManager("Install,Start");
@@ -76,7 +76,7 @@ namespace Tests.ServiceManager
             await ServiceAnswers();
         }
 
-        [Fact(Skip = SkipUntilTheManagersAreRegistered)]
+        [Fact]
         public void Stop_stops_the_running_service()
         {
             ServiceManager("Install,Start");
@@ -106,7 +106,7 @@ namespace Tests.ServiceManager
             Assert.Null(Service);
         }
 
-        [Fact(Skip = SkipUntilTheManagersAreRegistered)]
+        [Fact]
         public async Task ServiceRepair_starts_a_stopped_service()
         {
             ServiceManager("Install");
@@ -121,9 +121,6 @@ namespace Tests.ServiceManager
             Assert.Equal(ServiceControllerStatus.Running, Service.Status);
             await ServiceAnswers();
         }
-
-        private const string SkipUntilTheManagersAreRegistered =
-            "QuaveVia.exe starts once its start registers the managers still to come (sign-in and API caller, kill switch, updates)";
 
         private class TestsInformation : Information, IInformation
         {
