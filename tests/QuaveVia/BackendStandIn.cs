@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
+using Tests.WelleRo;
 
 namespace Tests.QuaveVia
 {
@@ -24,7 +23,7 @@ namespace Tests.QuaveVia
         /// <param name="editData">Edits a copy of the stand-in's data folder that it is then given.</param>
         public BackendStandIn(Action<string> editData = null)
         {
-            Address = $"http://127.0.0.1:{FreePort()}/";
+            Address = $"http://127.0.0.1:{LocalHttpServer.FreePort()}/";
             var data = "";
             if (editData != null)
             {
@@ -39,7 +38,7 @@ namespace Tests.QuaveVia
                 editData(_data);
                 data = $" --data \"{_data}\"";
             }
-            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {FreePort()}{data}")
+            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {LocalHttpServer.FreePort()}{data}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -80,15 +79,6 @@ namespace Tests.QuaveVia
         {
             lock (_lines)
                 return _lines.Any(line => line != null && line.Contains(text));
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()

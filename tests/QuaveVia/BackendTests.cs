@@ -13,6 +13,7 @@ using IPC.Messages.Settings;
 using WelleRo.TeltaLix.Enums;
 using WelleRo.Utilities;
 using Xunit;
+using Tests.WelleRo;
 
 namespace Tests.QuaveVia
 {
@@ -75,7 +76,7 @@ namespace Tests.QuaveVia
         [Fact]
         public async Task An_unreachable_backend_fails_the_login_as_no_response()
         {
-            _service.Environment["API_BASE_ADDRESS"] = $"http://127.0.0.1:{BackendStandIn.FreePort()}/";
+            _service.Environment["API_BASE_ADDRESS"] = $"http://127.0.0.1:{LocalHttpServer.FreePort()}/";
             await _service.Start();
 
             Assert.Equal(LoginResponseIpcMessage.LoginResult.NoResponseFromServer, (await _service.Login(Password)).Result);

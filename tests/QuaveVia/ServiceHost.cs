@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using IPC;
 using IPC.Messages.Account;
 using JaltaVan.Channels;
+using Tests.WelleRo;
 
 namespace Tests.QuaveVia
 {
@@ -38,8 +39,8 @@ namespace Tests.QuaveVia
             // The web API at a free port of this machine, where nothing answers unless a test
             // starts the backend stand-in there.
             Environment = new Dictionary<string, string> { ["IPC_PIPE_NAME"] = PipeName, ["COMMON_APPLICATION_DATA"] = Folder,
-                ["API_BASE_ADDRESS"] = $"http://127.0.0.1:{BackendStandIn.FreePort()}/",
-                ["OpenVpnManagementPort"] = BackendStandIn.FreePort().ToString() };
+                ["API_BASE_ADDRESS"] = $"http://127.0.0.1:{LocalHttpServer.FreePort()}/",
+                ["OpenVpnManagementPort"] = LocalHttpServer.FreePort().ToString() };
         }
 
         /// <summary>
