@@ -27,6 +27,7 @@ using DrasaVo.Core.Legacy;
 using DrasaVo.Core.Services;
 using DrasaVo.Core.Upgrades;
 using DrasaVo.Messages;
+using SettingsMessages = DrasaVo.Messages.SettingsMessages;
 
 
 namespace DrasaVo
@@ -408,7 +409,7 @@ namespace DrasaVo
         {
             if (e.ExceptionObject is Exception exception)
             {
-                NativeMethods.ShowTopMostMessageBox(exception.Message, string.Empty, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                Core.NativeMethods.ShowTopMostMessageBox(exception.Message, string.Empty, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 this.Resolve<ICrashReportManager>().GenerateCrashReport(exception, DateTime.UtcNow - AppStartTime);
                 SentryExceptionExtensions.SetSentryMechanism(exception, "generic", null, false);
                 Logger.Log(AlertLevels.Error, $"Exception: {exception}", exception);

@@ -29,6 +29,7 @@ namespace CybeDex.Enums
 		// Other names the client and service use for the members above.
 		DISCONNECTED = Disconnected,
 		CONNECTING = Connecting,
+		TransitioningToConnect = Connecting,
 		DISCONNECTING = Disconnecting,
 		CONNECTED = Connected,
 		Connect = Connected,

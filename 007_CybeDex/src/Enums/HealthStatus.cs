@@ -14,6 +14,7 @@ namespace CybeDex.Enums
 		[DataMember][EnumMember] [Description("HEALTHY")] Healthy,
 		[DataMember][EnumMember] [Description("DEGRADED")] Degraded,
 		[DataMember][EnumMember] [Description("CRITICAL")] Critical,
-		[Description("HEALTHY")] Good = Healthy
+		[Description("HEALTHY")] Good = Healthy,
+		[Description("HEALTHY")] Normal = Healthy
 	}
 }

@@ -90,6 +90,31 @@ namespace DrasaVo.Core
                 false);
         }
 
+        /// <summary>
+        /// A "Connected" toast, once per connection: a repeat of a connection already seen is
+        /// dropped, as for the ended and failed toasts.
+        /// </summary>
+        private void HandleConnectionStartedMessage(ConnectionStartedMessage msg)
+        {
+            lock (_idLock)
+            {
+                if (msg.Data.ConnectionId != -1 && msg.Data.ConnectionId <= _lastConnectionStartedId)
+                {
+                    return;
+                }
+
+                _lastConnectionStartedId = msg.Data.ConnectionId;
+            }
+
+            ToastHelper.ShowToast(
+                Resources.Connected,
+                msg.Data.ConnectionInfo.Server.Location ?? "",
+                ToastButton.None,
+                ToastLength.Short,
+                ToastIconType.Connected,
+                false);
+        }
+
         private void HandleConnectionFailedMessage(ConnectionFailedMessage msg)
         {
             // A failure with ID -1 is never deduplicated and does not move the last-seen ID, so it

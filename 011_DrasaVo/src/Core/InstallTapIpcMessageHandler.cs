@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using JaltaVan.Channels;
 using JaltaVan.Messaging;
-using WelleRo.Feature.Diagnostics;
 using WelleRo.Utilities;
 using CybeDex;
 using Log;
@@ -27,7 +26,7 @@ namespace DrasaVo.Core
             var communicator = this.Resolve<ICommunicator>();
             // The handler is registered for the life of the communicator. Nothing here unregisters
             // it.
-            communicator.Register<RequestInstallTapIpcMessage>((msg, tag) => OnRequestInstallTapIpcMessage(msg, tag));
+            communicator.Register<RequestInstallTapIpcMessage>((msg, tag) => OnRequestInstallTapIpcMessage(msg, tag), null);
         }
 
         /// <summary>
@@ -67,7 +66,7 @@ namespace DrasaVo.Core
                 // to 15 seconds.
                 await this.Resolve<ICommunicator>().Send(
                     msg,
-                    cancellationToken: default(System.Threading.CancellationToken),
+                    token: default(System.Threading.CancellationToken),
                     timeout: TimeSpan.FromSeconds(15),
                     tag: tag).ConfigureAwait(false);
             }

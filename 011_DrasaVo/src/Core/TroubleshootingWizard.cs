@@ -11,7 +11,6 @@ using CybeDex.Enums;
 using IPC.Messages.AutomaticTroubleshooting;
 using Log;
 using DrasaVo.Core.Interfaces;
-using DrasaVo.Core.Interfaces.AutomaticTroubleshooting;
 using DrasaVo.ViewModels;
 using DrasaVo.ViewModels.AutomaticTroubleshooting;
 using Status = WelleRo.Utilities.Diagnostics.Status;

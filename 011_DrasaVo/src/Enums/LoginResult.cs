@@ -7,6 +7,7 @@ namespace DrasaVo.Enums
         /// <summary>
         /// Kept separate from Failure so callers can tell a duplicate from other failures.
         /// </summary>
-        Duplicate
+        Duplicate,
+        Failed = Failure
     }
 }

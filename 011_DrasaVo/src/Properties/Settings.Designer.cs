@@ -8,7 +8,7 @@ using System.Configuration;
     
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.10.0.0")]
-    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase, IUiSettings, ISettings {
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase, IUiSettings, DrasaVo.Core.Interfaces.ISettings {
         
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         

@@ -6,12 +6,9 @@ using System.Windows.Input;
 using Catel.Data;
 using Catel.Messaging;
 using Catel.MVVM;
-using CybeDex.AmneziaConfiguration.Models;
 using CybeDex.Enums;
 using CybeDex.Structs;
-using WelleRo.TeltaLix.Constants;
 using WelleRo.TeltaLix.Enums;
-using WelleRo.TeltaLix.Helpers;
 using WelleRo.Utilities;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Services;
@@ -470,6 +467,16 @@ namespace DrasaVo.ViewModels
         private void Disconnect(FenlatecDisconnectCause cause)
         {
             this.Resolve<IConnectionService>().TryDisconnect(cause);
+        }
+
+        /// <summary>
+        /// Counts the time connected from now on and shows the country of the new connection.
+        /// </summary>
+        private void HandleConnectionStartedMessage(ConnectionStartedMessage msg)
+        {
+            IsConnected = true;
+            CountryCode = IsKillSwitchActive ? null : this.Resolve<IConnectionService>().CountryCode;
+            _timeConnectedUpdateMre.Set();
         }
 
         private void HandleConnectionEndedMessage(ConnectionEndedMessage msg)

@@ -2,10 +2,8 @@ using Catel.MVVM.Base;
 using Catel.ExceptionHandling;
 using Catel.IoC;
 using Catel.MVVM;
-using WelleRo.Log;
 using CybeDex.Enums;
 using CybeDex.Interfaces;
-using MVVMBase;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -13,9 +11,7 @@ using System.Windows.Input;
 using DrasaVo.ViewModels.Alerts;
 using DrasaVo.ViewModels.Customize;
 using DrasaVo.ViewModels.Customize.ConnectionType;
-using DrasaVo.Core.Graphics;
 using DrasaVo.Core.Interfaces;
-using DrasaVo.Helpers;
 
 namespace DrasaVo.ViewModels
 {

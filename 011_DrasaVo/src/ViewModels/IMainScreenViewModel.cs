@@ -1,16 +1,11 @@
 using Catel;
 using Catel.Data;
 using Catel.MVVM;
-using WelleRo.Log;
 using System.Windows;
 using DrasaVo.ViewModels.Customize;
 using DrasaVo.Core.Interfaces;
-using DrasaVo.Services;
 using DrasaVo.ViewModels.Alerts;
-using DrasaVo.ViewModels.LaunchScreen;
-using DrasaVo.ViewModels.Workflow;
 using DrasaVo.ViewModels.Servers;
-using DrasaVo.ViewModels.Servers.Favorites;
 
 namespace DrasaVo.ViewModels
 {

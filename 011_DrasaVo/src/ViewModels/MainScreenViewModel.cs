@@ -1,5 +1,4 @@
 using DrasaVo.Core.Interfaces;
-using DrasaVo.ViewModels.HelpScreen;
 using DrasaVo.ViewModels.Servers;
 
 namespace DrasaVo.ViewModels

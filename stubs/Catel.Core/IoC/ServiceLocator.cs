@@ -85,7 +85,13 @@ namespace Catel.IoC
             // The factory runs outside the lock, so a constructor may resolve other services.
             lock (_registrations)
             {
-                return _registrations.TryGetValue(serviceType, out factory);
+                if (!_registrations.TryGetValue(serviceType, out factory) && Attribute.GetCustomAttribute(serviceType, typeof(DefaultImplementationAttribute)) is DefaultImplementationAttribute defaultImplementation)
+                {
+                    // A service that no one registers gets its default implementation, once.
+                    factory = _registrations[serviceType] = CreateFactory(defaultImplementation.ImplementationType, RegistrationType.Singleton);
+                }
+
+                return factory != null;
             }
         }
 

@@ -39,6 +39,16 @@ namespace Catel.Messaging
         }
 
         /// <summary>
+        /// A message carrying <paramref name="data"/>, not sent.
+        /// </summary>
+        public static TMessage With(TData data)
+        {
+            var message = new TMessage();
+            ((MessageBase<TMessage, TData>)message).Data = data;
+            return message;
+        }
+
+        /// <summary>
         /// Hands a new message carrying <paramref name="data"/> to each handler registered with an
         /// equal tag. A handler's exception reaches the sender.
         /// </summary>
@@ -53,9 +63,7 @@ namespace Catel.Messaging
 
             foreach (var handler in handlers)
             {
-                var message = new TMessage();
-                ((MessageBase<TMessage, TData>)message).Data = data;
-                handler(message);
+                handler(With(data));
             }
         }
 

@@ -98,6 +98,11 @@ namespace DrasaVo.Core.Services
             return await TryConnectInternal(cause, token, timeout, protocol, server);
         }
 
+        public Task<bool> TryConnect(FenlatecConnectCause fenlatecConnectCause)
+        {
+            return TryConnect(fenlatecConnectCause, CancellationToken.None, TimeSpan.FromMinutes(10));
+        }
+
         /// <summary>
         /// Connects without the forced-update check. It returns true only when the service reports
         /// success with connection info; failures are broadcast as ConnectionFailedMessage or
@@ -161,6 +166,11 @@ namespace DrasaVo.Core.Services
             }
 
             return false;
+        }
+
+        public Task<bool> TryDisconnect(FenlatecDisconnectCause cause)
+        {
+            return TryDisconnect(cause, CancellationToken.None, TimeSpan.FromMinutes(1));
         }
 
         /// <summary>

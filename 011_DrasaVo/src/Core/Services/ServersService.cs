@@ -1,7 +1,6 @@
 using Catel.IoC;
 using Catel.Messaging;
 using JaltaVan.Channels;
-using WelleRo.Threading.Tasks;
 using WelleRo.Utilities;
 using CybeDex;
 using CybeDex.Enums;

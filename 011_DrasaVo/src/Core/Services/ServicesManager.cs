@@ -1,7 +1,6 @@
 using Catel.IoC;
 using Catel.Messaging;
 using WelleRo.Threading;
-using WelleRo.Threading.Tasks;
 using WelleRo.Utilities;
 using CybeDex.Structs;
 using Log;

@@ -109,7 +109,7 @@ namespace DrasaVo.Core.Services
 
         public async Task<bool> SetBetaUpdatesAreEnabled(bool value)
         {
-            return await _betaUpdatesAreEnabledSetting.Set(false).ConfigureAwait(false);
+            return await _betaUpdatesAreEnabledSetting.Set(value).ConfigureAwait(false);
         }
 
         public bool AutomaticReconnectIsEnabled

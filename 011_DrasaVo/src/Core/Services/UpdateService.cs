@@ -13,6 +13,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.IO;
 using System.Threading.Tasks;
+using CybeDex;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Utilities;
 using DrasaVo.Localization;
@@ -105,7 +106,7 @@ namespace DrasaVo.Core.Services
             var connectionService = this.ResolveOrDefault<IConnectionService>();
             // A missing connection service is treated as disconnected; any status other than
             // Disconnected suppresses both prompts.
-            bool isVpnConnected = connectionService is not null && connectionService.ConnectionState.Status != ConnectionLifecycle.Disconnected;
+            bool isVpnConnected = connectionService is not null && connectionService.ConnectionState.Status != CybeDex.Enums.ConnectionStatus.Disconnected;
 
             // Force-Update VelneLor modal has higher priority. Check for Force-Update first.
             if (IsForceUpdateRequired && IsOSSupported && !isVpnConnected)

@@ -11,7 +11,7 @@ namespace DrasaVo.Messages.Data
 
         public readonly int ConnectionId;
 
-        public ConnectionStartedData(ConnectionInfo connectionInfo, int connectionId)
+        public ConnectionStartedData(ConnectionInfo connectionInfo, int connectionId = -1)
         {
             ConnectionInfo = connectionInfo;
             ConnectionId = connectionId;

@@ -1,4 +1,5 @@
 using CybeDex;
+using Enums = CybeDex.Enums;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,10 +1,7 @@
 using Catel.MVVM;
-using WelleRo.Log;
 using CybeDex.Enums;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Utilities;
-using MVVMBase;
-using DrasaVo.Controls.Notice;
 using DrasaVo.Core.Services;
 
 namespace DrasaVo.ViewModels.Alerts

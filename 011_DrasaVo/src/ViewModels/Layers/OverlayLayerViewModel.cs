@@ -3,7 +3,6 @@ using Catel.Data;
 using Catel.IoC;
 using Catel.MVVM;
 using DrasaVo.Core.Interfaces;
-using DrasaVo.Core.ViewModels;
 
 namespace DrasaVo.ViewModels.Layers
 {

@@ -5,15 +5,10 @@ using System.Windows.Input;
 using Catel.Data;
 using Catel.IoC;
 using Catel.MVVM;
-using DeploymentConfig;
 using DrasaVo.Core.Interfaces;
-using DrasaVo.Core.Interfaces.Services;
-using DrasaVo.Core.Localization;
-using DrasaVo.Core.ViewModels;
 using DrasaVo.Enums;
 using DrasaVo.Localization;
 using DrasaVo.ViewModels.Layers;
-using DrasaVo.ViewModels.MainWindow;
 using DrasaVo.ViewModels.Onboarding;
 using DrasaVo.ViewModels.Overflow.Support;
 

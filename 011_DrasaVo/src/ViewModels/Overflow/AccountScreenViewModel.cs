@@ -12,8 +12,6 @@ using DrasaVo.Core.Services;
 using DrasaVo.Core.Utilities;
 using DrasaVo.Messages;
 using DrasaVo.ViewModels.Layers;
-using DrasaVo.ViewModels.Overlays;
-using DrasaVo.ViewModels.Settings.AccountSettings;
 
 using Command = Catel.MVVM.Command;
 

@@ -14,8 +14,6 @@ using DrasaVo.Localization;
 using DrasaVo.Messages;
 using DrasaVo.ViewModels.Layers;
 using DrasaVo.ViewModels.Onboarding;
-using DrasaVo.ViewModels.Overlays;
-using DrasaVo.ViewModels.Wan;
 using CybeDex.Structs;
 using Command = Catel.MVVM.Command;
 

@@ -6,7 +6,6 @@ using DrasaVo.Core.Services;
 using DrasaVo.Messages.SettingsMessages;
 using DrasaVo.ViewModels;
 using DrasaVo.ViewModels.Customize;
-using DrasaVo.ViewModels.Utilities;
 
 namespace DrasaVo.ViewModels.Overflow
 {

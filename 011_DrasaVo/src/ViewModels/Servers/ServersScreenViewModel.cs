@@ -16,17 +16,13 @@ using Catel.MVVM;
 using Catel.Messaging;
 using CybeDex;
 using CybeDex.Structs;
-using VelneLor.Protocol.Vpr;
-using DrasaVo.Core.Enums;
 using DrasaVo.Core.Helpers;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Services;
 using DrasaVo.Enums.Servers;
 using DrasaVo.Messages;
 using DrasaVo.Messages.SettingsMessages;
-using DrasaVo.ViewModels.Servers.PartialFiles;
 using DrasaVo.Views.Servers;
-using DrasaVo.Models;
 using WelleRo.Utilities;
 
 namespace DrasaVo.ViewModels.Servers

@@ -12,7 +12,6 @@ using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Services;
 using DrasaVo.Messages;
 using DrasaVo.ViewModels;
-using DrasaVo.Views.Overlays;
 
 namespace DrasaVo.Views.Connection
 {
@@ -24,6 +23,12 @@ namespace DrasaVo.Views.Connection
     /// </summary>
     class ConnectionScreen : Control
     {
+        static ConnectionScreen()
+        {
+            // The default template is in Themes/Generic.xaml.
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(ConnectionScreen), new FrameworkPropertyMetadata(typeof(ConnectionScreen)));
+        }
+
         public static readonly DependencyProperty SelectServerCommandProperty =
             DependencyProperty.Register("SelectServerCommand", typeof(ICommand), typeof(ConnectionScreen));
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DrasaVo.Extensions;
 
 namespace DrasaVo.Views.Legacy
 {

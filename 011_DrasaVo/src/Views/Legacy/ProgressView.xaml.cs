@@ -1,5 +1,4 @@
 using System.Windows;
-using DrasaVo.Extensions;
 
 namespace DrasaVo.Views.Legacy
 {

@@ -22,6 +22,11 @@ namespace DrasaVo.Views.Modals
             InitializeComponent();
         }
 
+        private void HandleOkPressed(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
         private void HandleCancelPressed(object sender, RoutedEventArgs e)
         {
             Canceled = true;

@@ -5,7 +5,6 @@ using Catel.Messaging;
 using WelleRo.Utilities;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Localization;
-using DrasaVo.Logic;
 using DrasaVo.Messages;
 using DrasaVo.Views.Layers;
 

@@ -4,7 +4,6 @@ using Log;
 using WelleRo.Utilities;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Services;
-using DrasaVo.Logic;
 using DrasaVo.Messages;
 using DrasaVo.Views.Layers;
 

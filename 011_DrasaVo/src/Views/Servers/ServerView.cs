@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SkiaSharp.Views.Desktop;
 using WelleRo.Utilities;
 using CybeDex.Enums;
 
@@ -15,6 +14,12 @@ namespace DrasaVo.Views.Servers
     /// </summary>
     public class ServerView : System.Windows.Controls.Control
     {
+        static ServerView()
+        {
+            // The default template is in Themes/Generic.xaml.
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(ServerView), new FrameworkPropertyMetadata(typeof(ServerView)));
+        }
+
         public static readonly DependencyProperty CommandProperty =
             DependencyProperty.Register("Command", typeof(ICommand), typeof(ServerView));
 

@@ -12,6 +12,12 @@ namespace DrasaVo.Views.Servers
     [TemplatePart(Name = SortControlTemplatePartName, Type = typeof(ButtonBase))]
     public class ServersScreen : Control
     {
+        static ServersScreen()
+        {
+            // The default template is in Themes/Generic.xaml.
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(ServersScreen), new FrameworkPropertyMetadata(typeof(ServersScreen)));
+        }
+
         #region Constants
         public const string SortControlTemplatePartName = "PART_SortControl";
         #endregion
@@ -79,7 +85,7 @@ namespace DrasaVo.Views.Servers
                 Sort = Sort
             };
             
-            var overlay = Overlays.SortServers;
+            var overlay = Core.Interfaces.Overlays.SortServers;
             var overlayService = this.ResolveOrDefault<IOverlayLayer>();
             // Without an overlay layer the click does nothing.
             if(overlayService == null)

@@ -1,9 +1,7 @@
 using Catel.ExceptionHandling;
 using Catel.IoC;
 using Catel.MVVM;
-using WelleRo.Log;
 using CybeDex.Enums;
-using DrasaVo.Services;
 
 namespace DrasaVo.ViewModels.Customize.AutomaticReconnect
 {

@@ -19,6 +19,7 @@ using IPC.Messages.PerApp;
 using DrasaVo.Core.Services;
 using JaltaVan.Channels;
 using Log;
+using WelleRo.Utilities;
 
 namespace DrasaVo.ViewModels.Customize.ConnectionPerApp {
     public class ConnectionPerAppSettingViewModel : CustomizeFeatureViewModel, IConnectionPerAppSettingViewModel {

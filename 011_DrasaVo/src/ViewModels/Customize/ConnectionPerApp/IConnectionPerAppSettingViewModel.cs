@@ -4,7 +4,6 @@ using Catel.ExceptionHandling;
 using Catel.IoC;
 using Catel.MVVM;
 using CybeDex.Enums;
-using DrasaVo.Services;
 
 namespace DrasaVo.ViewModels.Customize.ConnectionPerApp
 {

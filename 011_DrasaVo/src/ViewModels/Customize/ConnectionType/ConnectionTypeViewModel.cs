@@ -5,12 +5,10 @@ using System.Windows.Input;
 using Catel.Messaging;
 using Catel.MVVM;
 using WelleRo.TeltaLix.Enums;
-using WelleRo.TeltaLix.Services;
 using WelleRo.Utilities;
 using CybeDex.Enums;
 using Log;
 using DrasaVo.Core.Services;
-using DrasaVo.Handlers;
 using DrasaVo.Localization;
 using DrasaVo.Messages.SettingsMessages;
 using DrasaVo.Core.Interfaces;
@@ -43,7 +41,7 @@ namespace DrasaVo.ViewModels.Customize.ConnectionType
         #endregion
 
         #region constructor
-        public ConnectionTypeViewModel() : base(AnimationStartingPosition.Right)
+        public ConnectionTypeViewModel() : base(Enums.Layers.AnimationStartingPosition.Right)
         {
             Logger = this.Resolve<ILogger>();
             Resync();

@@ -1,8 +1,9 @@
 using System.Windows.Input;
+using DrasaVo.Core.Interfaces;
 
 namespace DrasaVo.ViewModels.Customize.ConnectionType
 {
-    public interface IConnectionTypeViewModel
+    public interface IConnectionTypeViewModel : IFenlatecViewModel
     {
         /// <summary>
         /// The two commands switch between quick and advanced connection types.

@@ -5,7 +5,6 @@ using CybeDex.Enums;
 using System.Collections.Generic;
 using System.Linq;
 using DrasaVo.Core.Services;
-using DrasaVo.Core.ViewModels;
 using DrasaVo.ViewModels;
 using DrasaVo.Localization;
 

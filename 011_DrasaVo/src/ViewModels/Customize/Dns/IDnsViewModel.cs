@@ -1,7 +1,6 @@
 using Catel.ExceptionHandling;
 using Catel.IoC;
 using Catel.MVVM;
-using WelleRo.Log;
 using DrasaVo.ViewModels.Customize.ConnectionType;
 using DrasaVo.Core.Services;
 using System.Net;

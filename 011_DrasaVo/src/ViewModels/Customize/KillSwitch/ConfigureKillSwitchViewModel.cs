@@ -19,7 +19,7 @@ namespace DrasaVo.ViewModels.Customize.KillSwitch
         /// Both messages are registered before the first Resync, so a change reported after the
         /// initial read is not missed.
         /// </summary>
-        public ConfigureKillSwitchViewModel() : base(AnimationStartingPosition.Right)
+        public ConfigureKillSwitchViewModel() : base(Enums.Layers.AnimationStartingPosition.Right)
         {
             // Register to be messaged when this configuration has been changed by the Simple Settings Service
             KillLanTrafficIsEnabledChangedMessage.Register(this, HandleKillLanTrafficIsEnabledChangedMessage);

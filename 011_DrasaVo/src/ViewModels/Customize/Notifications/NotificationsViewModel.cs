@@ -15,7 +15,7 @@ namespace DrasaVo.ViewModels.Customize.Notifications
     {
         protected override string ClassName { get; } = nameof(NotificationsViewModel);
 
-        public NotificationsViewModel() : base(AnimationStartingPosition.Right)
+        public NotificationsViewModel() : base(Enums.Layers.AnimationStartingPosition.Right)
         {
             // Register to be messaged by the Simple Settings Service when certain configuration properties have changed
             NotificationsPreferenceChangedMessage.Register(this, HandleNotificationsPreferencesChangedMessage);

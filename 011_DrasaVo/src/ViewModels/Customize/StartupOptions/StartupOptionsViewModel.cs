@@ -3,30 +3,12 @@ using Catel.IoC;
 using Catel.Messaging;
 using Catel.MVVM;
 using Catel.Services;
-using WelleRo.Datastore;
-using WelleRo.Models.Implementations.Enumerations;
 using WelleRo.Utilities;
 using System.Linq;
-using DrasaVo.Audit;
 using DrasaVo.Core.Services;
-using DrasaVo.Interfaces.ResolverWrappers;
-using DrasaVo.Messages.ApplicationMessages;
 using DrasaVo.Messages.SettingsMessages;
-using DrasaVo.Services;
-using DrasaVo.Commands;
-using DrasaVo.Services.DataStore;
 using Log;
 using DrasaVo.Enums.Layers;
-using DrasaVo.Models;
-using DrasaVo.Core.Services.Managers;
-using DrasaVo.Messages.ViewMessages;
-using DrasaVo.UX.Content.Dialogs.Settings;
-using DrasaVo.Dialog;
-using DrasaVo.ValueConverters.Strings;
-using DrasaVo.ViewModels.UserControls.Ctas;
-using DrasaVo.Enums.Dialogs;
-using DrasaVo.Settings;
-using DrasaVo.DataStore.Models.Implementations;
 
 namespace DrasaVo.ViewModels.Customize.StartupOptions
 {
@@ -40,7 +22,7 @@ namespace DrasaVo.ViewModels.Customize.StartupOptions
 
 		#region CONSTRUCTORS
 
-		public StartupOptionsViewModel() : base(AnimationStartingPosition.Right)
+		public StartupOptionsViewModel() : base(Enums.Layers.AnimationStartingPosition.Right)
 		{
 			MessageBase<LaunchOnLoginChangedMessage, bool>.Register(this, HandleLaunchOnLoginChangedMessage);
 			MessageBase<ConnectOnLaunchChangedMessage, bool>.Register(this, HandleConnectOnLaunchChangedMessage);

@@ -14,7 +14,7 @@ namespace DrasaVo.ViewModels.Customize.TapAdapter
     {
         public static readonly PropertyData SelectedTapAdapterProperty = RegisterProperty(nameof(SelectedTapAdapter), typeof(TapAdapterType), isModelBaseProperty: true);
         
-        public TapAdapterViewModel() : base(AnimationStartingPosition.Right)
+        public TapAdapterViewModel() : base(Enums.Layers.AnimationStartingPosition.Right)
         {
             SelectedTapAdapterChangedMessage.Register(this, HandleSelectedTapAdapterChangedMessage);
             

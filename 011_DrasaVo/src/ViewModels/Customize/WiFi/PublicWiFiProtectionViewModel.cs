@@ -33,7 +33,7 @@ namespace DrasaVo.ViewModels.Customize.WiFi
         private readonly ObservableCollection<string> _availableNetworks;
         private readonly ObservableCollection<string> _trustedNetworks;
 
-        public PublicWiFiProtectionViewModel() : base(AnimationStartingPosition.Right)
+        public PublicWiFiProtectionViewModel() : base(Enums.Layers.AnimationStartingPosition.Right)
         {
             _availableNetworks = new ObservableCollection<string>();
             _trustedNetworks = new ObservableCollection<string>();

@@ -43,7 +43,7 @@ namespace DrasaVo.ViewModels.Overflow.Support
         /// refresh their fields when the account changes. They have no log wait task and the email
         /// is always auto-populated.
         /// </summary>
-        public ContactSupportViewModel(ContactSupportViewType type)
+        public ContactSupportViewModel(ContactSupportViewType type = ContactSupportViewType.Support)
             : this(null, type, true)
         {
             AccountInfoChangedMessage.Register(this, ResetFields);
@@ -53,7 +53,7 @@ namespace DrasaVo.ViewModels.Overflow.Support
         /// emailOverride, when given, takes precedence over the account's current user wherever the
         /// default email is used.
         /// </summary>
-        public ContactSupportViewModel(Task waitForLogsTask, ContactSupportViewType type, bool optionalEmailAutoPopulated, string emailOverride = null)
+        public ContactSupportViewModel(Task waitForLogsTask, ContactSupportViewType type, bool optionalEmailAutoPopulated = true, string emailOverride = null)
         {
             _waitForLogsTask = waitForLogsTask;
             _optionalEmailAutoPopulated = optionalEmailAutoPopulated;

@@ -6,6 +6,7 @@ namespace DrasaVo.ViewModels.Overflow.Support
     public enum ContactSupportViewType
     {
         Bug,
-        Support
+        Support,
+        FeatureRequest
     }
 }

@@ -1,0 +1,11 @@
+using System;
+
+namespace DrasaVo.Core.Interfaces
+{
+    /// <summary>
+    /// A screen model that the layers show.
+    /// </summary>
+    public interface IFenlatecViewModel : IDisposable
+    {
+    }
+}
