@@ -12,6 +12,7 @@ namespace CybeDex
   using CybeDex.Classes;
   using CybeDex.Enums;
 
+  [Serializable]
   [DataContract]
   [KnownType(typeof(PortMultiRange))]
   [KnownType(typeof(Transport))]

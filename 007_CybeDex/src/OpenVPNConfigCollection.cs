@@ -7,6 +7,7 @@ namespace CybeDex
   using Classes;
   using Enums;
 
+  [Serializable]
   public class OpenVpnPortsAndTransportProtocolConfigCollection : DictionarySerializationAid<Protocol, OpenVPNConfig>
   {
     private object DeserializationLockObject = new object();

@@ -24,6 +24,24 @@ namespace IPC
         /// </summary>
         public const string PipeName = "velnelor_ipc";
 
+        /// <summary>
+        /// The setting (an environment variable, so a service that another program starts sees it
+        /// too) that names the pipe of both ends in place of <see cref="PipeName"/>.
+        /// </summary>
+        public const string PipeNameVariable = "IPC_PIPE_NAME";
+
+        /// <summary>
+        /// The pipe that <see cref="PipeNameVariable"/> names, else <see cref="PipeName"/>.
+        /// </summary>
+        public static string ConfiguredPipeName
+        {
+            get
+            {
+                var pipeName = Environment.GetEnvironmentVariable(PipeNameVariable);
+                return string.IsNullOrEmpty(pipeName) ? PipeName : pipeName;
+            }
+        }
+
         private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(1);
         private static readonly TimeSpan PingTimeout = TimeSpan.FromSeconds(5);
 

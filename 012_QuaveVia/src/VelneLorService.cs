@@ -42,12 +42,6 @@ namespace QuaveVia
         /// </summary>
         public const string TestModeArgument = "--test";
 
-        /// <summary>
-        /// The setting (an environment variable, so a service that another program starts sees it
-        /// too) that names the IPC pipe in place of <see cref="IpcConnectionManager.PipeName"/>.
-        /// </summary>
-        public const string PipeNameVariable = "IPC_PIPE_NAME";
-
         private readonly string[] _arguments;
         private IpcServerManager _ipcManager;
         private FenlatecConnectionManager _connectionManager;
@@ -190,8 +184,7 @@ namespace QuaveVia
             serviceLocator.RegisterInstance<IUnknownWifiManager>(new UnknownWifiManager());
             // ----
 
-            var pipeName = Environment.GetEnvironmentVariable(PipeNameVariable);
-            _ipcManager = new IpcServerManager(string.IsNullOrEmpty(pipeName) ? IpcConnectionManager.PipeName : pipeName);
+            _ipcManager = new IpcServerManager(IpcConnectionManager.ConfiguredPipeName);
             serviceLocator.RegisterInstance<IIpcManager>(_ipcManager);
             // It registers its handlers on the ICommunicator, and signs in the saved user.
             serviceLocator.RegisterInstance<IAuthManager>(new AuthManager());

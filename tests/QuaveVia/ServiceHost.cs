@@ -61,6 +61,15 @@ namespace Tests.QuaveVia
         /// </summary>
         public async Task Start(params string[] arguments)
         {
+            var output = Launch(arguments);
+            await Connect(() => _service.HasExited ? $"the service exited with {_service.ExitCode}: {output}" : null);
+        }
+
+        /// <summary>
+        /// Starts the service with the given arguments; its output is gathered in what it returns.
+        /// </summary>
+        public System.Text.StringBuilder Launch(params string[] arguments)
+        {
             var start = StartInfo("mono-service", $"--no-daemon -l:{Path.Combine(Folder, "service.lock")} -d:{Folder} {Program} {string.Join(" ", arguments)}");
             start.RedirectStandardOutput = start.RedirectStandardError = true;
             var output = new System.Text.StringBuilder();
@@ -69,8 +78,10 @@ namespace Tests.QuaveVia
             _service.ErrorDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
             _service.BeginOutputReadLine();
             _service.BeginErrorReadLine();
-            await Connect(() => _service.HasExited ? $"the service exited with {_service.ExitCode}: {output}" : null);
+            return output;
         }
+
+        public bool HasExited => _service?.HasExited ?? true;
 
         /// <summary>
         /// Connects <see cref="Client"/> to the service's pipe, trying until the service answers;

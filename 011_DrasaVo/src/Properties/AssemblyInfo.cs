@@ -1,4 +1,4 @@
-using System.Windows;
+using System.Runtime.CompilerServices;
 
-// The default templates of the UI's own controls are in Themes/Generic.xaml.
-[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+// The tests join the UI's services as App does, without WPF.
+[assembly: InternalsVisibleTo("Tests")]

@@ -36,7 +36,7 @@ namespace DrasaVo.Core.Ipc
 
         public IpcClientManager()
         {
-            this._ipcClientManager = new IPC.IpcClientManager(this._connectAttemptTimeout);
+            this._ipcClientManager = new IPC.IpcClientManager(this._connectAttemptTimeout, IPC.IpcConnectionManager.ConfiguredPipeName);
             this._ipcClientManager.Connected += this.SignalConnected;
 
             // SingletonTask wraps both start and restart, so concurrent calls of one kind share a

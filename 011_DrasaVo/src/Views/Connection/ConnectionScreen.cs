@@ -23,12 +23,6 @@ namespace DrasaVo.Views.Connection
     /// </summary>
     class ConnectionScreen : Control
     {
-        static ConnectionScreen()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(ConnectionScreen), new FrameworkPropertyMetadata(typeof(ConnectionScreen)));
-        }
-
         public static readonly DependencyProperty SelectServerCommandProperty =
             DependencyProperty.Register("SelectServerCommand", typeof(ICommand), typeof(ConnectionScreen));
 

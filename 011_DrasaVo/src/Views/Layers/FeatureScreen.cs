@@ -11,12 +11,6 @@ namespace DrasaVo.Views.Layers
     /// </summary>
     public class FeatureScreen : ContentControl
     {
-        static FeatureScreen()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(FeatureScreen), new FrameworkPropertyMetadata(typeof(FeatureScreen)));
-        }
-
         public static readonly DependencyProperty BackCommandProperty =
             DependencyProperty.Register("BackCommand", typeof(ICommand), typeof(FeatureScreen), new PropertyMetadata(null));
 

@@ -25,12 +25,6 @@ namespace DrasaVo.Views.Layers
     /// </summary>
     internal class MainScreen : Control, IMainViewSwitcher
     {
-        static MainScreen()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(MainScreen), new FrameworkPropertyMetadata(typeof(MainScreen)));
-        }
-
         public static readonly DependencyProperty SelectedViewProperty =
             DependencyProperty.Register("SelectedView", typeof(MainView), typeof(MainScreen),
                                         new PropertyMetadata(MainView.Connection, HandleSelectedViewChanged));

@@ -7,12 +7,6 @@ namespace DrasaVo.Views.Layers
 {
     public class ModalOverlayScreen : ContentControl
     {
-        static ModalOverlayScreen()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(ModalOverlayScreen), new FrameworkPropertyMetadata(typeof(ModalOverlayScreen)));
-        }
-
         public ModalOverlayScreen()
         {
             // Gives the designer a fixed preview size. At runtime no size is set.

@@ -7,12 +7,6 @@ namespace DrasaVo.Views.Servers
 {
     public class LatencyControl : Control
     {
-        static LatencyControl()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(LatencyControl), new FrameworkPropertyMetadata(typeof(LatencyControl)));
-        }
-
         #region Static Fields
 
         /// <summary>

@@ -14,12 +14,6 @@ namespace DrasaVo.Views.Servers
     /// </summary>
     public class ServerView : System.Windows.Controls.Control
     {
-        static ServerView()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(ServerView), new FrameworkPropertyMetadata(typeof(ServerView)));
-        }
-
         public static readonly DependencyProperty CommandProperty =
             DependencyProperty.Register("Command", typeof(ICommand), typeof(ServerView));
 

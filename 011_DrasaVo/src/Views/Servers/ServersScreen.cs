@@ -12,12 +12,6 @@ namespace DrasaVo.Views.Servers
     [TemplatePart(Name = SortControlTemplatePartName, Type = typeof(ButtonBase))]
     public class ServersScreen : Control
     {
-        static ServersScreen()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(ServersScreen), new FrameworkPropertyMetadata(typeof(ServersScreen)));
-        }
-
         #region Constants
         public const string SortControlTemplatePartName = "PART_SortControl";
         #endregion

@@ -7,12 +7,6 @@ namespace DrasaVo.Views.Servers
 {
     public class StatusControl : Control
     {
-        static StatusControl()
-        {
-            // The default template is in Themes/Generic.xaml.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(StatusControl), new FrameworkPropertyMetadata(typeof(StatusControl)));
-        }
-
         /// <summary>
         /// Nullable so the control can represent an unknown status; the default null means no
         /// status has been set.
