@@ -1,7 +1,9 @@
 // Stand-in for the IP Helper API's routing calls (iphlpapi.dll), which this host lacks, behind
 // CybeDex's INativeIpHelperRouteMethods: the route table is the system's IPv4 routes
 // (/proc/net/route) and the routes added through it, the adapters are the system's network
-// interfaces with an IPv4 address, and an interface's metric is the lowest metric of its routes.
+// interfaces with an IPv4 address and a PPP adapter for each connection of the RAS stand-in
+// (stubs/rasapi32), and an interface's metric is the lowest metric of its routes (0 for an
+// adapter without routes).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +11,10 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 
+using CybeDex;
+using CybeDex.PInvoke.Structs;
 using CybeDex.RouteManagement;
 
 namespace Iphlpapi
@@ -18,7 +23,7 @@ namespace Iphlpapi
     {
         const int ERROR_NOT_FOUND = 1168;
         const int ERROR_OBJECT_ALREADY_EXISTS = 5010;
-        const uint MIB_IF_TYPE_ETHERNET = 6, MIB_IF_TYPE_LOOPBACK = 24;
+        const uint MIB_IF_TYPE_ETHERNET = 6, MIB_IF_TYPE_PPP = 23, MIB_IF_TYPE_LOOPBACK = 24;
 
         static readonly List<MIB_IPFORWARDROW> AddedRoutes = new List<MIB_IPFORWARDROW>();
 
@@ -53,18 +58,33 @@ namespace Iphlpapi
                     IpAddressList = AddressString(address.Address, address.IPv4Mask)
                 };
             }
+
+            // As Windows makes a PPP adapter for each dialed entry, described by the entry's name;
+            // their indexes follow the system's.
+            var index = Directory.GetDirectories("/sys/class/net").Select(folder => IndexOf(Path.GetFileName(folder))).DefaultIfEmpty(0u).Max();
+            foreach (var connection in RasConnections())
+            {
+                yield return new IP_ADAPTER_INFO
+                {
+                    AdapterName = connection.szEntryName,
+                    AdapterDescription = connection.szEntryName,
+                    Index = (int)++index,
+                    Type = MIB_IF_TYPE_PPP,
+                    IpAddressList = AddressString(null, null)
+                };
+            }
         }
 
         /// <summary>
         /// Fills in the metric of the interface that row.InterfaceIndex names; ERROR_NOT_FOUND
-        /// (as an exception, like the real wrapper) for an interface without routes.
+        /// (as an exception, like the real wrapper) for an index that is no adapter's.
         /// </summary>
         public MIB_IPINTERFACE_ROW ManagedGetIpInterfaceEntry(MIB_IPINTERFACE_ROW row)
         {
             var metrics = SystemRoutes().Where(route => route.dwForwardIfIndex == row.InterfaceIndex).Select(route => route.dwForwardMetric1).ToList();
-            if (metrics.Count == 0)
+            if (metrics.Count == 0 && !ManagedGetAdaptersInfo().Any(adapter => adapter.Index == row.InterfaceIndex))
                 throw new System.Runtime.InteropServices.ExternalException($"GetIpInterfaceEntry failed with return code {ERROR_NOT_FOUND}", ERROR_NOT_FOUND);
-            row.Metric = metrics.Min();
+            row.Metric = metrics.DefaultIfEmpty(0u).Min();
             row.Connected = true;
             return row;
         }
@@ -129,6 +149,22 @@ namespace Iphlpapi
                     dwForwardProto = ForwardProtocol.NetMGMT
                 };
             }
+        }
+
+        /// <summary>
+        /// The RAS connections, as the RAS connector enumerates them.
+        /// </summary>
+        static RASCONN[] RasConnections()
+        {
+            var connections = new RASCONN[1];
+            connections[0].dwSize = Marshal.SizeOf(typeof(RASCONN));
+            var size = connections[0].dwSize;
+            if (RasNativeMethods.EnumConnections(connections, ref size, out var count) == 603)
+            {
+                connections = Enumerable.Range(0, count).Select(i => new RASCONN { dwSize = connections[0].dwSize }).ToArray();
+                RasNativeMethods.EnumConnections(connections, ref size, out count);
+            }
+            return connections.Take(count).ToArray();
         }
 
         static uint IndexOf(string interfaceName)

@@ -5,11 +5,12 @@
 // addresses on 127.0.0.x with their ports, and the hubs pinged for the fastest server),
 // alert.json (the system alert), releases.json (the release feed, {"Releases":[...]}, each
 // release's UpgradeUrl relative to this server) and downloads/ (the releases' installers).
-// It also plays each VPN server for the stand-in openvpn: it listens on the server's TCP ports at
-// the server's address, reads "<user>\n<password>\n" (the service appends "|w<distribution>" to
-// the user name), checks them against its users and answers "OK" or "AUTH_FAILED". An accepted
-// connection is the tunnel: it stays open until the client closes it, and while it is open
-// connection/self answers from that server, as a request leaving through the tunnel would be seen.
+// It also plays each VPN server for the stand-ins of openvpn and rasapi32 (IKEv2): it listens on
+// the server's TCP ports (of every protocol) at the server's address, reads
+// "<user>\n<password>\n" (the service appends "|w<distribution>" to the user name), checks them
+// against its users and answers "OK" or "AUTH_FAILED". An accepted connection is the tunnel: it
+// stays open until the client closes it, and while it is open connection/self answers from that
+// server, as a request leaving through the tunnel would be seen.
 // Every request and tunnel is written to the standard output, one line each.
 //
 //   mono bin/api/api.exe [--port <HTTP port, 8480>] [--vpn-port <port of every server>] [--data <folder>]
@@ -54,8 +55,8 @@ namespace ApiStandIn
 
             foreach (JObject server in _servers["locations"])
             {
-                // The stand-in openvpn connects over TCP whatever the transport, so the UDP ports
-                // are served over TCP too.
+                // The stand-ins connect over TCP whatever the transport, so the UDP ports are
+                // served over TCP too.
                 var serverPorts = server.SelectTokens("protocol_config.*.ports.*[*]")
                     .SelectMany(range => Enumerable.Range((int)range[0], (int)range[1] - (int)range[0] + 1)).Distinct();
                 foreach (var port in serverPorts)

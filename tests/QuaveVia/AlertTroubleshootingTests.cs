@@ -14,6 +14,7 @@ using WelleRo.TeltaLix.Enums;
 using WelleRo.Utilities;
 using WelleRo.Utilities.Diagnostics.Tests;
 using Xunit;
+using Tests.WelleRo;
 using Status = WelleRo.Utilities.Diagnostics.Status;
 
 namespace Tests.QuaveVia
@@ -21,7 +22,8 @@ namespace Tests.QuaveVia
     /// <summary>
     /// The started service's system alert and automatic troubleshooting on the backend stand-in,
     /// through the pipe as the interface asks for them. Troubleshooting follows an IKEv2 attempt,
-    /// which fails here (no RAS), and tries OpenVPN, which connects through the stand-in openvpn.
+    /// which fails here (nothing answers on the IKEv2 port), and tries OpenVPN, which connects
+    /// through the stand-in openvpn.
     /// </summary>
     public class AlertTroubleshootingTests : IDisposable
     {
@@ -31,6 +33,7 @@ namespace Tests.QuaveVia
         public AlertTroubleshootingTests()
         {
             _service.Environment["API_BASE_ADDRESS"] = _backend.Address;
+            _service.Environment["DefaultPortIKEv2"] = LocalHttpServer.FreePort().ToString();
         }
 
         /// <summary>

@@ -38,7 +38,8 @@ namespace Tests.QuaveVia
                 editData(_data);
                 data = $" --data \"{_data}\"";
             }
-            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {LocalHttpServer.FreePort()}{data}")
+            VpnPort = LocalHttpServer.FreePort();
+            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {VpnPort}{data}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -57,6 +58,11 @@ namespace Tests.QuaveVia
         }
 
         public string Address { get; }
+
+        /// <summary>
+        /// The port of every VPN server, whatever the protocol.
+        /// </summary>
+        public int VpnPort { get; }
 
         /// <summary>
         /// Waits for an output line that holds the text (within the service's timeout).
