@@ -88,7 +88,9 @@ namespace CybeDex
 
         public override int Disconnect(bool intended)
         {
-            if (CurrentStatus == Status.Disconnected || CurrentStatus == Status.Disconnecting)
+            // A connect that failed left no tunnel service to stop (Add deletes the one it made),
+            // and reports its own Disconnected after its error.
+            if (CurrentStatus == Status.Disconnected || CurrentStatus == Status.Disconnecting || CurrentStatus == Status.Failed)
             {
                 Logger.Log(AlertLevels.Debug, $"Disconnect request ignored since we are in the {CurrentStatus} state");
                 DesyncDetected?.Invoke(this, null);

@@ -257,8 +257,8 @@ namespace CalroNor
                     return false;
                 }
 
-                // Besides reading the state, this sets the config file owner to Administrators,
-                // which needs administrative rights.
+                // Besides reading the state, this sets the config file owner to Administrators
+                // (on Windows), which needs administrative rights.
                 var serviceStatus = getServiceStatus(configFile);
 
                 Logger.Log(AlertLevels.Information, $"WireGuardService::CheckWireGuardServiceExistsAndRunning: {"serviceStatus"}:{serviceStatus}");
@@ -378,9 +378,13 @@ namespace CalroNor
         /// </summary>
         static WireGuardWin32.ServiceState getServiceStatus(string configFile)
         {
-            var fileSecurity = File.GetAccessControl(configFile);
-            fileSecurity.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
-            File.SetAccessControl(configFile, fileSecurity);
+            // File owners are Windows ACLs, which Mono does not implement on other systems.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                var fileSecurity = File.GetAccessControl(configFile);
+                fileSecurity.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+                File.SetAccessControl(configFile, fileSecurity);
+            }
 
             IntPtr serviceControlManager = WireGuardWin32.OpenSCManager(null, null, WireGuardWin32.ScmAccessRights.AllAccess);
 

@@ -5,12 +5,14 @@
 // addresses on 127.0.0.x with their ports, and the hubs pinged for the fastest server),
 // alert.json (the system alert), releases.json (the release feed, {"Releases":[...]}, each
 // release's UpgradeUrl relative to this server) and downloads/ (the releases' installers).
-// It also plays each VPN server for the stand-ins of openvpn and rasapi32 (IKEv2): it listens on
-// the server's TCP ports (of every protocol) at the server's address, reads
-// "<user>\n<password>\n" (the service appends "|w<distribution>" to the user name), checks them
-// against its users and answers "OK" or "AUTH_FAILED". An accepted connection is the tunnel: it
-// stays open until the client closes it, and while it is open connection/self answers from that
-// server, as a request leaving through the tunnel would be seen.
+// It also plays each VPN server for the stand-ins of openvpn, rasapi32 (IKEv2) and the WireGuard
+// tunnel library: it listens on the server's TCP ports (of every protocol) at the server's
+// address, reads "<user>\n<password>\n" (the service appends "|w<distribution>" to the user
+// name), checks them against its users and answers "OK" or "AUTH_FAILED"; from the tunnel library
+// it reads "wireguard <interface address> <peer public key>\n" and answers "OK" when a user's
+// WireGuard peer has that address and the key is the server's. An accepted connection is the
+// tunnel: it stays open until the client closes it, and while it is open connection/self answers
+// from that server, as a request leaving through the tunnel would be seen.
 // Every request and tunnel is written to the standard output, one line each.
 //
 //   mono bin/api/api.exe [--port <HTTP port, 8480>] [--vpn-port <port of every server>] [--data <folder>]
@@ -223,8 +225,23 @@ namespace ApiStandIn
                 var stream = client.GetStream();
                 var reader = new StreamReader(stream, Encoding.UTF8);
                 var writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-                var username = reader.ReadLine()?.Split('|')[0];
-                var accepted = FindUser(username, reader.ReadLine()) != null;
+                var first = reader.ReadLine();
+                string username;
+                bool accepted;
+                if (first != null && first.StartsWith("wireguard "))
+                {
+                    // The stand-in tunnel library: its interface's address, which a user's
+                    // WireGuard peer holds, and the public key of the server its peer names.
+                    var fields = first.Split(' ');
+                    var user = _users.FirstOrDefault(account => (string)account.SelectToken("wireguard.address") == fields[1]);
+                    username = (string)user?["username"] ?? fields[1];
+                    accepted = user != null && fields.Length > 2 && fields[2] == (string)server.SelectToken("protocol_config.WireGuard.public_key");
+                }
+                else
+                {
+                    username = first?.Split('|')[0];
+                    accepted = FindUser(username, reader.ReadLine()) != null;
+                }
                 writer.WriteLine(accepted ? "OK" : "AUTH_FAILED");
                 Output($"vpn {server["hostname"]} {username} {(accepted ? "connected" : "refused")}");
                 if (!accepted)

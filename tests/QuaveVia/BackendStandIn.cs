@@ -28,7 +28,7 @@ namespace Tests.QuaveVia
             if (editData != null)
             {
                 _data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-                var original = Path.Combine(Path.GetDirectoryName(Program), "data");
+                var original = Data;
                 foreach (var file in Directory.GetFiles(original, "*", SearchOption.AllDirectories))
                 {
                     var copy = _data + file.Substring(original.Length);
@@ -58,6 +58,11 @@ namespace Tests.QuaveVia
         }
 
         public string Address { get; }
+
+        /// <summary>
+        /// The stand-in's data folder (bin/api/data).
+        /// </summary>
+        public static string Data => Path.Combine(Path.GetDirectoryName(Program), "data");
 
         /// <summary>
         /// The port of every VPN server, whatever the protocol.
