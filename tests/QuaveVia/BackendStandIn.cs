@@ -28,7 +28,7 @@ namespace Tests.QuaveVia
             if (editData != null)
             {
                 _data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-                var original = Path.Combine(Path.GetDirectoryName(Program), "data");
+                var original = Data;
                 foreach (var file in Directory.GetFiles(original, "*", SearchOption.AllDirectories))
                 {
                     var copy = _data + file.Substring(original.Length);
@@ -38,7 +38,8 @@ namespace Tests.QuaveVia
                 editData(_data);
                 data = $" --data \"{_data}\"";
             }
-            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {LocalHttpServer.FreePort()}{data}")
+            VpnPort = LocalHttpServer.FreePort();
+            var start = new ProcessStartInfo("mono", $"\"{Program}\" --port {new Uri(Address).Port} --vpn-port {VpnPort}{data}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -57,6 +58,16 @@ namespace Tests.QuaveVia
         }
 
         public string Address { get; }
+
+        /// <summary>
+        /// The stand-in's data folder (bin/api/data).
+        /// </summary>
+        public static string Data => Path.Combine(Path.GetDirectoryName(Program), "data");
+
+        /// <summary>
+        /// The port of every VPN server, whatever the protocol.
+        /// </summary>
+        public int VpnPort { get; }
 
         /// <summary>
         /// Waits for an output line that holds the text (within the service's timeout).
