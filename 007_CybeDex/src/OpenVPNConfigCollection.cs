@@ -122,5 +122,24 @@ namespace CybeDex
 
       return defaultSettings;
     }
+
+    /// <summary>
+    /// Equal when both hold the same configuration for the same protocols, as the interface
+    /// checks the service's echo of a configuration it set.
+    /// </summary>
+    public override bool Equals(object obj)
+    {
+      return obj is OpenVpnPortsAndTransportProtocolConfigCollection other && Describe(this) == Describe(other);
+    }
+
+    public override int GetHashCode()
+    {
+      return Count;
+    }
+
+    private static string Describe(OpenVpnPortsAndTransportProtocolConfigCollection collection)
+    {
+      return Newtonsoft.Json.JsonConvert.SerializeObject(collection.OrderBy(entry => entry.Key));
+    }
   }
 }

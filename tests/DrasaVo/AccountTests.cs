@@ -4,6 +4,7 @@ using CybeDex;
 using DrasaVo.Core.Services;
 using DrasaVo.Enums;
 using DrasaVo.Messages;
+using DrasaVo.ViewModels.Onboarding;
 using IPC.Messages.Account;
 using Tests.QuaveVia;
 using Xunit;
@@ -45,6 +46,49 @@ namespace Tests.DrasaVo
             Assert.Equal(LoginResponseIpcMessage.LoginResult.Success, (await attempted).Data.Item2);
             Assert.Equal("alice", (await loggedIn).Data);
             Assert.True(account.IsLoggedIn);
+        }
+
+        [Fact]
+        public async Task Logout_signs_out_and_announces_it()
+        {
+            await _ui.Start();
+            var account = _ui.Resolve<IAccountService>();
+            await account.Login("alice", UiHost.Secure("correct horse"));
+            var loggedOut = UiHost.Next<LoggedOutMessage, string>();
+
+            Assert.True(await account.Logout());
+
+            Assert.Equal("alice", (await loggedOut).Data);
+            Assert.False(account.IsLoggedIn);
+        }
+
+        [Fact]
+        public async Task After_the_service_restarts_the_interface_reconnects_and_shows_the_account_still_signed_in()
+        {
+            await _ui.Start();
+            var account = _ui.Resolve<IAccountService>();
+            var signedIn = UiHost.Next<AccountInfoChangedMessage, AccountSettingsBag>(info => info?.CanonicalUserName == "alice");
+            await account.Login("alice", UiHost.Secure("correct horse"));
+            await signedIn;
+
+            _ui.Service.Stop();
+            var reconnected = UiHost.Next<IpcConnectedMessage, object>();
+            _ui.Service.Launch();
+            await reconnected;
+            var accountInfo = UiHost.Next<AccountInfoChangedMessage, AccountSettingsBag>(info => info?.CanonicalUserName == "alice");
+
+            await accountInfo;
+            Assert.Equal("alice", account.CurrentUser);
+        }
+
+        [Fact]
+        public async Task A_password_reset_asks_the_backend_to_mail_the_user()
+        {
+            await _ui.Start();
+
+            new ResetPasswordViewModel { AccountName = "alice" }.ResetPasswordCommand.Execute(null);
+
+            _backend.WaitForLine("password reset alice: mail sent");
         }
 
         [Fact]
