@@ -379,7 +379,13 @@ static void *dial(void *argument)
     void *(*thread_attach)(void *) = mono("mono_thread_attach");
     void *(*root_domain)(void) = mono("mono_get_root_domain");
     void (*thread_detach)(void *) = mono("mono_thread_detach");
+    void *(*enter_safe)(void **) = mono("mono_threads_enter_gc_safe_region");
+    void (*exit_safe)(void *, void **) = mono("mono_threads_exit_gc_safe_region");
     void *thread = thread_attach && root_domain ? thread_attach(root_domain()) : NULL;
+    /* Attached, the thread counts as running managed code: a collection waits for it to reach a
+     * safe point, which its blocking calls (connect, recv) never do, and the service hangs. So it
+     * runs as a P/Invoke's native code does; the runtime's calls and the callback switch back. */
+    void *stack, *safe = thread && enter_safe ? enter_safe(&stack) : NULL;
 
     report(c, OpenPort, 0);
     const char *setting = getenv("DefaultPortIKEv2");
@@ -437,6 +443,8 @@ done:
     pthread_mutex_unlock(&lock);
     if (last)
         free(c);
+    if (safe && exit_safe)
+        exit_safe(safe, &stack);
     if (thread && thread_detach)
         thread_detach(thread);
     return NULL;
