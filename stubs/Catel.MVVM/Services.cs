@@ -56,6 +56,15 @@ namespace Catel.Services
                 }
             }
 
+            return InvokeOn(dispatcher, func);
+        }
+
+        /// <summary>
+        /// Apart, because Mono's WindowsBase has no DispatcherOperation&lt;T&gt;: a method that
+        /// names it is not compiled there.
+        /// </summary>
+        private static Task<T> InvokeOn<T>(Dispatcher dispatcher, Func<T> func)
+        {
             return dispatcher.InvokeAsync(func).Task;
         }
 

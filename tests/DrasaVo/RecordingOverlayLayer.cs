@@ -1,60 +1,106 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
+using Catel.IoC;
 using DrasaVo.Core.Interfaces;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: TestFramework("Tests.DrasaVo.RecordingOverlayLayer+Framework", "Tests")]
 
 namespace Tests.DrasaVo
 {
     /// <summary>
-    /// The overlay layer (in the program a WPF control of the window) as a test double: it records
-    /// each Show and Clear of an overlay, hands the shown data context to the test, and closes an
-    /// overlay when the test says so.
+    /// The overlay layer (in the program a WPF control of the window) as a test double, registered
+    /// as IOverlayLayer until disposed: it records each Show and Clear of an overlay, hands the
+    /// shown data context to the test, and closes an overlay when the test says so.
+    /// IOverlayLayer's other two overloads name WPF's FrameworkElement, and Mono lays out no class
+    /// that implements them unless that type resolves, nor retries a reference it once failed to
+    /// load: <see cref="Framework"/> answers the look-up of PresentationFramework (absent here)
+    /// with an assembly made in this process that holds FrameworkElement alone, and the class that
+    /// adds IOverlayLayer to this one is made at run time, so that no class of the tests names it.
     /// </summary>
-    internal sealed class RecordingOverlayLayer : IOverlayLayer
+    public class RecordingOverlayLayer : IDisposable
     {
+        private const string PresentationFrameworkName = "PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35";
+        private static readonly Lazy<Assembly> PresentationFramework = new Lazy<Assembly>(() =>
+        {
+            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName(PresentationFrameworkName), AssemblyBuilderAccess.Run);
+            assembly.DefineDynamicModule("PresentationFramework").DefineType("System.Windows.FrameworkElement", TypeAttributes.Public).CreateType();
+            return assembly;
+        });
+        private static readonly Lazy<Type> Layer = new Lazy<Type>(() =>
+        {
+            var frameworkElement = PresentationFramework.Value.GetType("System.Windows.FrameworkElement");
+            var type = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("OverlayLayer"), AssemblyBuilderAccess.Run).DefineDynamicModule("OverlayLayer")
+                .DefineType("OverlayLayer", TypeAttributes.Public | TypeAttributes.Sealed, typeof(RecordingOverlayLayer), new[] { typeof(IOverlayLayer) });
+            foreach (var name in new[] { "Show", "Clear" })
+            {
+                var method = type.DefineMethod(name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.Final,
+                    typeof(Task<bool>), new[] { frameworkElement });
+                method.GetILGenerator().ThrowException(typeof(NotSupportedException));
+            }
+            type.DefineDefaultConstructor(MethodAttributes.Public);
+            return type.CreateType();
+        });
+
         private readonly ConcurrentDictionary<Overlays, TaskCompletionSource<object>> _shown = new ConcurrentDictionary<Overlays, TaskCompletionSource<object>>();
         private readonly ConcurrentDictionary<Overlays, TaskCompletionSource<bool>> _closed = new ConcurrentDictionary<Overlays, TaskCompletionSource<bool>>();
+
+        protected RecordingOverlayLayer()
+        {
+        }
 
         /// <summary>
         /// "Show X" and "Clear X", in the order called.
         /// </summary>
         public List<string> Calls { get; } = new List<string>();
 
-        public bool IsSomethingShown => false;
+        public virtual bool IsSomethingShown => false;
+
+        /// <summary>
+        /// A new layer, registered as the window registers its own.
+        /// </summary>
+        internal static RecordingOverlayLayer Register()
+        {
+            var layer = (RecordingOverlayLayer)Activator.CreateInstance(Layer.Value);
+            ServiceLocator.Default.RegisterInstance(typeof(IOverlayLayer), layer);
+            return layer;
+        }
 
         /// <summary>
         /// The data context of the first Show of <paramref name="overlay"/>.
         /// </summary>
-        public Task<object> Shown(Overlays overlay) => UiHost.Within(Source(_shown, overlay).Task, $"overlay {overlay}");
+        internal Task<object> Shown(Overlays overlay) => UiHost.Within(Source(_shown, overlay).Task, $"overlay {overlay}");
 
         /// <summary>
         /// Ends the waits for <paramref name="overlay"/> to close, as the user's answer does.
         /// </summary>
         public void Close(Overlays overlay) => Source(_closed, overlay).TrySetResult(true);
 
-        public Task Show(Overlays overlay, object DataContext = null)
+        public void Dispose() => ServiceLocator.Default.RemoveType<IOverlayLayer>();
+
+        public virtual Task Show(Overlays overlay, object DataContext = null)
         {
             Record($"Show {overlay}");
             Source(_shown, overlay).TrySetResult(DataContext);
             return Task.CompletedTask;
         }
 
-        public Task<bool> Clear(Overlays overlay)
+        public virtual Task<bool> Clear(Overlays overlay)
         {
             Record($"Clear {overlay}");
             return Task.FromResult(true);
         }
 
-        public Task Clear() => Task.CompletedTask;
+        public virtual Task Clear() => throw new NotSupportedException();
 
-        public Task WaitForClose(Overlays overlay, TimeSpan? timeout = null, CancellationToken token = default(CancellationToken)) => Source(_closed, overlay).Task;
-
-        public Task<bool> Clear(FrameworkElement overlayContent) => throw new NotSupportedException();
-
-        public Task<bool> Show(FrameworkElement overlayContent) => throw new NotSupportedException();
+        public virtual Task WaitForClose(Overlays overlay, TimeSpan? timeout = null, CancellationToken token = default(CancellationToken)) => Source(_closed, overlay).Task;
 
         private void Record(string call)
         {
@@ -66,5 +112,17 @@ namespace Tests.DrasaVo
 
         private static TaskCompletionSource<T> Source<T>(ConcurrentDictionary<Overlays, TaskCompletionSource<T>> sources, Overlays overlay) =>
             sources.GetOrAdd(overlay, _ => new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously));
+
+        /// <summary>
+        /// xunit's test framework, made before any test runs: from then on Mono's look-ups of
+        /// PresentationFramework are answered.
+        /// </summary>
+        public sealed class Framework : XunitTestFramework
+        {
+            public Framework(IMessageSink messageSink) : base(messageSink)
+            {
+                AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => args.Name == PresentationFrameworkName ? PresentationFramework.Value : null;
+            }
+        }
     }
 }

@@ -105,6 +105,7 @@ namespace Tests.DrasaVo
             _ipc.Connected += MessageWithoutData<IpcConnectedMessage>.Send;
             locator.RegisterInstance(_ipc);
             locator.RegisterNewInstance<IUiHelper, UiHelper>();
+            locator.RegisterNewInstance<IModalOverlayHelper, ModalOverlayHelper>();
             locator.RegisterNewInstance<IAvailability, Availability>();
             locator.RegisterNewInstance<ICrypto, Crypto>();
             locator.RegisterNewInstance<IUrls, Urls>();
