@@ -180,11 +180,11 @@ namespace DrasaVo.Core
                     return;
                 }
 
-                // Only Failed means the tests have not started yet. Any other status reaching this
+                // Only Needed means the tests have not started yet. Any other status reaching this
                 // point (Connected and Unexpected have already returned) means the service is
                 // already troubleshooting, so the prompt is skipped and the tests are not started
                 // again.
-                var alreadyRunning = initialStatus != Status.Failed;
+                var alreadyRunning = initialStatus != Status.Needed;
                 if (!alreadyRunning)
                 {
                     var result = await RunPrompt(overlayLayer);
