@@ -7,11 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Catel.IoC;
 using DrasaVo.Core.Interfaces;
-using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
-
-[assembly: TestFramework("Tests.DrasaVo.RecordingOverlayLayer+Framework", "Tests")]
 
 namespace Tests.DrasaVo
 {
@@ -19,24 +14,16 @@ namespace Tests.DrasaVo
     /// The overlay layer (in the program a WPF control of the window) as a test double, registered
     /// as IOverlayLayer until disposed: it records each Show and Clear of an overlay, hands the
     /// shown data context to the test, and closes an overlay when the test says so.
-    /// IOverlayLayer's other two overloads name WPF's FrameworkElement, and Mono lays out no class
-    /// that implements them unless that type resolves, nor retries a reference it once failed to
-    /// load: <see cref="Framework"/> answers the look-up of PresentationFramework (absent here)
-    /// with an assembly made in this process that holds FrameworkElement alone, and the class that
-    /// adds IOverlayLayer to this one is made at run time, so that no class of the tests names it.
+    /// IOverlayLayer's other two overloads name WPF's FrameworkElement, which
+    /// <see cref="WpfTypesFramework"/> makes; the class that adds IOverlayLayer to this one is made
+    /// at run time, so that no class of the tests names it (Mono would fail to lay it out if the
+    /// tests' discovery read it before that type could be loaded).
     /// </summary>
     public class RecordingOverlayLayer : IDisposable
     {
-        private const string PresentationFrameworkName = "PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35";
-        private static readonly Lazy<Assembly> PresentationFramework = new Lazy<Assembly>(() =>
-        {
-            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName(PresentationFrameworkName), AssemblyBuilderAccess.Run);
-            assembly.DefineDynamicModule("PresentationFramework").DefineType("System.Windows.FrameworkElement", TypeAttributes.Public).CreateType();
-            return assembly;
-        });
         private static readonly Lazy<Type> Layer = new Lazy<Type>(() =>
         {
-            var frameworkElement = PresentationFramework.Value.GetType("System.Windows.FrameworkElement");
+            var frameworkElement = WpfTypesFramework.PresentationFramework.Value.GetType("System.Windows.FrameworkElement");
             var type = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("OverlayLayer"), AssemblyBuilderAccess.Run).DefineDynamicModule("OverlayLayer")
                 .DefineType("OverlayLayer", TypeAttributes.Public | TypeAttributes.Sealed, typeof(RecordingOverlayLayer), new[] { typeof(IOverlayLayer) });
             foreach (var name in new[] { "Show", "Clear" })
@@ -112,17 +99,5 @@ namespace Tests.DrasaVo
 
         private static TaskCompletionSource<T> Source<T>(ConcurrentDictionary<Overlays, TaskCompletionSource<T>> sources, Overlays overlay) =>
             sources.GetOrAdd(overlay, _ => new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously));
-
-        /// <summary>
-        /// xunit's test framework, made before any test runs: from then on Mono's look-ups of
-        /// PresentationFramework are answered.
-        /// </summary>
-        public sealed class Framework : XunitTestFramework
-        {
-            public Framework(IMessageSink messageSink) : base(messageSink)
-            {
-                AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => args.Name == PresentationFrameworkName ? PresentationFramework.Value : null;
-            }
-        }
     }
 }

@@ -6,6 +6,9 @@ using CybeDex.Enums;
 using CybeDex.Structs;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Services;
+using DrasaVo.Enums;
+using IPC.Messages;
+using JaltaVan.Channels;
 using DrasaVo.ViewModels.AutomaticTroubleshooting;
 using Tests.QuaveVia;
 using Tests.WelleRo;
@@ -50,10 +53,10 @@ namespace Tests.DrasaVo
         public async Task A_failed_connect_prompts_and_the_troubleshooting_finds_the_protocol_that_connects_then_disconnects()
         {
             await _ui.Start();
-            await _ui.Resolve<IAccountService>().Login("alice", UiHost.Secure("correct horse"));
+            await TroubleshootingTests.SignIn(_ui, Protocol.IKEv2);
             var prompt = _overlays.Shown(Overlays.TroubleShootConnectionStart);
 
-            Assert.False(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, Protocol.IKEv2, new VpnServerInfo("Amsterdam 1")));
+            Assert.False(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, server: new VpnServerInfo("Amsterdam 1")));
             var success = _overlays.Shown(Overlays.TroubleShootConnectionSuccess);
             ((PromptViewModel)await prompt).ContinueCommand.Execute(null);
 
@@ -61,6 +64,26 @@ namespace Tests.DrasaVo
             _backend.WaitForLine("vpn nl1.vpn.example alice closed");
             Assert.Equal(new[] { "Show TroubleShootConnectionStart", "Show TroubleShootConnectionProgress", "Clear TroubleShootConnectionStart", "Show TroubleShootConnectionSuccess",
                 "Clear TroubleShootConnectionStart", "Clear TroubleShootConnectionProgress" }, _overlays.Calls.Where(call => call.Contains("TroubleShoot")));
+        }
+
+        /// <summary>
+        /// Signs in "alice" through the account service and selects the protocol (the one the
+        /// service connects with) as the interface's settings do, waiting for the service's echo.
+        /// </summary>
+        internal static async Task SignIn(UiHost ui, Protocol protocol)
+        {
+            Assert.Equal(LoginResult.Success, await ui.Resolve<IAccountService>().Login("alice", UiHost.Secure("correct horse")));
+            var communicator = ui.Resolve<ICommunicator>();
+            var echo = new TaskCompletionSource<bool>();
+            Action<SettingPublishIpcMessage<Protocol>> handler = message =>
+            {
+                if (message.Setting == "VpnProtocol" && message.Value == protocol)
+                    echo.TrySetResult(true);
+            };
+            communicator.Register(handler);
+            await communicator.Send(new SettingPublishIpcMessage<Protocol>("VpnProtocol", protocol), CancellationToken.None, ServiceHost.Timeout);
+            await UiHost.Within(echo.Task, "the VpnProtocol echo");
+            communicator.Unregister(handler);
         }
     }
 }
