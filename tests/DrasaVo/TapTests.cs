@@ -63,5 +63,17 @@ namespace Tests.DrasaVo
 
             Assert.Contains("device\tROOT\\NET\\0000\ttapvelnelor\tTrue\tTAP-VelneLor Adapter V9", File.ReadAllLines(_devices));
         }
+
+        [Fact]
+        public async Task A_failed_install_is_echoed_too_so_the_service_is_not_left_waiting()
+        {
+            File.Delete(Inf);
+            await _ui.Start();
+            await TroubleshootingTests.SignIn(_ui, Protocol.OpenVPN256);
+
+            Assert.True(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, server: new VpnServerInfo("Amsterdam 1")));
+
+            Assert.DoesNotContain(File.Exists(_devices) ? File.ReadAllLines(_devices) : new string[0], line => line.StartsWith("device"));
+        }
     }
 }

@@ -8,6 +8,7 @@ using CybeDex;
 using CybeDex.Enums;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Services;
+using DrasaVo.Localization;
 using DrasaVo.Messages;
 using DrasaVo.Messages.Data;
 using DrasaVo.Messages.Layers;
@@ -75,6 +76,21 @@ namespace Tests.DrasaVo
         }
 
         [Fact]
+        public async Task An_update_for_other_systems_only_warns_that_this_one_is_not_supported()
+        {
+            var warning = _overlays.Shown(Overlays.ConfirmationModal);
+
+            var updates = await Start(feed => feed.Replace("\"Win32NT\", \"Unix\"", "\"Win32NT\""), available: false);
+
+            var modal = (ConfirmationModalViewModel)await warning;
+            Assert.Equal(Resources.UnsupportedOSWarningHeader, modal.HeadingText);
+            Assert.False(updates.IsOSSupported);
+            Assert.False(updates.IsUpdateAvailable);
+            modal.Confirmed = true;
+            _overlays.Close(Overlays.ConfirmationModal);
+        }
+
+        [Fact]
         public async Task A_missing_TAP_adapter_offers_a_reinstall_which_runs_the_installer_of_the_running_version()
         {
             await Start();
@@ -89,9 +105,9 @@ namespace Tests.DrasaVo
 
         /// <summary>
         /// Starts the backend stand-in (its feed edited), the service and the interface, and waits
-        /// until the update that the service announces reaches the update service.
+        /// until the update that the service announces is available in the update service.
         /// </summary>
-        private async Task<IUpdateService> Start(Func<string, string> editFeed = null)
+        private async Task<IUpdateService> Start(Func<string, string> editFeed = null, bool available = true)
         {
             _backend = new BackendStandIn(data =>
             {
@@ -115,7 +131,7 @@ namespace Tests.DrasaVo
             var updates = _ui.Resolve<IUpdateService>();
             var announced = new TaskCompletionSource<bool>();
             updates.PropertyChanged += (sender, args) => announced.TrySetResult(true);
-            if (!updates.IsUpdateAvailable)
+            if (available && !updates.IsUpdateAvailable)
                 await UiHost.Within(announced.Task, "update");
             return updates;
         }
