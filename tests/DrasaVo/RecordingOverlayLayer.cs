@@ -38,6 +38,7 @@ namespace Tests.DrasaVo
 
         private readonly ConcurrentDictionary<Overlays, TaskCompletionSource<object>> _shown = new ConcurrentDictionary<Overlays, TaskCompletionSource<object>>();
         private readonly ConcurrentDictionary<Overlays, TaskCompletionSource<bool>> _closed = new ConcurrentDictionary<Overlays, TaskCompletionSource<bool>>();
+        private readonly ConcurrentDictionary<Overlays, TaskCompletionSource<bool>> _cleared = new ConcurrentDictionary<Overlays, TaskCompletionSource<bool>>();
 
         protected RecordingOverlayLayer()
         {
@@ -66,6 +67,11 @@ namespace Tests.DrasaVo
         internal Task<object> Shown(Overlays overlay) => UiHost.Within(Source(_shown, overlay).Task, $"overlay {overlay}");
 
         /// <summary>
+        /// Completes at the first Clear of <paramref name="overlay"/>.
+        /// </summary>
+        internal Task Cleared(Overlays overlay) => UiHost.Within(Source(_cleared, overlay).Task, $"clear of overlay {overlay}");
+
+        /// <summary>
         /// Ends the waits for <paramref name="overlay"/> to close, as the user's answer does.
         /// </summary>
         public void Close(Overlays overlay) => Source(_closed, overlay).TrySetResult(true);
@@ -82,6 +88,7 @@ namespace Tests.DrasaVo
         public virtual Task<bool> Clear(Overlays overlay)
         {
             Record($"Clear {overlay}");
+            Source(_cleared, overlay).TrySetResult(true);
             return Task.FromResult(true);
         }
 

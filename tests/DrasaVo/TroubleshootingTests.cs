@@ -66,6 +66,20 @@ namespace Tests.DrasaVo
                 "Clear TroubleShootConnectionStart", "Clear TroubleShootConnectionProgress" }, _overlays.Calls.Where(call => call.Contains("TroubleShoot")));
         }
 
+        [Fact]
+        public async Task A_declined_prompt_starts_no_troubleshooting()
+        {
+            await _ui.Start();
+            await SignIn(_ui, Protocol.IKEv2);
+            var prompt = _overlays.Shown(Overlays.TroubleShootConnectionStart);
+            Assert.False(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, server: new VpnServerInfo("Amsterdam 1")));
+
+            ((PromptViewModel)await prompt).CancelCommand.Execute(null);
+
+            await _overlays.Cleared(Overlays.TroubleShootConnectionProgress);
+            Assert.Equal(new[] { "Show TroubleShootConnectionStart", "Clear TroubleShootConnectionStart", "Clear TroubleShootConnectionProgress" }, _overlays.Calls.Where(call => call.Contains("TroubleShoot")));
+        }
+
         /// <summary>
         /// Signs in "alice" through the account service and selects the protocol (the one the
         /// service connects with) as the interface's settings do, waiting for the service's echo.
