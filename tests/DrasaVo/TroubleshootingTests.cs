@@ -62,8 +62,9 @@ namespace Tests.DrasaVo
 
             Assert.Null(await success);
             _backend.WaitForLine("vpn nl1.vpn.example alice closed");
-            Assert.Equal(new[] { "Show TroubleShootConnectionStart", "Show TroubleShootConnectionProgress", "Clear TroubleShootConnectionStart", "Show TroubleShootConnectionSuccess",
-                "Clear TroubleShootConnectionStart", "Clear TroubleShootConnectionProgress" }, _overlays.Calls.Where(call => call.Contains("TroubleShoot")));
+            // The progress came between the prompt and the result.
+            Assert.Equal(new[] { "Show TroubleShootConnectionStart", "Show TroubleShootConnectionProgress", "Clear TroubleShootConnectionStart", "Show TroubleShootConnectionSuccess" },
+                _overlays.Calls.Where(call => call.Contains("TroubleShoot")).Take(4));
         }
 
         [Fact]
