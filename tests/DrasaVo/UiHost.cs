@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -13,6 +14,7 @@ using DrasaVo.Core.Ipc;
 using DrasaVo.Core.Services;
 using DrasaVo.Messages;
 using DrasaVo.ViewModels.Layers;
+using DrasaVo.ViewModels.Onboarding;
 using Log;
 using ServiceManager.Interfaces;
 using Tests.QuaveVia;
@@ -35,12 +37,14 @@ namespace Tests.DrasaVo
         private IpcClientManager _ipc;
         private LanguageSynchronizer _languageSynchronizer;
         private ConnectionStatusToastHandler _toaster;
+        private readonly Dictionary<string, string> _earlierEnvironment = new Dictionary<string, string>();
 
         public UiHost(ServiceHost service)
         {
             Service = service;
             foreach (var variable in service.Environment)
             {
+                _earlierEnvironment[variable.Key] = Environment.GetEnvironmentVariable(variable.Key);
                 Environment.SetEnvironmentVariable(variable.Key, variable.Value);
             }
         }
@@ -115,6 +119,8 @@ namespace Tests.DrasaVo
             _languageSynchronizer = new LanguageSynchronizer();
             locator.RegisterNewInstance<IAppScanner, AppScanner>();
             locator.RegisterNewInstance<IServicesManager, ServicesManager>();
+            locator.RegisterNewInstance<ILoginViewModel, LoginViewModel>();
+            new ConnectionFailureModalHandler();
             _toaster = new ConnectionStatusToastHandler();
             new InstallTapIpcMessageHandler();
             // The window registers the secondary layer.
@@ -175,9 +181,9 @@ namespace Tests.DrasaVo
             _ipc?.StopIpc();
             _ipc?.Dispose();
             Service.Dispose();
-            foreach (var variable in Service.Environment)
+            foreach (var variable in _earlierEnvironment)
             {
-                Environment.SetEnvironmentVariable(variable.Key, null);
+                Environment.SetEnvironmentVariable(variable.Key, variable.Value);
             }
         }
     }

@@ -17,7 +17,6 @@ namespace Tests.DrasaVo
     /// </summary>
     public class WifiAndAlertTests : IDisposable
     {
-        private static readonly string Path0 = Environment.GetEnvironmentVariable("PATH");
         private readonly BackendStandIn _backend = new BackendStandIn();
         private readonly UiHost _ui;
 
@@ -29,17 +28,13 @@ namespace Tests.DrasaVo
             var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin"));
             service.Environment["API_BASE_ADDRESS"] = _backend.Address;
             service.Environment["WIFI_STANDIN_STATE"] = networks;
-            service.Environment["PATH"] = bin + ":" + Path0;
+            service.Environment["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
             _ui = new UiHost(service);
         }
 
-        /// <summary>
-        /// The harness clears the settings it set in this process, PATH too: it is put back.
-        /// </summary>
         public void Dispose()
         {
             _ui.Dispose();
-            Environment.SetEnvironmentVariable("PATH", Path0);
             _backend.Dispose();
         }
 
