@@ -406,7 +406,12 @@ namespace QuaveVia
 
                     // Check that connection error event or something else hasn't destroyed connection
                     _connectSyncResetEvent.Reset();
-                    _disconnectSyncResetEvent.Reset();
+                    // A failed attempt leaves the disconnect signal set: a disconnect that cancelled
+                    // the attempt may still be waiting for it.
+                    if (succeeded)
+                    {
+                        _disconnectSyncResetEvent.Reset();
+                    }
 
                     Logger.Log(AlertLevels.Debug,
                         $"{nameof(FenlatecConnectionManager)}::Connect(): veryfying connection state... Connection {CurrentConnection?.ConnectionId}");
