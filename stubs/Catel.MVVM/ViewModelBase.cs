@@ -2,6 +2,7 @@
 // copies the properties mapped to a [Model] property from that model.
 
 using System;
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -12,6 +13,13 @@ namespace Catel.MVVM
 {
     public abstract class ViewModelBase : ModelBase
     {
+        private const BindingFlags InstanceProperties = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// <summary>
+        /// The [Model] properties of each view model type.
+        /// </summary>
+        private static readonly ConcurrentDictionary<Type, PropertyInfo[]> ModelPropertiesByType = new ConcurrentDictionary<Type, PropertyInfo[]>();
+
         private static int _lastUniqueIdentifier;
 
         protected ViewModelBase()
@@ -24,14 +32,17 @@ namespace Catel.MVVM
         /// </summary>
         public int UniqueIdentifier { get; }
 
+        private PropertyInfo[] ModelProperties => ModelPropertiesByType.GetOrAdd(GetType(),
+            type => type.GetProperties(InstanceProperties).Where(p => p.GetCustomAttribute<ModelAttribute>() != null).ToArray());
+
         /// <summary>
         /// Setting a [Model] property moves the change tracking to the new model and copies its
         /// mapped properties at once.
         /// </summary>
         protected override void SetValue(PropertyData property, object value)
         {
-            var modelProperty = GetType().GetProperty(property.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (modelProperty?.GetCustomAttribute<ModelAttribute>() == null)
+            var modelProperty = ModelProperties.FirstOrDefault(p => p.Name == property.Name);
+            if (modelProperty == null)
             {
                 base.SetValue(property, value);
                 return;
@@ -53,8 +64,7 @@ namespace Catel.MVVM
 
         private void OnModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            var modelName = GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .FirstOrDefault(p => p.GetCustomAttribute<ModelAttribute>() != null && ReferenceEquals(p.GetValue(this), sender))?.Name;
+            var modelName = ModelProperties.FirstOrDefault(p => ReferenceEquals(p.GetValue(this), sender))?.Name;
             if (modelName != null)
             {
                 CopyFromModel(sender, modelName, e.PropertyName);
@@ -72,7 +82,7 @@ namespace Catel.MVVM
                 return;
             }
 
-            foreach (var viewModelProperty in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            foreach (var viewModelProperty in GetType().GetProperties(InstanceProperties))
             {
                 var mapping = viewModelProperty.GetCustomAttribute<ViewModelToModelAttribute>();
                 var mappedName = mapping?.Property ?? viewModelProperty.Name;
