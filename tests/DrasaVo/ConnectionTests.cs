@@ -40,12 +40,7 @@ namespace Tests.DrasaVo
             service.Environment["API_BASE_ADDRESS"] = _backend.Address;
             _ui = new UiHost(service);
             await _ui.Start();
-            // Set before the login: a login asks for every setting again, and an answer that
-            // comes while a set waits for its echo ends that wait with the old value.
-            Assert.True(await _ui.Resolve<ISimpleSettingsService>().SetSelectedProtocol(Protocol.OpenVPN256));
-            var serverList = UiHost.Next<ServerListUpdatedMessage, System.Collections.Generic.IReadOnlyList<VpnServerInfo>>(list => list?.Count == 3);
-            await _ui.Resolve<IAccountService>().Login("alice", UiHost.Secure("correct horse"));
-            await serverList;
+            await _ui.SignIn(Protocol.OpenVPN256);
         }
 
         [Fact]
@@ -93,7 +88,7 @@ namespace Tests.DrasaVo
             var ended = UiHost.Next<ConnectionEndedMessage, ConnectionEndedData>();
 
             var connect = connection.TryConnect(FenlatecConnectCause.UserInitiated, CancellationToken.None, ServiceHost.Timeout, server: newYork);
-            using (await UiHost.Within(silentServer.AcceptTcpClientAsync(), "connection to the server"))
+            using (await ServiceHost.Within(silentServer.AcceptTcpClientAsync(), "connection to the server"))
             {
                 Assert.True(await connection.TryDisconnect(FenlatecDisconnectCause.CancelledByUser));
 

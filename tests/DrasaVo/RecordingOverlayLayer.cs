@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Catel.IoC;
 using DrasaVo.Core.Interfaces;
+using Tests.QuaveVia;
 
 namespace Tests.DrasaVo
 {
@@ -64,12 +65,12 @@ namespace Tests.DrasaVo
         /// <summary>
         /// The data context of the first Show of <paramref name="overlay"/>.
         /// </summary>
-        internal Task<object> Shown(Overlays overlay) => UiHost.Within(Source(_shown, overlay).Task, $"overlay {overlay}");
+        internal Task<object> Shown(Overlays overlay) => ServiceHost.Within(Source(_shown, overlay).Task, $"overlay {overlay}");
 
         /// <summary>
         /// Completes at the first Clear of <paramref name="overlay"/>.
         /// </summary>
-        internal Task Cleared(Overlays overlay) => UiHost.Within(Source(_cleared, overlay).Task, $"clear of overlay {overlay}");
+        internal Task Cleared(Overlays overlay) => ServiceHost.Within(Source(_cleared, overlay).Task, $"clear of overlay {overlay}");
 
         /// <summary>
         /// Ends the waits for <paramref name="overlay"/> to close, as the user's answer does.

@@ -37,9 +37,7 @@ namespace Tests.DrasaVo
         private async Task<IServersService> SignIn()
         {
             await _ui.Start();
-            var serverList = UiHost.Next<ServerListUpdatedMessage, IReadOnlyList<VpnServerInfo>>(list => list?.Count == 3);
-            await _ui.Resolve<IAccountService>().Login("alice", UiHost.Secure("correct horse"));
-            await serverList;
+            await _ui.SignIn();
             return _ui.Resolve<IServersService>();
         }
 

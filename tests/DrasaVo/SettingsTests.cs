@@ -104,7 +104,7 @@ namespace Tests.DrasaVo
 
                 await communicator.Send(new SettingRequestIpcMessage<CultureInfo>("UiLanguage"), CancellationToken.None, ServiceHost.Timeout);
 
-                Assert.Equal("de-DE", (await UiHost.Within(language.Task, "the service's UI language")).Name);
+                Assert.Equal("de-DE", (await ServiceHost.Within(language.Task, "the service's UI language")).Name);
             }
             finally
             {

@@ -57,7 +57,7 @@ namespace Tests.DrasaVo
         public async Task The_interface_installs_the_adapter_the_service_asks_for_and_echoes_so_the_connect_goes_on()
         {
             await _ui.Start();
-            await TroubleshootingTests.SignIn(_ui, Protocol.OpenVPN256);
+            await _ui.SignIn(Protocol.OpenVPN256);
 
             Assert.True(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, server: new VpnServerInfo("Amsterdam 1")));
 
@@ -69,7 +69,7 @@ namespace Tests.DrasaVo
         {
             File.Delete(Inf);
             await _ui.Start();
-            await TroubleshootingTests.SignIn(_ui, Protocol.OpenVPN256);
+            await _ui.SignIn(Protocol.OpenVPN256);
 
             Assert.True(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, server: new VpnServerInfo("Amsterdam 1")));
 

@@ -6,9 +6,6 @@ using CybeDex.Enums;
 using CybeDex.Structs;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Services;
-using DrasaVo.Enums;
-using IPC.Messages;
-using JaltaVan.Channels;
 using DrasaVo.ViewModels.AutomaticTroubleshooting;
 using Tests.QuaveVia;
 using Tests.WelleRo;
@@ -53,7 +50,7 @@ namespace Tests.DrasaVo
         public async Task A_failed_connect_prompts_and_the_troubleshooting_finds_the_protocol_that_connects_then_disconnects()
         {
             await _ui.Start();
-            await TroubleshootingTests.SignIn(_ui, Protocol.IKEv2);
+            await _ui.SignIn(Protocol.IKEv2);
             var prompt = _overlays.Shown(Overlays.TroubleShootConnectionStart);
 
             Assert.False(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, server: new VpnServerInfo("Amsterdam 1")));
@@ -71,7 +68,7 @@ namespace Tests.DrasaVo
         public async Task A_declined_prompt_starts_no_troubleshooting()
         {
             await _ui.Start();
-            await SignIn(_ui, Protocol.IKEv2);
+            await _ui.SignIn(Protocol.IKEv2);
             var prompt = _overlays.Shown(Overlays.TroubleShootConnectionStart);
             Assert.False(await _ui.Resolve<IConnectionService>().TryConnect(FenlatecConnectCause.ServerSelector, CancellationToken.None, ServiceHost.Timeout, server: new VpnServerInfo("Amsterdam 1")));
 
@@ -79,26 +76,6 @@ namespace Tests.DrasaVo
 
             await _overlays.Cleared(Overlays.TroubleShootConnectionProgress);
             Assert.Equal(new[] { "Show TroubleShootConnectionStart", "Clear TroubleShootConnectionStart", "Clear TroubleShootConnectionProgress" }, _overlays.Calls.Where(call => call.Contains("TroubleShoot")));
-        }
-
-        /// <summary>
-        /// Signs in "alice" through the account service and selects the protocol (the one the
-        /// service connects with) as the interface's settings do, waiting for the service's echo.
-        /// </summary>
-        internal static async Task SignIn(UiHost ui, Protocol protocol)
-        {
-            Assert.Equal(LoginResult.Success, await ui.Resolve<IAccountService>().Login("alice", UiHost.Secure("correct horse")));
-            var communicator = ui.Resolve<ICommunicator>();
-            var echo = new TaskCompletionSource<bool>();
-            Action<SettingPublishIpcMessage<Protocol>> handler = message =>
-            {
-                if (message.Setting == "VpnProtocol" && message.Value == protocol)
-                    echo.TrySetResult(true);
-            };
-            communicator.Register(handler);
-            await communicator.Send(new SettingPublishIpcMessage<Protocol>("VpnProtocol", protocol), CancellationToken.None, ServiceHost.Timeout);
-            await UiHost.Within(echo.Task, "the VpnProtocol echo");
-            communicator.Unregister(handler);
         }
     }
 }

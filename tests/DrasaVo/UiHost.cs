@@ -4,17 +4,23 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Security;
+using System.Threading;
 using System.Threading.Tasks;
 using Catel.IoC;
 using Catel.Messaging;
 using CybeDex.ConnectionPerApp;
+using CybeDex.Enums;
+using CybeDex.Structs;
 using DrasaVo.Core;
 using DrasaVo.Core.Interfaces;
 using DrasaVo.Core.Ipc;
 using DrasaVo.Core.Services;
+using DrasaVo.Enums;
 using DrasaVo.Messages;
 using DrasaVo.ViewModels.Layers;
 using DrasaVo.ViewModels.Onboarding;
+using IPC.Messages;
+using JaltaVan.Channels;
 using Log;
 using ServiceManager.Interfaces;
 using Tests.QuaveVia;
@@ -23,6 +29,7 @@ using WelleRo.TeltaLix;
 using WelleRo.TeltaLix.WebAPIs;
 using WelleRo.Utilities;
 using WelleRo.WindowsUtils;
+using Xunit;
 
 namespace Tests.DrasaVo
 {
@@ -127,12 +134,40 @@ namespace Tests.DrasaVo
             locator.RegisterInstance<ISecondaryLayer>(new SecondaryLayerViewModel());
 
             new ServiceRepairManager(_ipc, Path.Combine(Service.Folder, "DrasaVo.log"));
-            await Within(_ipc.StartIpc(), "the pipe");
-            await Within(_ipc.ConnectedWaitEvent.WaitOneAsync(ServiceHost.Timeout), "the pipe");
-            await Within(locator.ResolveType<IServicesManager>().Initialize(), "the services' first state");
+            await ServiceHost.Within(_ipc.StartIpc(), "the pipe");
+            await ServiceHost.Within(_ipc.ConnectedWaitEvent.WaitOneAsync(ServiceHost.Timeout), "the pipe");
+            await ServiceHost.Within(locator.ResolveType<IServicesManager>().Initialize(), "the services' first state");
         }
 
         public T Resolve<T>() => ServiceLocator.Default.ResolveType<T>();
+
+        /// <summary>
+        /// Signs in the backend stand-in's "alice" through the account service, waits for her
+        /// servers, and selects <paramref name="protocol"/> (the one the service connects with) as
+        /// the interface's settings do, waiting for the service's echo.
+        /// </summary>
+        public async Task SignIn(Protocol? protocol = null)
+        {
+            var serverList = Next<ServerListUpdatedMessage, IReadOnlyList<VpnServerInfo>>(list => list?.Count == 3);
+            Assert.Equal(LoginResult.Success, await Resolve<IAccountService>().Login("alice", Secure("correct horse")));
+            await serverList;
+            if (protocol == null)
+            {
+                return;
+            }
+
+            var communicator = Resolve<ICommunicator>();
+            var echo = new TaskCompletionSource<bool>();
+            Action<SettingPublishIpcMessage<Protocol>> handler = message =>
+            {
+                if (message.Setting == "VpnProtocol" && message.Value == protocol)
+                    echo.TrySetResult(true);
+            };
+            communicator.Register(handler);
+            await communicator.Send(new SettingPublishIpcMessage<Protocol>("VpnProtocol", protocol.Value), CancellationToken.None, ServiceHost.Timeout);
+            await ServiceHost.Within(echo.Task, "the VpnProtocol echo");
+            communicator.Unregister(handler);
+        }
 
         /// <summary>
         /// Completes with the first UI message of <typeparamref name="TMessage"/> that
@@ -153,7 +188,7 @@ namespace Tests.DrasaVo
                 }
             };
             MessageBase<TMessage, TData>.Register(received, handler, tag);
-            return Within(received.Task, typeof(TMessage).Name);
+            return ServiceHost.Within(received.Task, typeof(TMessage).Name);
         }
 
         public static SecureString Secure(string text)
@@ -162,17 +197,6 @@ namespace Tests.DrasaVo
             text.ToList().ForEach(secure.AppendChar);
             return secure;
         }
-
-        public static async Task<T> Within<T>(Task<T> task, string what)
-        {
-            if (await Task.WhenAny(task, Task.Delay(ServiceHost.Timeout)) != task)
-            {
-                throw new TimeoutException($"No {what} in {ServiceHost.Timeout}.");
-            }
-            return await task;
-        }
-
-        public static Task Within(Task task, string what) => Within(task.ContinueWith(t => { t.Wait(); return true; }), what);
 
         public void Dispose()
         {

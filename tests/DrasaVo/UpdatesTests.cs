@@ -71,7 +71,7 @@ namespace Tests.DrasaVo
             var connection = _ui.Resolve<IConnectionService>();
 
             // The service would not answer a connect: the interface's own check refuses it.
-            Assert.False(await UiHost.Within(connection.TryConnect(FenlatecConnectCause.ServerSelector), "the refusal"));
+            Assert.False(await ServiceHost.Within(connection.TryConnect(FenlatecConnectCause.ServerSelector), "the refusal"));
             Assert.Equal(ConnectionStatus.Disconnected, connection.ConnectionState.Status);
         }
 
@@ -132,7 +132,7 @@ namespace Tests.DrasaVo
             var announced = new TaskCompletionSource<bool>();
             updates.PropertyChanged += (sender, args) => announced.TrySetResult(true);
             if (available && !updates.IsUpdateAvailable)
-                await UiHost.Within(announced.Task, "update");
+                await ServiceHost.Within(announced.Task, "update");
             return updates;
         }
 

@@ -134,14 +134,19 @@ namespace Tests.QuaveVia
             return Within(received.Task, typeof(T).Name);
         }
 
-        private static async Task<T> Within<T>(Task<T> task, string what)
+        /// <summary>
+        /// The task's result, or a TimeoutException naming <paramref name="what"/> after <see cref="Timeout"/>.
+        /// </summary>
+        internal static async Task<T> Within<T>(Task<T> task, string what)
         {
             if (await Task.WhenAny(task, Task.Delay(Timeout)) != task)
             {
-                throw new TimeoutException($"No {what} from the service in {Timeout}.");
+                throw new TimeoutException($"No {what} in {Timeout}.");
             }
             return await task;
         }
+
+        internal static Task Within(Task task, string what) => Within(task.ContinueWith(t => { t.Wait(); return true; }), what);
 
         /// <summary>
         /// Stops the service as the service control manager does (TERM: OnStop) and waits for it.
