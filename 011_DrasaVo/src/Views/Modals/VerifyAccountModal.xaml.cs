@@ -1,3 +1,4 @@
+using System.Windows;
 using DrasaVo.Controls.Messages;
 
 namespace DrasaVo.Views.Modals
@@ -13,6 +14,11 @@ namespace DrasaVo.Views.Modals
         public VerifyAccountModal()
         {
             InitializeComponent();
+        }
+
+        private void HandleClosePressed(object sender, RoutedEventArgs e)
+        {
+            Close();
         }
     }
 }
