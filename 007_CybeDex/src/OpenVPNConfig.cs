@@ -51,6 +51,13 @@ namespace CybeDex
       this.saveDelegate = value;
     }
 
+    /// <summary>
+    /// Declared before the ports, so it is written and read before them: each port's setter
+    /// checks the port against it.
+    /// </summary>
+    [DataMember]
+    public PortMultiRange AllowedPorts { get; set; }
+
     [DataMember]
     public int SelectedPort
     {
@@ -219,9 +226,6 @@ namespace CybeDex
         this.OnPropertyChanged("AutomaticPortWorked");
       }
     }
-
-    [DataMember]
-    public PortMultiRange AllowedPorts { get; set; }
 
     /// <summary>
     /// Not serialized, so a deserialized config starts with an empty history created on first

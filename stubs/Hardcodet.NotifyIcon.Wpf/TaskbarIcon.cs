@@ -4,9 +4,15 @@
 namespace Hardcodet.Wpf.TaskbarNotification
 {
     /// <summary>
-    /// The icon in the notification area, with its context menu and data context.
+    /// The icon in the notification area, with its context menu and data context. Like Hardcodet's
+    /// control, it makes its icon when it is made, also where it is only a resource that is never
+    /// loaded (the fork waits for Loaded); the window is left as it is (no efficiency mode).
     /// </summary>
     public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
     {
+        public TaskbarIcon()
+        {
+            ForceCreate(false);
+        }
     }
 }

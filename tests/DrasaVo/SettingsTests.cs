@@ -49,6 +49,10 @@ namespace Tests.DrasaVo
         {
             await _ui.Start();
             var settings = _ui.Resolve<ISimpleSettingsService>();
+            // The ports come as the service has them, each one of the allowed ports (read first).
+            var ports = settings.OpenVpnConfiguration[Protocol.OpenVPN256];
+            Assert.True(ports.AllowedPorts.Contains(ports.SelectedAutomaticPort) && ports.AllowedPorts.Contains(ports.SelectedManualPort),
+                $"ports {ports.SelectedAutomaticPort} and {ports.SelectedManualPort}");
             var openVpn = SerializableObjectCopier.Copy(settings.OpenVpnConfiguration);
             openVpn[Protocol.OpenVPN256].AutomaticPortSelection = false;
 

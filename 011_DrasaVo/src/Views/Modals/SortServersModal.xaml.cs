@@ -1,5 +1,6 @@
 using System.Windows;
 using DrasaVo.Controls.Messages;
+using DrasaVo.ViewModels.Servers;
 
 namespace DrasaVo.Views.Modals
 {
@@ -30,6 +31,7 @@ namespace DrasaVo.Views.Modals
         private void HandleCancelPressed(object sender, RoutedEventArgs e)
         {
             Canceled = true;
+            (DataContext as SortServersModalViewModel).Canceled = Canceled;
             Close();
         }
     }
