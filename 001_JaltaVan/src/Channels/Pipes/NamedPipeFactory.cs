@@ -121,6 +121,8 @@ namespace JaltaVan.Channels.Pipes
                         {
                             if (t != null && t.Status == TaskStatus.RanToCompletion)
                                 tcs.TrySetResult(null);
+                            else if (t != null && t.IsFaulted)
+                                tcs.TrySetException(t.Exception.InnerExceptions);
                         });
 
                 await tcs.Task.ConfigureAwait(false);
