@@ -64,7 +64,7 @@ namespace JaltaVan.Channels.Pipes
                 var pData = (IntPtr)wintrustDataPtr;
                 
                 Marshal.StructureToPtr(guidAction, pGuid, true);
-                Marshal.StructureToPtr(data, pData, true);
+                Marshal.StructureToPtr(data, pData, false);
 
                 result = WinVerifyTrust(IntPtr.Zero, pGuid, pData);
             }
@@ -136,11 +136,11 @@ namespace JaltaVan.Channels.Pipes
         public WinTrustUnionChoice fdwRevocationChecks;
         public uint dwUnionChoice;
         public WINTRUST_FILE_INFO pFile;
-        public WinTrustProviderFlags dwProvFlags;
         public uint dwStateAction;
         public IntPtr hWVTStateData;
         [MarshalAs(UnmanagedType.LPWStr)]
         public string pwszURLReference;
+        public WinTrustProviderFlags dwProvFlags;
         public uint dwUIContext;
 
         public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
@@ -149,7 +149,7 @@ namespace JaltaVan.Channels.Pipes
             pPolicyCallbackData = IntPtr.Zero;
             pSIPClientData = IntPtr.Zero;
             dwUIChoice = WinTrustUIChoice.WTD_UI_NONE;
-            fdwRevocationChecks = WinTrustUnionChoice.WTD_REVOCATION_CHECK_END_CERT;
+            fdwRevocationChecks = WinTrustUnionChoice.WTD_USE_ANY;
             dwUnionChoice = (uint)WinTrustMethod.WTD_CHOICE_FILE;
             pFile = fileInfo;
             dwProvFlags = WinTrustProviderFlags.WTD_CACHE_ONLY_URL_RETRIEVAL;
