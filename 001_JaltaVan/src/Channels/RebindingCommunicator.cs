@@ -137,7 +137,10 @@ namespace JaltaVan.Channels
                     if (toSetup != null)
                     {
                         // Connected to something new
-                        _wrappedCommunicator = SetupCommunicator(toSetup);
+                        lock (_registrations)
+                        {
+                            _wrappedCommunicator = SetupCommunicator(toSetup);
+                        }
                         // Stored registrations are replayed in SetupCommunicator before Start, so
                         // no message arrives without its handlers.
                         _wrappedCommunicator.Start();
