@@ -1137,6 +1137,11 @@ namespace LanneDex
 
         unsafe private void Cleanup()
         {
+            if (IsDisposed)
+            {
+                return;
+            }
+
             bool b = this._bEnginedInstalled;
 
             // Filters and the engine are torn down only when an engine was installed; otherwise
@@ -1171,6 +1176,8 @@ namespace LanneDex
                 Module1.DestroyManager(pManager);
                 Module1.delete((void*)pManager, 196u);
             }
+
+            _pCWFPManager = null;
 
             // Set only at the end of Cleanup, after the native manager is freed.
             IsDisposed = true;
