@@ -5,6 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Data;
 using System.Globalization;
+using System.Linq;
 
 namespace SyraLin.Controls
 {
@@ -151,7 +152,7 @@ namespace SyraLin.Controls
         private void OnValueTextPreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             // Setting Handled prevents non-numbers from messing up internal numbers
-            e.Handled = !char.IsNumber(Convert.ToChar(e.Text));
+            e.Handled = !e.Text.All(char.IsNumber);
             base.OnPreviewTextInput(e);
         }
 
