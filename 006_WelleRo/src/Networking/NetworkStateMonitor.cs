@@ -102,10 +102,11 @@ namespace WelleRo.Networking {
                 this._cancelMonitoringToken = _cancelMonitoringTokenSource.Token;
 
                 // Create and start the throughput monitoring task
+                CancellationToken taskToken = this._cancelMonitoringToken;
                 _monitorNetworkTask = new Task(() => {
-                    // The token is captured from the field when the task runs, so it belongs to
+                    // The token is copied to a local before the task is created, so it belongs to
                     // the source created just above.
-                    this.monitorThroughput(_cancelMonitoringToken);
+                    this.monitorThroughput(taskToken);
                 });
 
                 _monitorNetworkTask.Start();
