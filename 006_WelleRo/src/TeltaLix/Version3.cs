@@ -50,9 +50,9 @@ namespace WelleRo.TeltaLix
 
             _Major = ParseComponent(_Components[0], nameof(Major));
             _Minor = ParseComponent(_Components[1], nameof(Minor));
-            // Two-part text gets Patch 0, not -1, so "1.2" prints back as "1.2.0" and compares
-            // unequal to new Version3(1, 2).
-            _Patch = (_Components.Length > 2) ? ParseComponent(_Components[2], nameof(Patch)) : 0;
+            // Two-part text gets Patch -1, so "1.2" prints back as "1.2" and compares
+            // equal to new Version3(1, 2).
+            _Patch = (_Components.Length > 2) ? ParseComponent(_Components[2], nameof(Patch)) : -1;
         }
 
         private static int ParseComponent(string component, string name)
