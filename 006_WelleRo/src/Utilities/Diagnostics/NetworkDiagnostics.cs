@@ -127,13 +127,17 @@ namespace WelleRo.Utilities.Diagnostics
 
                     try
                     {
-                        await TryWait(process, cancellationToken).ConfigureAwait(false);
+                        var outputReadTask = process.StandardOutput.ReadToEndAsync();
+                        var standardErrorReadTask = process.StandardError.ReadToEndAsync();
+                        if (!await TryWait(process, cancellationToken).ConfigureAwait(false))
+                        {
+                            TryKill(process);
+                        }
 
-                        // Standard output is read fully before standard error, so a large amount
-                        // of standard error output can stall the child until standard output
-                        // closes.
-                        var outputReadToEnd = process.StandardOutput.ReadToEnd();
-                        var standardErrorReadToEnd = process.StandardError.ReadToEnd();
+                        // Standard output and standard error are drained concurrently while the
+                        // child runs, so neither pipe can fill up and stall it.
+                        var outputReadToEnd = await outputReadTask.ConfigureAwait(false);
+                        var standardErrorReadToEnd = await standardErrorReadTask.ConfigureAwait(false);
                         Capture(outputReadToEnd, outputBuilder);
                         Capture(standardErrorReadToEnd, outputBuilder);
 
@@ -165,7 +169,12 @@ namespace WelleRo.Utilities.Diagnostics
                 if (cancellationToken != null)
                 {
                     // ReSharper disable once PossibleInvalidOperationException
-                    await Task.Run(process.WaitForExit, cancellationToken.Value).ConfigureAwait(false);
+                    var waitTask = Task.Run(process.WaitForExit);
+                    if (await Task.WhenAny(waitTask, Task.Delay(Timeout.Infinite, cancellationToken.Value))
+                            .ConfigureAwait(false) != waitTask)
+                    {
+                        return false;
+                    }
                 }
                 else
                 {
