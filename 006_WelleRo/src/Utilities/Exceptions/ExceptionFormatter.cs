@@ -333,18 +333,18 @@ namespace WelleRo.Utilities.Exceptions
                 {
                     if (key != null)
                     {
-                        // Each entry is written to builder, not to dataBuilder, so the pairs
-                        // appear as top-level properties. The Data property that follows holds
-                        // only "{}".
-                        this.AddProperty(key.ToString(), data[key]?.ToString(), builder, markName: true);
+                        // Each entry is written to dataBuilder, so the pairs appear inside the
+                        // Data property that follows.
+                        this.AddProperty(key.ToString(), data[key]?.ToString(), dataBuilder, markName: true);
                     }
                 }
 
+                this.TrimTrailingDelimeter(dataBuilder);
                 dataBuilder.Append(ClosingCharacter);
 
                 string dataText = dataBuilder.ToString();
-                // markValue is false, and AddProperty then writes null instead of the text.
-                this.AddProperty(nameof(Exception.Data), dataText, builder, markValue: false);
+                // The text is already formatted, so it is written as it stands.
+                builder.Append(nameof(Exception.Data)).Append(PropertyNameSeparator).Append(dataText).Append(Delimiter);
             }
 
             // ErrorCode
