@@ -11,7 +11,10 @@ namespace Windows.Management.Deployment
 {
     public class PackageManager
     {
-        public IEnumerable<Package> FindPackages()
+        /// <summary>
+        /// The folder holds the packages of every user, so the user's id chooses nothing here.
+        /// </summary>
+        public IEnumerable<Package> FindPackagesForUser(string userSecurityId)
         {
             var appsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps");
             if (!Directory.Exists(appsFolder))
@@ -25,12 +28,9 @@ namespace Windows.Management.Deployment
                 .ToList();
         }
 
-        /// <summary>
-        /// The folder holds the packages of every user, so the user's id chooses nothing here.
-        /// </summary>
         public IEnumerable<Package> FindPackagesForUserWithPackageTypes(string userSecurityId, PackageTypes packageTypes)
         {
-            return FindPackages().Where(package => (packageTypes & PackageTypes.Main) != 0 && !package.IsFramework && !package.IsResourcePackage && !package.IsBundle);
+            return FindPackagesForUser(userSecurityId).Where(package => (packageTypes & PackageTypes.Main) != 0 && !package.IsFramework && !package.IsResourcePackage && !package.IsBundle);
         }
     }
 

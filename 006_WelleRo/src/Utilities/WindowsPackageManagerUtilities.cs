@@ -19,9 +19,9 @@ namespace WelleRo.Utilities
             if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(6, 2, 9200, 0))
             {
                 PackageManager packageManager = new PackageManager();
-                // FindPackages with no arguments lists packages for all users, which may need
-                // elevated rights.
-                foreach (Package windowsPackage in packageManager.FindPackages())
+                // FindPackagesForUser with an empty user id lists packages for the current user,
+                // which needs no elevated rights.
+                foreach (Package windowsPackage in packageManager.FindPackagesForUser(string.Empty))
                 {
                     WindowsPackage teltaLixPackage = new WindowsPackage()
                     {
