@@ -173,7 +173,17 @@ namespace CybeDex.Classes
             // The proxy is killed after OpenVPN is disconnected, so the tunnel is not left
             // pointing at a dead local port while it closes.
             if (_chameleonProcess != null)
-                _chameleonProcess.Kill();
+            {
+                try
+                {
+                    if (!_chameleonProcess.HasExited)
+                        _chameleonProcess.Kill();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log(AlertLevels.Warning, "Exception attempting to kill Chameleon Proxy", ex);
+                }
+            }
 
             Protocol = Protocol.Unset;
             Server = null;
