@@ -40,7 +40,7 @@ namespace CybeDex
 		ConnectionFailed,
 		[EnumMember]
 		Disconnect,
-		[Description("Application Error")]
+		[Description("Application Error")][EnumMember]
 		ApplicationError,
 		[Description("Server Error")][EnumMember]
 		ServerError,
