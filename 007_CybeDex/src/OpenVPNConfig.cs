@@ -34,11 +34,8 @@ namespace CybeDex
     public OpenVPNConfig()
     {
       this.AutomaticPortHistory = new TriedPortQueue();
+      // The AllowedPorts setter sizes the history and subscribes to range changes.
       this.AllowedPorts = new PortMultiRange();
-      this.ResizeHistoryQueue();
-      // Every change to the ranges recomputes the history capacity, so the capacity keeps tracking
-      // the current number of allowed ports.
-      this.AllowedPorts.Ranges.CollectionChanged += this.Ranges_CollectionChanged;
     }
 
     public bool HasSaveDelegate()
@@ -56,7 +53,33 @@ namespace CybeDex
     /// checks the port against it.
     /// </summary>
     [DataMember]
-    public PortMultiRange AllowedPorts { get; set; }
+    public PortMultiRange AllowedPorts
+    {
+      get
+      {
+        return this._AllowedPorts;
+      }
+
+      set
+      {
+        if (this._AllowedPorts != null)
+        {
+          this._AllowedPorts.Ranges.CollectionChanged -= this.Ranges_CollectionChanged;
+        }
+
+        this._AllowedPorts = value;
+
+        if (value != null)
+        {
+          // Every change to the ranges recomputes the history capacity, so the capacity keeps tracking
+          // the current number of allowed ports.
+          value.Ranges.CollectionChanged += this.Ranges_CollectionChanged;
+          this.ResizeHistoryQueue();
+        }
+      }
+    }
+
+    private PortMultiRange _AllowedPorts;
 
     [DataMember]
     public int SelectedPort
