@@ -55,9 +55,9 @@ typedef struct { uint8_t a, b, c, d; } RASIPADDR;
 typedef struct {
     int32_t dwSize;
     void *hrasconn;
-    char szEntryName[256];
-    char szDeviceType[16];
-    char szDeviceName[128];
+    char szEntryName[257];
+    char szDeviceType[17];
+    char szDeviceName[129];
     char szPhonebook[260];
     int32_t dwSubEntry;
     GUID guidEntry;

@@ -19,16 +19,15 @@ namespace CybeDex.PInvoke.Structs
         public IntPtr hrasconn;
 
         /// <summary>
-        /// The buffer holds the name plus its terminator, so the longest usable name is one char
-        /// shorter.
+        /// The buffer holds a name of up to RAS_MaxEntryName chars plus its terminator.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxEntryName)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxEntryName + 1)]
         public string szEntryName;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceType)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceType + 1)]
         public string szDeviceType;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceName)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = RAS_MaxDeviceName + 1)]
         public string szDeviceName;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH)]
