@@ -106,7 +106,7 @@ typedef struct {
     GUID guidId;
     char szCustomDialDll[260];
     int32_t dwVpnStrategy, dwfOptions2, dwfOptions3;
-    char szDnsSuffix[257];
+    char szDnsSuffix[256];
     int32_t dwTcpWindowSize;
     char szPrerequisitePbk[260];
     char szPrerequisiteEntry[257];

@@ -104,9 +104,9 @@ namespace CybeDex.PInvoke.Structs
         public int dwfOptions3;
 
         /// <summary>
-        /// 256 plus 1 gives a 257-char buffer.
+        /// Native buffer is 256 chars.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DNS_MAX_NAME_BUFFER_LENGTH + 1)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DNS_MAX_NAME_BUFFER_LENGTH)]
         public string szDnsSuffix;
 
         public int dwTcpWindowSize;
