@@ -276,9 +276,9 @@ namespace CybeDex
 
         public override string ToString()
         {
-            // string.Join throws if SupportedProtocols is null, so logging such a server throws.
+            // A null SupportedProtocols is shown as an empty protocol list.
             return
-                $"{Fqdn}({IP}) {Location}-{CountryCode} rank[{Rank}] protocols[{string.Join(",", SupportedProtocols)}]";
+                $"{Fqdn}({IP}) {Location}-{CountryCode} rank[{Rank}] protocols[{string.Join(",", SupportedProtocols ?? Enumerable.Empty<Protocol>())}]";
         }
 
         /// <summary>
