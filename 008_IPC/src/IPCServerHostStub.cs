@@ -53,8 +53,8 @@ namespace IPC
 		/// </summary>
 		private IPCServerHostStub()
 		{
-			// The constructor runs once, from the static field initializer, so this message marks
-			// first use of the type.
+			// The constructor runs from the static field initializer, so this message marks first
+			// use of the type, and again when Instance is read after a completed Stop.
 			logger.Log(AlertLevels.Debug, "IPC server host instantiated");
 		}
 
@@ -63,9 +63,8 @@ namespace IPC
 		/// </summary>
 		public static IPCServerHostStub Instance
 		{
-			// After a completed Stop this returns null, because Stop clears the field and nothing
-			// recreates it.
-			get { return instance; }
+			// After a completed Stop clears the field, the next read creates a fresh instance.
+			get { return instance ?? (instance = new IPCServerHostStub()); }
 		}
 
 		/// <summary>
