@@ -96,21 +96,20 @@ namespace ServiceManager
             {
                 throw new ArgumentException($"Attempted to run command {commands}.");
             }
-            bool success = false;
+            bool? success = null;
 
-            // Commands run in the order given by Options.Precedence, not in flag order. Only the
-            // last command's result is returned, so an earlier failure is hidden when Ignore is
-            // set.
+            // Commands run in the order given by Options.Precedence, not in flag order. The result
+            // is true only when every command that ran succeeded.
             foreach (var command in Options.Precedence)
             {
                 if (commands.Contains(command))
                 {
                     // With Ignore set, a throwing command is logged and counts as false, and later
                     // commands still run.
-                    success = Options.Ignore ? TryCommand(command) : RunCommand(command);
+                    success = (Options.Ignore ? TryCommand(command) : RunCommand(command)) && (success ?? true);
                 }
             }
-            return success;
+            return success == true;
         }
 
         private bool TryCommand(ServiceCommand command)
@@ -267,10 +266,10 @@ namespace ServiceManager
             SC.Uninstall(Options.AssemblyPath, LogPath ?? SC.ServiceName + "Uninstall");
             if (!SC.IsInstalled())
             {
-                // After a successful uninstall, SC becomes null, so later commands in the same run
-                // will fail on SC.
+                // After a successful uninstall, a new controller is created, so that later commands
+                // in the same run see the service as not installed.
                 SC.Dispose();
-                SC = null;
+                SC = this.GetServiceLocator().ResolveType<IServiceControllerFactory>().CreateServiceController(Options.ServiceName);
                 success = true;
             }
             LogEnd(op, success);

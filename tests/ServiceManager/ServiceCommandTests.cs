@@ -107,6 +107,16 @@ namespace Tests.ServiceManager
         }
 
         [Fact]
+        public void Uninstall_and_Install_in_one_run_install_the_service_again()
+        {
+            ServiceManager("Install");
+
+            ServiceManager("Uninstall,Install");
+
+            Assert.Equal(ServiceControllerStatus.Stopped, Service.Status);
+        }
+
+        [Fact]
         public async Task ServiceRepair_starts_a_stopped_service()
         {
             ServiceManager("Install");
