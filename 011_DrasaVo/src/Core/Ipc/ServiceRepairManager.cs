@@ -96,63 +96,71 @@ namespace DrasaVo.Core.Ipc
             var tcs = new TaskCompletionSource<ServiceRepairResult>();
 
             // Only TrySetResult is used, so a result is set just once. If the dialog flow throws
-            // before setting one, the task never completes.
+            // before setting one, Failed is set.
             uiHelper.DispatchAsync(async () =>
             {
-                // Clear any repair prompts that might be out there
-                await overlayLayer.Clear(Overlays.ServiceRepair);
-                var repairServiceModalViewModel = new ConfirmationModalViewModel
+                try
                 {
-                    HeadingText = Resources.Error,
-                    MessageText = Resources.ServiceRepairAttemptRequestMessage,
-                    ConfirmButtonLabel = Resources.Repair_AllCaps,
-                    CancelButtonLabel = Resources.Quit_AllCaps
-                };
-                logger.Log(AlertLevels.INFO, "RepairService: Showing the repair service prompt modal");
-                await overlayLayer.Show(Overlays.ConfirmationModal, repairServiceModalViewModel);
-                await overlayLayer.WaitForClose(Overlays.ConfirmationModal);
-
-                // Ask the user for permission before trying to repair the service
-                // If they don't consent, just let the app die
-                if (!repairServiceModalViewModel.Confirmed)
-                {
-                    tcs.TrySetResult(ServiceRepairResult.UserCancelled);
-                    return;
-                }
-
-                // The progress overlay stays up after a successful repair. It is removed by
-                // OnConnected once StartIpc connects.
-                await overlayLayer.Show(Overlays.ServiceRepair, null);
-
-                logger.Log(AlertLevels.INFO, "RepairService: Starting the repair");
-                if (await serviceRepair.RepairServiceAsync())
-                {
-                    await serviceRepair.SetToAutoStartAsync();
-                    logger.Log(AlertLevels.INFO, "Retrying IPC connection after service repair.");
-                    tcs.TrySetResult(ServiceRepairResult.Success);
-                }
-                else
-                {
+                    // Clear any repair prompts that might be out there
                     await overlayLayer.Clear(Overlays.ServiceRepair);
-                    var repairFailedModalViewModel = new ConfirmationModalViewModel
+                    var repairServiceModalViewModel = new ConfirmationModalViewModel
                     {
-                        HeadingText = Resources.ServiceRepairFailedTitle,
-                        MessageText = Resources.ServiceRepairFailedMessage,
-                        ConfirmButtonLabel = Resources.ContactSupport_AllCaps,
+                        HeadingText = Resources.Error,
+                        MessageText = Resources.ServiceRepairAttemptRequestMessage,
+                        ConfirmButtonLabel = Resources.Repair_AllCaps,
                         CancelButtonLabel = Resources.Quit_AllCaps
                     };
                     logger.Log(AlertLevels.INFO, "RepairService: Showing the repair service prompt modal");
-                    await overlayLayer.Show(Overlays.ConfirmationModal, repairFailedModalViewModel);
+                    await overlayLayer.Show(Overlays.ConfirmationModal, repairServiceModalViewModel);
                     await overlayLayer.WaitForClose(Overlays.ConfirmationModal);
 
-                    if (repairFailedModalViewModel.Confirmed)
+                    // Ask the user for permission before trying to repair the service
+                    // If they don't consent, just let the app die
+                    if (!repairServiceModalViewModel.Confirmed)
                     {
-                        // Choosing contact support still ends with Failed, so the app is
-                        // terminated afterwards as well.
-                        await this.Resolve<ISecondaryLayer>()
-                            .Show(new ContactSupportViewModel(null, ContactSupportViewType.Support));
+                        tcs.TrySetResult(ServiceRepairResult.UserCancelled);
+                        return;
                     }
 
+                    // The progress overlay stays up after a successful repair. It is removed by
+                    // OnConnected once StartIpc connects.
+                    await overlayLayer.Show(Overlays.ServiceRepair, null);
+
+                    logger.Log(AlertLevels.INFO, "RepairService: Starting the repair");
+                    if (await serviceRepair.RepairServiceAsync())
+                    {
+                        await serviceRepair.SetToAutoStartAsync();
+                        logger.Log(AlertLevels.INFO, "Retrying IPC connection after service repair.");
+                        tcs.TrySetResult(ServiceRepairResult.Success);
+                    }
+                    else
+                    {
+                        await overlayLayer.Clear(Overlays.ServiceRepair);
+                        var repairFailedModalViewModel = new ConfirmationModalViewModel
+                        {
+                            HeadingText = Resources.ServiceRepairFailedTitle,
+                            MessageText = Resources.ServiceRepairFailedMessage,
+                            ConfirmButtonLabel = Resources.ContactSupport_AllCaps,
+                            CancelButtonLabel = Resources.Quit_AllCaps
+                        };
+                        logger.Log(AlertLevels.INFO, "RepairService: Showing the repair service prompt modal");
+                        await overlayLayer.Show(Overlays.ConfirmationModal, repairFailedModalViewModel);
+                        await overlayLayer.WaitForClose(Overlays.ConfirmationModal);
+
+                        if (repairFailedModalViewModel.Confirmed)
+                        {
+                            // Choosing contact support still ends with Failed, so the app is
+                            // terminated afterwards as well.
+                            await this.Resolve<ISecondaryLayer>()
+                                .Show(new ContactSupportViewModel(null, ContactSupportViewType.Support));
+                        }
+
+                        tcs.TrySetResult(ServiceRepairResult.Failed);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    logger.Log(AlertLevels.CRITICAL, "RepairService: Repair flow failed: " + ex.Message);
                     tcs.TrySetResult(ServiceRepairResult.Failed);
                 }
             });
