@@ -19,7 +19,7 @@ namespace DrasaVo.Core
 
 		/// <summary>
 		/// The flag keeps a second request from stacking another overlay while one is shown. The
-		/// same view model instance is reused on every show.
+		/// view model instance is reused until disposed, then recreated on the next show.
 		/// </summary>
 		public void ShowForceAppUpdateModal()
 		{
@@ -35,6 +35,7 @@ namespace DrasaVo.Core
 					// The flag is set before awaiting, so repeat calls during the show return
 					// early.
 					_isForceAppUpdateVMShowed = true;
+					_forceAppUpdateViewModel = _forceAppUpdateViewModel ?? new ForceAppUpdateViewModel();
 
 					await this.Resolve<DrasaVo.Core.Interfaces.ISecondaryLayer>().Show(_forceAppUpdateViewModel)
 					.ContinueWith((_) =>
@@ -57,6 +58,7 @@ namespace DrasaVo.Core
 		public void DisposeForceAppUpdateViewModel()
 		{
 			_forceAppUpdateViewModel?.Dispose();
+			_forceAppUpdateViewModel = null;
 			_isForceAppUpdateVMShowed = false;
         }
         #endregion
