@@ -282,8 +282,8 @@ namespace DrasaVo.Core.Services
         }
 
         /// <summary>
-        /// A message without servers sets Servers to null, which later Any and ToList calls in the
-        /// selected-server handler would not accept.
+        /// A message without servers sets Servers to null, which the selected-server handler
+        /// treats as an empty list.
         /// </summary>
         private void HandlePublishServerListMessage(PublishServerListIpcMessage msg)
         {
@@ -336,9 +336,9 @@ namespace DrasaVo.Core.Services
 
                 // A selected server missing from the list is appended so it can always be found
                 // there, which also sends a list update.
-                if (!Servers.Any(s => s.Matches(newServer)))
+                if (!(Servers?.Any(s => s.Matches(newServer)) ?? false))
                 {
-                    var newServers = Servers.ToList();
+                    var newServers = Servers?.ToList() ?? new List<VpnServerInfo>();
                     newServers.Add(newServer);
                     Servers = newServers;
                 }
