@@ -157,7 +157,7 @@ namespace DrasaVo.Core.Utilities
                             $"Stopping periodic SUT refresh for link ({OriginalLink})");
 
                         // NO-OP
-                        return;
+                        break;
                     }
                     catch (TimeoutException)
                     {
@@ -168,6 +168,14 @@ namespace DrasaVo.Core.Utilities
                     {
                         logger?.Log(AlertLevels.ERROR,
                             $"Ignoring unexpected exception while trying to refresh SUT for link ({OriginalLink}): {e}");
+                    }
+                }
+
+                lock (_syncObject)
+                {
+                    if (_cts == cts)
+                    {
+                        _cts = null;
                     }
                 }
             }
