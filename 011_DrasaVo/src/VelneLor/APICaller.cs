@@ -14,8 +14,9 @@ namespace VelneLor {
             request.KeepAlive = false;
 			
 			// Error statuses surface as a WebException, so callers mostly see success codes here.
-			var response = request.GetResponse() as HttpWebResponse;
-            return response.StatusCode;
+			using (var response = request.GetResponse() as HttpWebResponse) {
+                return response.StatusCode;
+            }
         }
     }
 }
