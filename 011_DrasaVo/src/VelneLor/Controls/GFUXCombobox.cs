@@ -66,7 +66,7 @@ namespace VelneLor.Controls
                     VPNServer server = cbo.Items[i] as VPNServer;
                     if (server != null)
                     {
-                        if (server.Location == ((VPNServer)value).Location)
+                        if (value is VPNServer && server.Location == ((VPNServer)value).Location)
                         {
                             cbo.SelectedIndex = i;
                             return;
