@@ -31,7 +31,7 @@ namespace VelneLor.ViewModels
     public class AboutViewModel : FenlatecViewModel
     {
         #region Properties
-        public static readonly PropertyData VersionProperty = RegisterProperty<Boolean>("Version", typeof(String),true);
+        public static readonly PropertyData VersionProperty = RegisterProperty<String>("Version", typeof(String), String.Empty);
         public String Version
         {
             get { return GetValue<String>(AboutViewModel.VersionProperty); }
