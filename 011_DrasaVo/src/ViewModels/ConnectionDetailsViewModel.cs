@@ -306,11 +306,13 @@ namespace DrasaVo.ViewModels
             VelneLorIp = defaultEmptyValue;
             PublicIP = defaultEmptyValue;
             CurrentServerHealthStatus = HealthStatus.Good;
-            // Disposes the event after setting it, so any later wait or reset on it throws and
-            // ends the time-connected loop through its catch.
-            using (_timeConnectedUpdateMre)
+            // Swaps in a fresh set event and disposes the old one after setting it, so a running
+            // time-connected loop throws on the old one and ends through its catch.
+            var previousMre = _timeConnectedUpdateMre;
+            _timeConnectedUpdateMre = new ManualResetEventSlim(true);
+            using (previousMre)
             {
-                _timeConnectedUpdateMre?.Set();
+                previousMre?.Set();
             }
         }
 
@@ -347,17 +349,18 @@ namespace DrasaVo.ViewModels
         {
             try
             {
+                var mre = _timeConnectedUpdateMre;
                 while (true)
                 {
                     // Blocks while the event is reset, meaning there is no current connection to
                     // time.
-                    await _timeConnectedUpdateMre.WaitHandle.WaitOneAsync(Timeout.InfiniteTimeSpan, CancellationToken.None).ConfigureAwait(false);
+                    await mre.WaitHandle.WaitOneAsync(Timeout.InfiniteTimeSpan, CancellationToken.None).ConfigureAwait(false);
                     var connectionService = this.Resolve<IConnectionService>();
                     if (connectionService.CurrentConnection is not { } connectionInfo)
                     {
                         // With no connection the loop pauses here until someone sets the event
                         // again.
-                        _timeConnectedUpdateMre?.Reset();
+                        mre.Reset();
                         continue;
                     }
 
@@ -575,6 +578,9 @@ namespace DrasaVo.ViewModels
 
             if (isDisposing)
             {
+                NetworkChange.NetworkAvailabilityChanged -= AvailabilityChanged;
+                _updateSpeedsTimer.Elapsed -= OnUpdateSpeedsTimerElapsed;
+
                 // Setting before disposal releases a waiting time-connected loop, which then
                 // throws on the disposed handle and ends.
                 using (_timeConnectedUpdateMre)
