@@ -385,7 +385,7 @@ namespace DrasaVo.ViewModels
         {
             var settingsService = this.TryResolve<ISimpleSettingsService>();
             var healthStatus = SystemAlertVM?.Status;
-            var dismissedAlerts = DismissedAlerts ?? settingsService?.DismissedAlerts ?? string.Empty;
+            var dismissedAlerts = settingsService != null ? (settingsService.DismissedAlerts ?? string.Empty) : (DismissedAlerts ?? string.Empty);
             // Empty and whitespace pieces are dropped, so stray leading or trailing commas from
             // the joins elsewhere do no harm.
             var allIds = dismissedAlerts.Split(',')
@@ -687,7 +687,10 @@ namespace DrasaVo.ViewModels
             // This uses the same layout as the dismissed-alerts handler: the persisted ids, a
             // comma, then the session-only ids.
             DismissedAlerts = this.TryResolve<ISimpleSettingsService>()?.DismissedAlerts + "," + InMemoryDismissedAllerts ;
-            SystemAlertVM = new SystemAlertViewModel(systemAlertService.SystemAlert);
+            if (systemAlertService != null)
+            {
+                SystemAlertVM = new SystemAlertViewModel(systemAlertService.SystemAlert);
+            }
         }
 
         private void UpdateSelectedAndRequestedServer()
