@@ -118,7 +118,7 @@ namespace DrasaVo.ViewModels.Customize.ConnectionPerApp {
                         token: System.Threading.CancellationToken.None,
                         timeout: TimeSpan.FromMinutes(1),
                         tag: communicator.GetNewTag())
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(true);
                 // A null list from the service leaves every app at its default behavior of None.
                 if (response.PerApps == null) { return; }
                 // Only apps that pass the current search filter are updated, since the loop walks
