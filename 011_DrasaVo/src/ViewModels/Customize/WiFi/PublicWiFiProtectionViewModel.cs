@@ -223,7 +223,7 @@ namespace DrasaVo.ViewModels.Customize.WiFi
         
         private void RefreshAllAvailbleNetworks()
         {
-            foreach (var network in _trustedNetworks)
+            foreach (var network in _availableNetworks.ToList())
             {
                 if (_availableNetworks.Contains(network))
                 {
