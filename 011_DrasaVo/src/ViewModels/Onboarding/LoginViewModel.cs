@@ -336,7 +336,7 @@ namespace DrasaVo.ViewModels.Onboarding
             await this.Resolve<IOverlayLayer>().Show(Overlays.LoggingIn).ConfigureAwait(false);
 
             var retVal = await this.Resolve<IAccountService>().Login(
-                Username.ToLower(), 
+                (Username ?? string.Empty).ToLower(), 
                 Password, 
                 VPNTest ? APIHostname : null,
                 VPNTest ? AllowConnectToCritical : false).ConfigureAwait(false);
