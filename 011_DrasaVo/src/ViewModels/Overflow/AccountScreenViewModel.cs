@@ -37,7 +37,7 @@ namespace DrasaVo.ViewModels.Overflow
 
             // Realm "2" selects the GN account link. Any other realm selects the GF link, as does
             // a missing account service, because the null-conditional then yields null.
-            var targetUrl = string.Equals(accountService?.AccountInfo.Realm, "2") ? Resolve<IUrls>().ManageGNAccountLink : Resolve<IUrls>().ManageGFAccountLink;
+            var targetUrl = string.Equals(accountService?.AccountInfo?.Realm, "2") ? Resolve<IUrls>().ManageGNAccountLink : Resolve<IUrls>().ManageGFAccountLink;
             _manageAccountLinkRefresher = new AutoRefreshingPreAuthedLink(targetUrl);
             // The refresher starts at construction so a link can already be fetched by the time
             // the user clicks Manage Account.
