@@ -187,9 +187,27 @@ namespace DrasaVo.ViewModels.Overflow.Support
             // field falls back to DefaultEmail.
             string email = this.Resolve<IAccountService>().CurrentUser ?? "NotLoggedIn";
             string optionalEmail = string.IsNullOrEmpty(Email) ? DefaultEmail : Email;
+
+            // Sending still proceeds when the wait fails. A timeout is logged at Info and any
+            // other error at Warn.
+            if (_waitForLogsTask is not null)
+            {
+                try
+                {
+                    await _waitForLogsTask.ConfigureAwait(false);
+                }
+                catch (TimeoutException)
+                {
+                    this.ResolveOrDefault<ILogger>()?.Log(AlertLevels.Info, "Excluding specialty logs when contacting support after timeout");
+                }
+                catch (Exception e)
+                {
+                    this.ResolveOrDefault<ILogger>()?.Log(AlertLevels.Warn, $"Excluding specialty logs when contacting support after unexpected error: {e}");
+                }
+            }
+
             // Only log files that exist at submit time are attached. The troubleshooting log is
-            // listed without an existence check whenever a wait task was supplied, and sending
-            // happens only after that task is awaited below.
+            // checked only after the wait task, when one was supplied, has been awaited above.
             if (IncludeLogs)
             {
                 List<string> files = new List<string>();
@@ -209,7 +227,7 @@ namespace DrasaVo.ViewModels.Overflow.Support
                 {
                     files.Add(appLocalLogPath);
                 }
-                if (_waitForLogsTask is not null)
+                if (_waitForLogsTask is not null && File.Exists(VelneLorCommon.TroubleshootingDiagnosticsLogPath))
                 {
                     files.Add(VelneLorCommon.TroubleshootingDiagnosticsLogPath);
                 }
@@ -226,24 +244,6 @@ namespace DrasaVo.ViewModels.Overflow.Support
                 feedback.Initialize(
                     email, optionalEmail, fullDescription,
                     ContactViewType.ToContactTypes(), "https://api.vendor.example/contact");
-            }
-
-            // Sending still proceeds when the wait fails. A timeout is logged at Info and any
-            // other error at Warn.
-            if (_waitForLogsTask is not null)
-            {
-                try
-                {
-                    await _waitForLogsTask.ConfigureAwait(false);
-                }
-                catch (TimeoutException)
-                {
-                    this.ResolveOrDefault<ILogger>()?.Log(AlertLevels.Info, "Excluding specialty logs when contacting support after timeout");
-                }
-                catch (Exception e)
-                {
-                    this.ResolveOrDefault<ILogger>()?.Log(AlertLevels.Warn, $"Excluding specialty logs when contacting support after unexpected error: {e}");
-                }
             }
 
             // Task.Run keeps the PushToApi call off the calling thread.
