@@ -689,16 +689,15 @@ namespace DrasaVo.ViewModels.Servers
                     return;
                 }
 
-                // Null latencies sort before any measured value here, so unmeasured servers hold
-                // the lowest indices during positional ranking; their tags are reset to Unset at
-                // the end.
+                // Null latencies sort after every measured value here, so unmeasured servers take
+                // no part in positional ranking; their tags are reset to Unset at the end.
                 List<ServerViewModel> sortedByPingList =
-                    serversList.OrderBy(s => s.Latency).ThenBy(s => s.FriendlyName).ToList();
+                    serversList.OrderBy(s => s.Latency == null).ThenBy(s => s.Latency).ThenBy(s => s.FriendlyName).ToList();
 
-                // Servers between 300 and 1000 ms are tagged by rank. With 11 servers maxIndex is
-                // 10, halfway is 5.0 and ninety percent is 9.0, so indices 0 to 5 are Fast, 6 to 9
-                // are Medium and 10 is Slow.
-                int maxIndex = sortedByPingList.Count - 1;
+                // Servers between 300 and 1000 ms are tagged by rank. With 11 measured servers
+                // maxIndex is 10, halfway is 5.0 and ninety percent is 9.0, so indices 0 to 5 are
+                // Fast, 6 to 9 are Medium and 10 is Slow.
+                int maxIndex = sortedByPingList.Count(s => s.Latency != null) - 1;
                 double halfWayPoint = maxIndex * .5;
                 double ninetyPercentPoint = maxIndex * .9;
 
