@@ -100,7 +100,7 @@ namespace DrasaVo.Views.Layers
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             if (e.Property == OverlayShownProperty || e.Property == SecondaryScreenShownProperty ||
-                e.Property == MainScreenVisibilityProperty)
+                e.Property == MainScreenVisibilityProperty || e.Property == NavBarHeightProperty)
             {
                 ProcessLayerChanges();
             }
