@@ -194,7 +194,7 @@ namespace DrasaVo.Views.Layers
             try
             {
                 // Waiters are added here on the caller's thread, while AwakenWaiters runs on the
-                // UI thread, and the list has no lock of its own.
+                // UI thread, so the list is guarded by a lock inside OverlayState.
                 overlayState.AddWaiter(waiter);
                 // Timeout.InfiniteTimeSpan is used when no timeout is given, so only the token or
                 // a close can end the wait.
@@ -500,7 +500,10 @@ namespace DrasaVo.Views.Layers
             }
             public void AddWaiter(TaskCompletionSource<object> waiter)
             {
-                Waiters.Add(waiter);
+                lock (Waiters)
+                {
+                    Waiters.Add(waiter);
+                }
             }
 
             /// <summary>
@@ -509,11 +512,16 @@ namespace DrasaVo.Views.Layers
             /// </summary>
             public void AwakenWaiters()
             {
-                Waiters.ForEach(w =>
+                List<TaskCompletionSource<object>> waiters;
+                lock (Waiters)
+                {
+                    waiters = Waiters.ToList();
+                    Waiters.Clear();
+                }
+                waiters.ForEach(w =>
                 {
                     w.TrySetResult(null);
                 });
-                Waiters.Clear();
             }
 
             /// <summary>
@@ -523,12 +531,15 @@ namespace DrasaVo.Views.Layers
             public void RemoveWaiter(TaskCompletionSource<object> waiter)
             {
                 var waiters = Waiters;
-                for (int i = 0; i < waiters.Count; i++)
+                lock (waiters)
                 {
-                    if (waiter == waiters[i])
+                    for (int i = 0; i < waiters.Count; i++)
                     {
-                        waiters.RemoveAt(i);
-                        i--;
+                        if (waiter == waiters[i])
+                        {
+                            waiters.RemoveAt(i);
+                            i--;
+                        }
                     }
                 }
             }
