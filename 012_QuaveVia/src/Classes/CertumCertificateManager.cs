@@ -83,8 +83,13 @@ namespace QuaveVia.Classes
             {
                 try
                 {
-                    ZipFile.ExtractToDirectory(certZipPath, certDirPath);
                     var certFilename = Path.Combine(certDirPath, _certificateFileName);
+                    if (File.Exists(certFilename))
+                    {
+                        File.Delete(certFilename);
+                    }
+
+                    ZipFile.ExtractToDirectory(certZipPath, certDirPath);
                     var certFile = new FileInfo(certFilename);
                     if (certFile.Exists)
                     {
