@@ -689,7 +689,7 @@ namespace QuaveVia.Classes
                                     this.SetResultMessage(ConnectionAnalyticsResults.ValidatedConnection);
                                     ConnectingEnded = DateTime.Now;
 
-                                    var connectionIp = responseObj["ip"].Value<string>();
+                                    var connectionIp = responseObj["ip"]?.Value<string>();
                                     IPAddress verifiedIp = IPAddress.Any;
                                     if (IPAddress.TryParse(connectionIp, out verifiedIp))
                                         this.PublicIP = verifiedIp;
