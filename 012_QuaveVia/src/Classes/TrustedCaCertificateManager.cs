@@ -89,8 +89,12 @@ namespace QuaveVia.Classes
             {
                 try
                 {
-                    ZipFile.ExtractToDirectory(certZipPath, certDirPath);
                     string fullPath = Path.Combine(certDirPath, _certificateFileName);
+                    if (File.Exists(fullPath))
+                    {
+                        File.Delete(fullPath);
+                    }
+                    ZipFile.ExtractToDirectory(certZipPath, certDirPath);
 
                     FileInfo infoFile = new FileInfo(fullPath);
                     if (infoFile.Exists)
