@@ -539,11 +539,11 @@ namespace QuaveVia
                     var factory = this.Resolve<IConnectionFactory>();
                     var connection = factory.GetConnection(server, protocol);
 
-                    succeeded = connection.RestoreIfExisingConnectionExists();
+                    succeeded = connection.RestoreIfExisingConnectionExists() && connection.CheckForActiveConnection();
                     // Only a restored connection that also reports an active tunnel is adopted. It
                     // is checked again after adoption, and the restore counts as failed if the
                     // tunnel is gone by then.
-                    if (succeeded && connection.CheckForActiveConnection())
+                    if (succeeded)
                     {
                         // make sure no one else is connected after we've restored our connection
                         // in case of kill switch race condition issues.
@@ -1303,6 +1303,16 @@ namespace QuaveVia
 
                         mtuTestVpnConnector.CancelOptimizeMtuTest();
                         mtuTestVpnConnector.KillOpenVpn();
+                    }
+                }
+                else
+                {
+                    lock (_stateSyncLock)
+                    {
+                        if (CurrentState.Status == ConnectionStatus.OptimizeMtu)
+                        {
+                            CurrentState = ConnectionState.Disconnected;
+                        }
                     }
                 }
             }
