@@ -208,6 +208,13 @@ namespace QuaveVia
         private void OnFaulted(object sender, EventArgs e)
         {
             logger.Log(AlertLevels.Error, "IPC service host faulted");
+            ServiceHost faultedHost = sender as ServiceHost;
+            if (faultedHost != null)
+            {
+                faultedHost.UnknownMessageReceived -= host_UnknownMessageReceived;
+                faultedHost.Faulted -= OnFaulted;
+                faultedHost.Abort();
+            }
             // Clearing the flag lets the timer-driven Start get past the isRunning check.
             isRunning = false;
             serviceHostStartTimer.Enabled = true;
