@@ -1028,7 +1028,7 @@ namespace QuaveVia
                         return null;
                     }
 
-                    var reply = await s.PingAsync(protocol, 5000, 255).ConfigureAwait(false);
+                    var reply = await s.PingAsync(pingProtocol, 5000, 255).ConfigureAwait(false);
                     var args = new PingEventArgs(reply, reply.RoundtripTime, reply.Status == IPStatus.Success);
 
                     // we don't wait for this to complete because we don't care how long it's in a queue
