@@ -185,6 +185,7 @@ namespace CalroNor
             {
                 Logger.Log(AlertLevels.Error, $"WireGuardService::Remove Could not OpenSCManager AllAccess. Win32 error: {Marshal.GetLastWin32Error()}");
                 lastError = WireGuardErrorType.ServiceNotReachable;
+                return lastError;
 
             }
             try
