@@ -10,8 +10,8 @@ using DrasaVo.ViewModels;
 namespace DrasaVo.Core
 {
     /// <summary>
-    /// Keeps one view model for its whole life and a flag so that only one force-update overlay is
-    /// shown at a time.
+    /// Keeps a view model until it is disposed, then makes a new one for the next show, and a flag
+    /// so that only one force-update overlay is shown at a time.
     /// </summary>
     internal class ForceAppUpdateHelper : IForceAppUpdateHelper
     {
@@ -37,6 +37,7 @@ namespace DrasaVo.Core
                     }
 
                     _isForceAppUpdateVMShowed = true;
+                    _forceAppUpdateViewModel = _forceAppUpdateViewModel ?? new ForceAppUpdateViewModel();
                     await this.Resolve<ISecondaryLayer>().Show(_forceAppUpdateViewModel)
                         .ContinueWith(__ =>
                     {
@@ -57,6 +58,7 @@ namespace DrasaVo.Core
         public void DisposeForceAppUpdateViewModel()
         {
             _forceAppUpdateViewModel?.Dispose();
+            _forceAppUpdateViewModel = null;
             _isForceAppUpdateVMShowed = false;
         }
 
