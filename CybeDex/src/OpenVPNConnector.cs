@@ -103,7 +103,7 @@ namespace CybeDex
 
                     var portsProtocolConfig = connectionConfig.PortsAndTransportProtocolConfig;
                     
-                    //CHAM-10420: if chameleon, then choose random port
+                    //if chameleon, then choose random port
                     if(portsProtocolConfig.AutomaticPortSelection || Protocol.IsChameleon())
                         portsProtocolConfig.RandomizeAutomaticPort();
 
@@ -493,7 +493,7 @@ namespace CybeDex
                     // monitoring is unhooked while the adapter still exists.
                     Disconnect(false);
 
-                    //CHAM-9478 - make sure the VPN TAP gets reset/reinstalled when OpenVPN reports it has issues with the TAP when attempting to connect
+                    //make sure the VPN TAP gets reset/reinstalled when OpenVPN reports it has issues with the TAP when attempting to connect
                     if (errorCode ==(int)OpenVpnErrorCode.TunTapAlreadyInUse ||
                         errorCode ==(int)OpenVpnErrorCode.TunTapNotWorking ||
                         errorCode ==(int)OpenVpnErrorCode.TunTapProcessingDns)
@@ -734,7 +734,7 @@ namespace CybeDex
         protected async Task InitializeConfigurations(CancellationToken cancelToken)
         {
             var config = this.Resolve<IVpnAppConfigEntries>();
-            //CHAM-8778: fetching driver name, description prefix and hardware id from config, not OpenVPN Configuration object
+            //fetching driver name, description prefix and hardware id from config, not OpenVPN Configuration object
             //because OpenVPN configuration is no longer stored in memory properties
             //but I am keeping object reference in _openVpnInterfaceManager to avoid fetching driver name over and over 
             //and adding synchronization for its initialization to prevent inconsistent cache fetching or multiple fetching

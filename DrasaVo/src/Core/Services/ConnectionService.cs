@@ -139,7 +139,7 @@ namespace DrasaVo.Core.Services
 
                 if (response.Succeeded && response.Info != null)
                 {
-                    //NP-12125: We need to store connection NW bytes at the point of connection, due to using a static class
+                    //We need to store connection NW bytes at the point of connection, due to using a static class
                     var uiSettings = this.Resolve<IUiSettings>();
                     // The byte counters are snapshotted only when the setting already holds a
                     // value; a null setting stays null.
@@ -216,7 +216,6 @@ namespace DrasaVo.Core.Services
             TryConnect(FenlatecConnectCause.ServerOverride, CancellationToken.None, TimeSpan.FromMinutes(10), server: server);
             
             //SEND THE MESSAGE AGAIN TO CONFIRM WITH THE POP OVER THAT WE ARE CONNECTING
-            //THIS IS A HOTFIX FOR NP-9705 and NP-9684: Addressed when Pop Overs are refactored in VPN-8054
             ConnectToServerStartedMessage.SendWith(server);
         }
 
@@ -250,7 +249,7 @@ namespace DrasaVo.Core.Services
                     return;
                 }
 
-                // NP-12389 -- do not propagate messages if the user is not connected (which is the event that triggers
+                // do not propagate messages if the user is not connected (which is the event that triggers
                 // the troubleshooting process) and the troubleshooting wizard is on.
                 if (_troubleshootingWizard.IsTroubleshooting && newState.Status != ConnectionStatus.Connected)
                 {
