@@ -88,9 +88,9 @@ namespace LanneDex
         /// frees no native memory.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.Cleanup();
             }
@@ -108,7 +108,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Cleared so that a later call finds null and does not destroy the filter twice.
@@ -170,9 +170,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 // try/finally makes base.Dispose run even if Cleanup throws, so the base class
                 // still gets to release the native filter.
@@ -209,7 +209,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled before base.Dispose(true) runs the base Cleanup, which then sees null and
@@ -264,9 +264,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -300,7 +300,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.
@@ -344,9 +344,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -379,7 +379,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.
@@ -427,9 +427,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -460,7 +460,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.
@@ -508,9 +508,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -543,7 +543,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.
@@ -617,9 +617,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -652,7 +652,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.
@@ -700,9 +700,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -735,7 +735,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.
@@ -819,9 +819,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -854,7 +854,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.
@@ -911,9 +911,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -1123,9 +1123,9 @@ namespace LanneDex
         /// filters, engine and native manager in place.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.Cleanup();
             }
@@ -1142,11 +1142,9 @@ namespace LanneDex
                 return;
             }
 
-            bool b = this._bEnginedInstalled;
-
             // Filters and the engine are torn down only when an engine was installed; otherwise
             // only the native manager is freed.
-            if (b)
+            if (this._bEnginedInstalled)
             {
                 IEnumerator<WFPFilter> enumerator = _managedFilters.GetEnumerator();
 
@@ -1174,7 +1172,7 @@ namespace LanneDex
             if (pManager != null)
             {
                 Module1.DestroyManager(pManager);
-                Module1.delete((void*)pManager, 196u);
+                Module1.delete(pManager, 196u);
             }
 
             _pCWFPManager = null;
@@ -1242,9 +1240,9 @@ namespace LanneDex
         #region Inherited Methods
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -1275,7 +1273,7 @@ namespace LanneDex
             if (pFilter != null)
             {
                 Module1.DestroyFilter(pFilter);
-                Module1.delete((void*)pFilter, 872u);
+                Module1.delete(pFilter, 872u);
             }
 
             // Nulled so the base Cleanup does not destroy the same filter again.

@@ -25,7 +25,7 @@ namespace LanneDex
 
         public WFPDestinationFilter(FilterAction action, uint weight, IPAddress destinationIPAddress, IPAddress destinationNetmaskIPAddress, int destinationPort, _GUID layer)
         {
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 base.Action = action;
@@ -39,52 +39,52 @@ namespace LanneDex
                 uint ipAddress = 0;
                 if (_destinationAddress != null)
                     ipAddress = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(_destinationAddress.GetAddressBytes(), 0));
-                uint ipAddress2 = 0;
+                uint ipMask = 0;
                 if (_destinationMask != null)
-                    ipAddress2 = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(_destinationMask.GetAddressBytes(), 0));
+                    ipMask = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(_destinationMask.GetAddressBytes(), 0));
 
                 unsafe
                 {
-                    NativeLanneDex.CWFPDestinationFilter* ptr;
-                    NativeLanneDex.CWFPDestinationFilter* ptr2 = (NativeLanneDex.CWFPDestinationFilter*)(void*)new IntPtr(Module1.@new(896U));
-                    bool flag2 = false;
+                    NativeLanneDex.CWFPDestinationFilter* filter;
+                    NativeLanneDex.CWFPDestinationFilter* block = (NativeLanneDex.CWFPDestinationFilter*)Module1.@new(896U);
+                    bool nativeConstructed = false;
                     try
                     {
                         // The two ints at offsets 888 and 892 of the 896-byte block are zeroed
                         // before the native constructor runs on it.
-                        if (ptr2 != (NativeLanneDex.CWFPDestinationFilter*)0)
+                        if (block != null)
                         {
-                            *(int*)((byte*)ptr2 + 888) = 0;
-                            *(int*)((byte*)ptr2 + 892) = 0;
+                            *(int*)((byte*)block + 888) = 0;
+                            *(int*)((byte*)block + 892) = 0;
                             // Weight is cut to a byte and the port to a short, so a weight of 300
                             // arrives as 44, and port 65535 keeps its bit pattern as -1.
-                            ptr = Module1.ew(ptr2, (uint)useAction, (byte)base.Weight, ipAddress, ipAddress2, (short)_destinationPort, layer);
-                            flag2 = true;
+                            filter = Module1.CreateDestinationFilter(block, (uint)useAction, (byte)base.Weight, ipAddress, ipMask, (short)_destinationPort, layer);
+                            nativeConstructed = true;
                         }
                         else
                         {
                             // A failed allocation stores a null pointer, which DestructorFunction
                             // skips.
-                            ptr = (NativeLanneDex.CWFPDestinationFilter*)0;
-                            flag2 = true;
+                            filter = null;
+                            nativeConstructed = true;
                         }
                     }
                     finally
                     {
-                        // flag2 stays false only when ew throws; the raw block is then freed here
-                        // and the exception continues.
-                        if (!flag2)
-                            Module1.delete(ptr2);
+                        // nativeConstructed stays false only when CreateDestinationFilter throws; the raw
+                        // block is then freed here and the exception continues.
+                        if (!nativeConstructed)
+                            Module1.delete(block);
                     }
-                    this._pCWFPFilter = (NativeLanneDex.CWFPFilter*)(void*)new IntPtr((void*)ptr);
-                    flag = true;
+                    this._pCWFPFilter = (NativeLanneDex.CWFPFilter*)filter;
+                    constructed = true;
                 }
             }
             finally
             {
                 // Any failure before the native pointer is stored releases the base resources, and
                 // the exception still propagates.
-                if (!flag)
+                if (!constructed)
                     base.Dispose(true);
             }
         }
@@ -95,7 +95,7 @@ namespace LanneDex
         /// </summary>
         public WFPDestinationFilter(FilterAction action, uint weight, IPAddress destinationIPAddress, IPAddress destinationNetmaskIPAddress, int destinationPort, [MarshalAs(UnmanagedType.U1)] bool filterInbound, [MarshalAs(UnmanagedType.U1)] bool applicationLayer)
         {
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 base.Action = action;
@@ -111,44 +111,42 @@ namespace LanneDex
                 uint ipAddress = 0;
                 if (_destinationAddress != null)
                     ipAddress = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(_destinationAddress.GetAddressBytes(), 0));
-                uint ipAddress2 = 0;
+                uint ipMask = 0;
                 if (_destinationMask != null)
-                    ipAddress2 = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(_destinationMask.GetAddressBytes(), 0));
+                    ipMask = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(_destinationMask.GetAddressBytes(), 0));
 
                 unsafe
                 {
-                    NativeLanneDex.CWFPDestinationFilter* ptr;
-                    NativeLanneDex.CWFPDestinationFilter* ptr2 = (NativeLanneDex.CWFPDestinationFilter*)(void*)new IntPtr(Module1.@new(896U));
-                    bool flag2 = false;
+                    NativeLanneDex.CWFPDestinationFilter* filter;
+                    NativeLanneDex.CWFPDestinationFilter* block = (NativeLanneDex.CWFPDestinationFilter*)Module1.@new(896U);
+                    bool nativeConstructed = false;
                     try
                     {
-                        if (ptr2 != (NativeLanneDex.CWFPDestinationFilter*)0)
+                        if (block != null)
                         {
-                            *(int*)((byte*)ptr2 + 888) = 0;
-                            *(int*)((byte*)ptr2 + 892) = 0;
-                            bool flag3 = bAppLayer;
-                            int num = _destinationPort;
-                            ptr = Module1.ew(ptr2, (uint)useAction, (byte)base.Weight, ipAddress, ipAddress2, (short)num, FilterInbound ? 1 : 0, flag3 ? 1 : 0);
-                            flag2 = true;
+                            *(int*)((byte*)block + 888) = 0;
+                            *(int*)((byte*)block + 892) = 0;
+                            filter = Module1.CreateDestinationFilter(block, (uint)useAction, (byte)base.Weight, ipAddress, ipMask, (short)_destinationPort, FilterInbound ? 1 : 0, bAppLayer ? 1 : 0);
+                            nativeConstructed = true;
                         }
                         else
                         {
-                            ptr = (NativeLanneDex.CWFPDestinationFilter*)0;
-                            flag2 = true;
+                            filter = null;
+                            nativeConstructed = true;
                         }
                     }
                     finally
                     {
-                        if (!flag2)
-                            Module1.delete(ptr2);
+                        if (!nativeConstructed)
+                            Module1.delete(block);
                     }
-                    this._pCWFPFilter = (NativeLanneDex.CWFPFilter*)(void*)new IntPtr((void*)ptr);
-                    flag = true;
+                    this._pCWFPFilter = (NativeLanneDex.CWFPFilter*)filter;
+                    constructed = true;
                 }
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                     base.Dispose(true);
             }
         }
@@ -158,7 +156,7 @@ namespace LanneDex
             // FreeHGlobal does nothing for IntPtr.Zero, so an unset name needs no check.
             Marshal.FreeHGlobal(pSourceInterfaceName);
             NativeLanneDex.CWFPFilter* pCWFPFilter = this._pCWFPFilter;
-            if (pCWFPFilter != (NativeLanneDex.CWFPFilter*)0)
+            if (pCWFPFilter != null)
             {
                 try
                 {
@@ -171,7 +169,7 @@ namespace LanneDex
                 }
             }
             // Cleared so a later call does not release the native filter twice.
-            this._pCWFPFilter = (NativeLanneDex.CWFPFilter*)0;
+            this._pCWFPFilter = null;
         }
 
         private void PostDestructorFunction()
@@ -248,11 +246,11 @@ namespace LanneDex
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected override unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // True releases the native memory; false only runs PostDestructorFunction. Either way
             // the base class is disposed last.
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

@@ -131,13 +131,13 @@ public static unsafe class Module1
     /// <summary>
     /// IPv4 destination filter on the given layer; address and mask in host order.
     /// </summary>
-    public static CWFPDestinationFilter* ew(CWFPDestinationFilter* @this, uint action, byte weight, uint address, uint mask, short port, _GUID layer)
+    public static CWFPDestinationFilter* CreateDestinationFilter(CWFPDestinationFilter* @this, uint action, byte weight, uint address, uint mask, short port, _GUID layer)
     {
         Register((CWFPFilter*)@this, new NativeFilter { Action = action, Weight = weight, Layer = *(Guid*)&layer, Address = FromHostOrder(address), Mask = FromHostOrder(mask), Port = port });
         return @this;
     }
 
-    public static CWFPDestinationFilter* ew(CWFPDestinationFilter* @this, uint action, byte weight, uint address, uint mask, short port, int inbound, int appLayer)
+    public static CWFPDestinationFilter* CreateDestinationFilter(CWFPDestinationFilter* @this, uint action, byte weight, uint address, uint mask, short port, int inbound, int appLayer)
     {
         Register((CWFPFilter*)@this, new NativeFilter { Action = action, Weight = weight, Inbound = inbound != 0, ApplicationLayer = appLayer != 0, Address = FromHostOrder(address), Mask = FromHostOrder(mask), Port = port });
         return @this;
