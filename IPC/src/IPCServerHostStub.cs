@@ -85,7 +85,7 @@ namespace IPC
 			// The host is created before the try, so a failure while building the Uri or
 			// ServiceHost reaches the caller instead of the error log. A second Start replaces the
 			// static host without closing the earlier one.
-			host = new ServiceHost(typeof(IPCServerStub), new Uri(uri + ""));
+			host = new ServiceHost(typeof(IPCServerStub), new Uri(uri));
 			try
 			{
 				// Transport security on a named pipe keeps the channel limited to the local
@@ -111,8 +111,8 @@ namespace IPC
 				binding.ReaderQuotas = quotas;
 				// TimeSpan.MaxValue is used for both timeouts, so idle sessions and slow sends are
 				// never timed out by the binding.
-				binding.ReceiveTimeout = new TimeSpan(TimeSpan.MaxValue.Ticks);
-				binding.SendTimeout = new TimeSpan(TimeSpan.MaxValue.Ticks);
+				binding.ReceiveTimeout = TimeSpan.MaxValue;
+				binding.SendTimeout = TimeSpan.MaxValue;
 				logger.Log(AlertLevels.Debug, "Adding IPC stub endpoint: {0}", IPCEndpointURI);
 				// The relative address "velnelor_ipc" resolves against the base URI, which gives
 				// the same value logged just above.

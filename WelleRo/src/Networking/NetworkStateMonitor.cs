@@ -163,11 +163,11 @@ namespace WelleRo.Networking {
                         // The wait is the remainder of the interval, so the time a snapshot takes
                         // does not stretch the period. For example, a 5 s interval with 1.2 s
                         // already gone gives a 3.8 s wait.
-                        TimeSpan elapsedTimeSinceSnapshot = this.PollingInterval - (DateTime.Now - self_LastSnapshotTime);
-                        if (elapsedTimeSinceSnapshot > TimeSpan.Zero) {
+                        TimeSpan remainingWaitTime = this.PollingInterval - (DateTime.Now - self_LastSnapshotTime);
+                        if (remainingWaitTime > TimeSpan.Zero) {
                             // If the snapshot took longer than the interval, the next one follows
                             // at once with no wait.
-                            _snapshotTriggerEvent.WaitOne(elapsedTimeSinceSnapshot);   
+                            _snapshotTriggerEvent.WaitOne(remainingWaitTime);   
                         }
                     } else {
                         _snapshotTriggerEvent.WaitOne(this.PollingInterval);

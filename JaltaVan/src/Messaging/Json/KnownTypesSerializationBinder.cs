@@ -215,12 +215,12 @@ namespace JaltaVan.Messaging.Json
             // visited only once.
             if (currentSet.Contains(type)) return;      //  break the infinite loops
             currentSet.Add(type);
-            var nestedTypes = GetKnownTypesFor(type);
-            var subTypes = type.GetNestedTypes(CommonFlags);
+            var knownTypes = GetKnownTypesFor(type);
+            var nestedTypes = type.GetNestedTypes(CommonFlags);
             var fieldTypes = FilterToSerializableFields(type.GetFields(CommonFlags))?.Select(p => p.FieldType);
             var propType = FilterToSerializableProperties(type.GetProperties(CommonFlags))?.Select(p => p.PropertyType);
-            var map = Append(nestedTypes, subTypes, fieldTypes, propType);
-            // The filter applies only to discovered types; the starting type was added at 856
+            var map = Append(knownTypes, nestedTypes, fieldTypes, propType);
+            // The filter applies only to discovered types; the starting type was added above
             // whether or not it is serializable.
             map = FilterToSerializableTypes(map);
             if (map == null) return;
