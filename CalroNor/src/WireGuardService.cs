@@ -121,8 +121,8 @@ namespace CalroNor
 
                     // The unrestricted SID type gives the service its own SID, which access rules
                     // can then name.
-                    var ok = WireGuardWin32.ServiceSidType.Unrestricted;
-                    if (!WireGuardWin32.ChangeServiceConfig2(service, WireGuardWin32.ServiceConfigType.SidInfo, ref ok))
+                    var sidType = WireGuardWin32.ServiceSidType.Unrestricted;
+                    if (!WireGuardWin32.ChangeServiceConfig2(service, WireGuardWin32.ServiceConfigType.SidInfo, ref sidType))
                     {
                         Logger.Log(AlertLevels.Error, $"WireGuardService::Add Could not ChangeServiceConfig2 SidInfo. Win32 error: {Marshal.GetLastWin32Error()}");
                         lastError =  WireGuardErrorType.FailedToModifyService;

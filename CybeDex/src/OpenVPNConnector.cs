@@ -107,8 +107,7 @@ namespace CybeDex
                     if(portsProtocolConfig.AutomaticPortSelection || Protocol.IsChameleon())
                         portsProtocolConfig.RandomizeAutomaticPort();
 
-                    var logText = $"OpenVPN connector starting {Protocol} connection with automatic port {(portsProtocolConfig.AutomaticPortSelection ? "en" : "dis")}abled";
-                    Logger.Log(Log.AlertLevels.DEV, logText);
+                    Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector starting {Protocol} connection with automatic port {(portsProtocolConfig.AutomaticPortSelection ? "en" : "dis")}abled");
 
                     var serverPort = portsProtocolConfig.SelectedPort;
                     var transportProtocol = portsProtocolConfig.TransportProtocol;
@@ -118,8 +117,7 @@ namespace CybeDex
                     // if creation fails.
                     portsProtocolConfig.SaveChanges();
 
-                    logText = $"OpenVPN connector connecting with  port {serverPort} over {transportProtocol}";
-                    Logger.Log(Log.AlertLevels.Info, logText);
+                    Logger.Log(Log.AlertLevels.Info, $"OpenVPN connector connecting with  port {serverPort} over {transportProtocol}");
 
                     switch (Protocol)
                     {
@@ -133,14 +131,13 @@ namespace CybeDex
                         // nonzero code without starting anything.
                         default:
                             Protocol = Protocol.Unset;
-                            status = 0x00000BB8;
+                            status = (int)ErrorCode.UnknownProtocol;
                             break;
                     }
 
                     if (status != 0)
                     {
-                        logText = $"OpenVPN connector failed to connect due to VPN-entry-creation failure (code {status})";
-                        Logger.Log(Log.AlertLevels.Error, logText);
+                        Logger.Log(Log.AlertLevels.Error, $"OpenVPN connector failed to connect due to VPN-entry-creation failure (code {status})");
 
                         OnConnectionError(status, ConnectionStatus.Connecting).Wait();
                         return (status);
@@ -150,8 +147,7 @@ namespace CybeDex
                     status = (int) _openVpnManager.Connect(credential, cancelToken).Result;
                     if (status != 0)
                     {
-                        logText = $"OpenVPN connector failed to connect because the OpenVPN manager failed to connect (code {status})";
-                        Logger.Log(Log.AlertLevels.Error, logText);
+                        Logger.Log(Log.AlertLevels.Error, $"OpenVPN connector failed to connect because the OpenVPN manager failed to connect (code {status})");
                         
                         OnConnectionError(status, ConnectionStatus.Connecting);
                         return (status);
@@ -161,8 +157,7 @@ namespace CybeDex
                     connectivityMonitor.Start();
                     connectivityMonitor.LostConnectivity += ConnectivityMonitor_LostConnectivity;
 
-                    logText = $"OpenVPN connector completed {Protocol} connection";
-                    Logger.Log(Log.AlertLevels.DEV, logText);
+                    Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector completed {Protocol} connection");
 
                     return (status);
                 }
@@ -182,8 +177,7 @@ namespace CybeDex
             Server = server;                    
             var portsProtocolConfig = connectionConfig.PortsAndTransportProtocolConfig;
 
-            var logText = $"OpenVPN connector running {Protocol} MTU-optimization test with automatic port {(portsProtocolConfig.AutomaticPortSelection ? "en" : "dis")}abled";
-            Logger.Log(Log.AlertLevels.DEV, logText);
+            Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector running {Protocol} MTU-optimization test with automatic port {(portsProtocolConfig.AutomaticPortSelection ? "en" : "dis")}abled");
 
             ResetConnectAttempt();
 
@@ -192,8 +186,7 @@ namespace CybeDex
             if (portsProtocolConfig.AutomaticPortSelection)
                 portsProtocolConfig.RandomizeAutomaticPort();
 
-            logText = $"OpenVPN connector trying port {portsProtocolConfig.SelectedPort} over {portsProtocolConfig.TransportProtocol}";
-            Logger.Log(Log.AlertLevels.Info, logText);
+            Logger.Log(Log.AlertLevels.Info, $"OpenVPN connector trying port {portsProtocolConfig.SelectedPort} over {portsProtocolConfig.TransportProtocol}");
                     
             CreateOpenVpnManager();
 
@@ -214,14 +207,13 @@ namespace CybeDex
                     }
                     break;
                 default:
-                    status = 0x00000BB8;
+                    status = (int)ErrorCode.UnknownProtocol;
                     break;
             }
 
             if (status != 0)
             {
-                logText = $"OpenVPN connector failed to run MTU-optimization due to VPN-entry-creation failure (code {status})";
-                Logger.Log(Log.AlertLevels.Error, logText);
+                Logger.Log(Log.AlertLevels.Error, $"OpenVPN connector failed to run MTU-optimization due to VPN-entry-creation failure (code {status})");
 
                 // A failed setup reports through the MTU error event, not through ConnectionError.
                 OnMtuTestErrored();
@@ -229,8 +221,7 @@ namespace CybeDex
                 return;
             }
 
-            logText = $"OpenVPN connector completed {Protocol} MTU-optimization test";
-            Logger.Log(Log.AlertLevels.DEV, logText);
+            Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector completed {Protocol} MTU-optimization test");
         }
 
         public override void CancelOptimizeMtuTest()
@@ -252,8 +243,7 @@ namespace CybeDex
                 // Disconnected, unless the connector is disposed, and 0 is returned.
                 if (openVpnManager == null)
                 {
-                    var logText = "OpenVPN skipping disconnect because it has no OpenVPN manager";
-                    Logger.Log(Log.AlertLevels.Warn, logText);
+                    Logger.Log(Log.AlertLevels.Warn, "OpenVPN skipping disconnect because it has no OpenVPN manager");
 
                     if (!IsDisposed)
                         OnStateChanging(new ConnectionState( ConnectionStatus.Disconnected, ConnectionSubStatus.Undefined));
@@ -269,46 +259,42 @@ namespace CybeDex
             // or Connecting states get ignored.
             CancelConnectTokenSource.Cancel();
 
-            var logText2 = $"OpenVPN connector disconnecting {Protocol} connection";
-            Logger.Log(Log.AlertLevels.DEV, logText2);
+            Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector disconnecting {Protocol} connection");
 
             // The manager's disconnect result is returned as the int status; nothing here acts on
             // it.
-            ErrorCode ignore;
+            ErrorCode disconnectResult;
             using (new ScopedSynchronizationContext())
             {
-                ignore = openVpnManager.Disconnect().Result;
+                disconnectResult = openVpnManager.Disconnect().Result;
             }
 
-            var logText3 = $"OpenVPN connector terminating connectivity monitoring for {Protocol} connection";
-            Logger.Log(Log.AlertLevels.DEV, logText3);
+            Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector terminating connectivity monitoring for {Protocol} connection");
 
             var connectivityMonitor = this.Resolve<IConnectivityMonitor>();
             connectivityMonitor.LostConnectivity -= ConnectivityMonitor_LostConnectivity;
             connectivityMonitor.Stop();
 
-            var logText4 = $"OpenVPN connector completed {Protocol} disconnect";
-            Logger.Log(Log.AlertLevels.DEV, logText4);
+            Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector completed {Protocol} disconnect");
 
-            return ((int)ignore);
+            return ((int)disconnectResult);
         }
 
         public override bool RestoreIfConnectionExists(IVpnServer server)
         {
-            var logText = $"OpenVPN connector attempting to restore {Protocol}";
-            Logger.Log(Log.AlertLevels.DEV, logText);
+            Logger.Log(Log.AlertLevels.DEV, $"OpenVPN connector attempting to restore {Protocol}");
 
             CreateOpenVpnManager();
 
-            DateTime retValue;
+            DateTime connectedSince;
             using (new ScopedSynchronizationContext ())
             {
                 var cancelToken = CancelConnectTokenSource?.Token ?? CancellationToken.None;
-                retValue = _openVpnManager.RestoreOpenVpn(cancelToken).Result;
+                connectedSince = _openVpnManager.RestoreOpenVpn(cancelToken).Result;
             }
 
             // A default DateTime from RestoreOpenVpn means there is no running process to adopt.
-            if (retValue != default(DateTime))
+            if (connectedSince != default(DateTime))
             {
                 using (new ScopedSynchronizationContext ())
                 {
@@ -324,8 +310,7 @@ namespace CybeDex
 
         public override bool CheckForActiveConnection()
         {
-            var logText = "OpenVPN connector checking for active connection";
-            Logger.Log(Log.AlertLevels.Info, logText);
+            Logger.Log(Log.AlertLevels.Info, "OpenVPN connector checking for active connection");
 
             // False is returned when there is no manager.
             return (_openVpnManager?.IsOpenVpnProcessActive() ?? false);
@@ -339,8 +324,7 @@ namespace CybeDex
             {
                 using (process)
                 {
-                    var logText = $"OpenVPN connector killing {processName} process {process.Id}";
-                    Logger.Log(Log.AlertLevels.Warn, logText);
+                    Logger.Log(Log.AlertLevels.Warn, $"OpenVPN connector killing {processName} process {process.Id}");
 
                     try
                     {
@@ -386,15 +370,13 @@ namespace CybeDex
                 if (status == ConnectionStatus.Connected ||
                     status == ConnectionStatus.Connecting)
                 {
-                    var logText = $"OpenVPN connector ignoring connection state {state} due to cancellation";
-                    Logger.Log(Log.AlertLevels.Warn, logText);
+                    Logger.Log(Log.AlertLevels.Warn, $"OpenVPN connector ignoring connection state {state} due to cancellation");
 
                     return;
                 }
             }
 
-            var logText2 = $"OpenVPN connector changing connectiong state to {state}";
-            Logger.Log(Log.AlertLevels.Info, logText2);
+            Logger.Log(Log.AlertLevels.Info, $"OpenVPN connector changing connectiong state to {state}");
 
             //update connector status
             if (status == ConnectionStatus.Connecting)
@@ -449,8 +431,7 @@ namespace CybeDex
                     }
                     else
                     {
-                        var logText3 = "Cannot disable tap interface with null OpenVPN interface manager";
-                        Logger.Log(Log.AlertLevels.Error, logText3);
+                        Logger.Log(Log.AlertLevels.Error, "Cannot disable tap interface with null OpenVPN interface manager");
                     }
                 }
             }
@@ -480,8 +461,7 @@ namespace CybeDex
                 case ConnectionErrorType.AlreadyConnected:
                     break;
                 default:
-                    var logText = $"OpenVPN connector encountered an error: {e.ConnectionError.Message} (code: {e.ConnectionError.Code})";
-                    Logger.Log(Log.AlertLevels.Error, logText);
+                    Logger.Log(Log.AlertLevels.Error, $"OpenVPN connector encountered an error: {e.ConnectionError.Message} (code: {e.ConnectionError.Code})");
 
                     var connectError = (OpenVpnErrorCode) e.ConnectionError.Code;
                     // The code is cast to OpenVpnErrorCode only for the reason text. For example,
@@ -504,8 +484,7 @@ namespace CybeDex
                         //delete TAP so it will get reinstalled on next connection attempt
                         using (await TapLock.LockAsync().ConfigureAwait(false))
                         {
-                            var logText2 = $"OpenVPN connector deleting tap adapter upon tap-related connection failure (code {errorCode})";
-                            Logger.Log(Log.AlertLevels.Warn, logText2);
+                            Logger.Log(Log.AlertLevels.Warn, $"OpenVPN connector deleting tap adapter upon tap-related connection failure (code {errorCode})");
 
                             await _openVpnInterfaceManager.DeleteTap().ConfigureAwait(false);
                         }
@@ -524,8 +503,7 @@ namespace CybeDex
             }
             catch (InvalidOperationException)
             {
-                var logText = $"OpenVPN connector failed to change to connection state {newState}";
-                Logger.Log(Log.AlertLevels.Info, logText);
+                Logger.Log(Log.AlertLevels.Info, $"OpenVPN connector failed to change to connection state {newState}");
             }
         }
 
@@ -566,18 +544,15 @@ namespace CybeDex
             cancelToken.ThrowIfCancellationRequested();
             using (await TapLock.LockAsync(cancelToken).ConfigureAwait(false))
             {
-                var logText = "OpenVPN connector making sure tap adapter is installed";
-                Logger.Log(Log.AlertLevels.Info, logText);
+                Logger.Log(Log.AlertLevels.Info, "OpenVPN connector making sure tap adapter is installed");
 
                 await _openVpnInterfaceManager.InstallTapIfNotPresent(cancelToken, false).ConfigureAwait(false);
 
-                var logText2 = "OpenVPN connector making sure tap adapter is enabled";
-                Logger.Log(Log.AlertLevels.Info, logText2);
+                Logger.Log(Log.AlertLevels.Info, "OpenVPN connector making sure tap adapter is enabled");
 
                 await _openVpnInterfaceManager.EnableTapInterfaceIfDisabled(cancelToken).ConfigureAwait(false);
 
-                var logText3 = "OpenVPN connector clearing the static dns servers from any previous OpenVPN connection";
-                Logger.Log(Log.AlertLevels.Info, logText3);
+                Logger.Log(Log.AlertLevels.Info, "OpenVPN connector clearing the static dns servers from any previous OpenVPN connection");
 
                 // A null interface list or an empty one skips the wait.
                 var clearDnsTasks = _openVpnInterfaceManager
@@ -638,8 +613,7 @@ namespace CybeDex
         }
         private void ConnectivityMonitor_LostConnectivity(object sender, EventArgs e)
         {
-            var logText = "OpenVPN connector terminating reconnection after report of lost connectivity";
-            Logger.Log(Log.AlertLevels.Fatal, logText);
+            Logger.Log(Log.AlertLevels.Fatal, "OpenVPN connector terminating reconnection after report of lost connectivity");
 
             // Losing connectivity while connected is routed through the normal error path with a
             // custom code, which also disconnects.
@@ -673,8 +647,7 @@ namespace CybeDex
                 //check parameters
                 if (server == null)
                 {
-                    var logText = "OpenVPN connecter can't initialize OpenVPN without a server";
-                    Logger.Log(Log.AlertLevels.Error, logText);
+                    Logger.Log(Log.AlertLevels.Error, "OpenVPN connecter can't initialize OpenVPN without a server");
 
                     throw new ArgumentNullException(nameof(server));
                 }
@@ -683,8 +656,7 @@ namespace CybeDex
                 var serverIp = server.GetIpFor(protocol);
                 if (serverFqdn == null || serverIp == null)
                 {
-                    var logText = "OpenVPN connecter can't initialize OpenVPN without a server that has both a FQDN and an IP address";
-                    Logger.Log(Log.AlertLevels.Error, logText);
+                    Logger.Log(Log.AlertLevels.Error, "OpenVPN connecter can't initialize OpenVPN without a server that has both a FQDN and an IP address");
 
                     throw new ArgumentException("Server must have both a FQDN and an IP address", nameof(server));
                 }
@@ -700,14 +672,12 @@ namespace CybeDex
                 //start openvpn
                 if (openVpnManager == null)
                 {
-                    var logText = "OpenVPN connector cannot initialize OpenVPN with a null manager";
-                    Logger.Log(Log.AlertLevels.Error, logText);
+                    Logger.Log(Log.AlertLevels.Error, "OpenVPN connector cannot initialize OpenVPN with a null manager");
 
                     return OpenVpnErrorCode.ProcessCreationFailure;
                 }
 
-                var logText2 = $"Creating {protocol} connection to {serverIp}:{serverPort} ({serverHost}) over {transportProtocol} with DNS overrides {dnsAddress} and {dnsAddressAlt}";
-                Logger.Log(Log.AlertLevels.Info, logText2);
+                Logger.Log(Log.AlertLevels.Info, $"Creating {protocol} connection to {serverIp}:{serverPort} ({serverHost}) over {transportProtocol} with DNS overrides {dnsAddress} and {dnsAddressAlt}");
 
                 // This is the last cancellation point before the process starts; StartOpenVpn
                 // itself takes no token.
@@ -720,9 +690,7 @@ namespace CybeDex
 
                 // The server IP is passed twice, as both the remote address and the separate IP
                 // argument.
-                var result = openVpnManager.StartOpenVpn(serverHost, serverIp, serverPort, transportProtocol, serverIp, protocol, dnsAddress, dnsAddressAlt);
-
-                return result;
+                return openVpnManager.StartOpenVpn(serverHost, serverIp, serverPort, transportProtocol, serverIp, protocol, dnsAddress, dnsAddressAlt);
             }
             catch (OperationCanceledException)
             {
@@ -862,8 +830,7 @@ namespace CybeDex
                 TunnelSetupStarted = null;
                 StateChanging = null;
                 ExceptionThrown = null;
-                var logText = "OpenVPN connector torn down ";
-                Logger.Log(Log.AlertLevels.Info, logText);
+                Logger.Log(Log.AlertLevels.Info, "OpenVPN connector torn down ");
             }
         }
 

@@ -123,7 +123,7 @@ namespace CybeDex
                 Protocol = Protocol.Unset;
                 // An unknown protocol never creates an entry. It returns 3000 and goes through the
                 // same failure path as a RAS error, including OnConnectionError.
-                retValue = 3000;
+                retValue = (int)ErrorCode.UnknownProtocol;
             }
             if (retValue != 0)
             {
@@ -184,7 +184,7 @@ namespace CybeDex
                         "RasVPNConnector::Disconnect ERROR: Connection handle was null!");
                     // A missing handle returns 2 and leaves CurrentStatus unchanged, so a later
                     // Disconnect can still run once a handle exists.
-                    return 2;
+                    return (int)ErrorCode.NullConnectionHandle;
                 }
                 hRasConn = _connectionHandle;
                 CurrentStatus = Status.Disconnecting;
@@ -259,7 +259,7 @@ namespace CybeDex
 
             // When HangUp returns 668, the status is forced to Disconnected and reported, even if
             // the polling loop timed out without seeing an invalid handle.
-            if (retValue == 668)
+            if (retValue == (uint)RASError.ERROR_NO_CONNECTION)
             {
                 CurrentStatus = Status.Disconnected;
                 OnConnectionStatus(ConnectionStatus.Disconnected, ConnectionSubStatus.Disconnected);
@@ -584,18 +584,18 @@ namespace CybeDex
                 return null;
             }
             // The first call uses a one-element buffer to learn how many connections exist. A
-            // result of 603 means a larger buffer is needed, and nRet then holds the required
-            // count.
+            // result of 603 means a larger buffer is needed, and connectionCount then holds the
+            // required count.
             RASCONN[] rasCons = new RASCONN[1];
             rasCons[0].dwSize = Marshal.SizeOf(typeof(RASCONN));
             int size = Marshal.SizeOf(typeof(RASCONN));
-            int nRet;
-            var stat = RasNativeMethods.EnumConnections(rasCons, ref size, out nRet);
-            if (stat == 603 || stat == 0)
+            int connectionCount;
+            var stat = RasNativeMethods.EnumConnections(rasCons, ref size, out connectionCount);
+            if (stat == (int)RASError.ERROR_BUFFER_TOO_SMALL || stat == 0)
             {
                 // Every element needs dwSize set, or RasEnumConnections rejects the buffer. With
                 // no active connections this yields an empty array, not null.
-                rasCons = new RASCONN[nRet];
+                rasCons = new RASCONN[connectionCount];
                 for (int i = 0; i < rasCons.Length; ++i)
                 {
                     rasCons[i].dwSize = Marshal.SizeOf(typeof(RASCONN));
@@ -805,7 +805,7 @@ namespace CybeDex
             }
             // The VPN strategy is set after building, so BuildRASEntry stays protocol-neutral. The
             // value is written unchanged into the phonebook entry.
-            rasentry.dwVpnStrategy = 7;
+            rasentry.dwVpnStrategy = (int)RASVpnStrategy.IkeV2Only;
             return (int)RasNativeMethods.SetEntryProperties(null, _connectionName, ref rasentry, rasentry.dwSize, IntPtr.Zero, 0);
         }
 
@@ -831,8 +831,7 @@ namespace CybeDex
             errorCode = (int)RasNativeMethods.GetEntryProperties(null, null, IntPtr.Zero, ref entrySize, IntPtr.Zero,
                     IntPtr.Zero);
 
-            int ERROR_BUFFER_TOO_SMALL = 603;
-            if (errorCode != ERROR_BUFFER_TOO_SMALL)
+            if (errorCode != (int)RASError.ERROR_BUFFER_TOO_SMALL)
             {
                 Logger.Log(AlertLevels.Error,
                     "RasVPNConnector::BuildRASEntry RasGetEntryProperties call did NOT return ERROR_BUFFER_TOO_SMALL.  Instead: " +
@@ -848,8 +847,8 @@ namespace CybeDex
             // according to the type we select.
             rasentry.dwType = 0x2;  // VPN
             rasentry.dwEncryptionType = 0x1;
-            rasentry.dwfNetProtocols = 0x4;
-            rasentry.dwFramingProtocol = 0x1;
+            rasentry.dwfNetProtocols = (int)RASNetworkProtocol.Ip;
+            rasentry.dwFramingProtocol = (int)RASFramingProtocol.Ppp;
 
             // get that SpecificNameServers option in there
             RASEntryOptions fOptions = RASEntryOptions.RequireEAP;
@@ -1040,7 +1039,7 @@ namespace CybeDex
                     case 0:
                     // Error code 629 is handled the same way as 0 and does not raise a connection
                     // error.
-                    case 629:
+                    case (int)RASError.ERROR_REMOTE_DISCONNECTION:
                         InvokeActionsForRasConnState(rascs);
                         // This is not awaited, so the DNS update inside it completes on its own
                         // after the callback has returned.

@@ -77,8 +77,7 @@ namespace CybeDex.Classes
 
         private void OnConnectionError(int errorCode)
         {
-            var err = new OpenVpnErrorMessageResolver();
-            OnConnectionError(new ConnectionErrorEventArgs(errorCode, err));
+            OnConnectionError(new ConnectionErrorEventArgs(errorCode, new OpenVpnErrorMessageResolver()));
         }
 
         private void OnConnectionError(ConnectionErrorEventArgs e)
@@ -115,7 +114,7 @@ namespace CybeDex.Classes
                 // Any protocol other than Chameleon is rejected with error 3000 and the protocol
                 // is reset to Unset.
                 Protocol = Protocol.Unset;
-                errorCode = 3000;
+                errorCode = (int)ErrorCode.UnknownProtocol;
             }
 
             if (errorCode != 0)

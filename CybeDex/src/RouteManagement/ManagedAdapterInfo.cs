@@ -66,23 +66,23 @@ namespace CybeDex.RouteManagement
             {
                 for(int i = 0; i < byteCount-1; i++)
                 {
-                    macAddress += String.Format("{0:X2}-", (byte)entry.Address[i]);
+                    macAddress += String.Format("{0:X2}-", entry.Address[i]);
                 }
-                macAddress = String.Format("{0}{1:X2}", macAddress, (byte)entry.Address[byteCount-1]);
+                macAddress = String.Format("{0}{1:X2}", macAddress, entry.Address[byteCount-1]);
             }
             Index = entry.Index;
             Type = entry.Type;
             Name = entry.AdapterName;
             Description = entry.AdapterDescription;
             // Only the exact value 1 counts as enabled.
-            DHCPEnabled = (entry.DhcpEnabled == 1) ? true : false;
+            DHCPEnabled = entry.DhcpEnabled == 1;
             // Without DHCP, the server is null and both lease times are DateTime.MinValue,
             // whatever the record holds.
             DHCPServer = (entry.DhcpEnabled == 1) ? DHCPServerAsIPAddress : null;
             // The 1970 base has unspecified kind, which ToLocalTime treats as UTC. A value of
             // 86400 adds one day to that base before the shift to local time.
-            DHCPLeaseObtained = (entry.DhcpEnabled == 1) ? new DateTime(1970, 1, 1).AddSeconds((double)entry.LeaseObtained).ToLocalTime() : DateTime.MinValue;
-            DHCPLeaseExpires = (entry.DhcpEnabled == 1) ? new DateTime(1970, 1, 1).AddSeconds((double)entry.LeaseExpires).ToLocalTime() : DateTime.MinValue;
+            DHCPLeaseObtained = (entry.DhcpEnabled == 1) ? new DateTime(1970, 1, 1).AddSeconds(entry.LeaseObtained).ToLocalTime() : DateTime.MinValue;
+            DHCPLeaseExpires = (entry.DhcpEnabled == 1) ? new DateTime(1970, 1, 1).AddSeconds(entry.LeaseExpires).ToLocalTime() : DateTime.MinValue;
             IPAddress = IPAddressAsIPAddress;
             SubnetMask = SubnetMaskAsIPAddress;
             DefaultGateway = DefaultGatewayAsIPAddress;
