@@ -279,18 +279,17 @@ namespace ServiceManager
         public bool ChangeStartMode(ServiceStartMode startMode)
         {
             ServiceCommand command = ServiceCommand.EnableAutoStart;
-            ServiceStartMode sm = startMode;
             LogStart(command);
             EnforceNotDisposed();
             EnforceAllowed(command);
             EnforcePermissions();
             EnforceInstalled();
-            // A value of -1 and null arguments leave every other setting unchanged; only the start
+            // ServiceNoChange and null arguments leave every other setting unchanged; only the start
             // type is written.
-            this.GetServiceLocator().ResolveType<INativeMethods>().ChangeServiceConfiguration(SC.ServiceHandle, -1, (int)sm, -1, null, null, IntPtr.Zero, null, null, null, null);
+            this.GetServiceLocator().ResolveType<INativeMethods>().ChangeServiceConfiguration(SC.ServiceHandle, (int)ConfigurationOptions.ServiceNoChange, (int)startMode, (int)ConfigurationOptions.ServiceNoChange, null, null, IntPtr.Zero, null, null, null, null);
             // Success is judged by rereading the start type, not by the return value of the native
             // call.
-            bool success = SC.StartType == sm;
+            bool success = SC.StartType == startMode;
             LogLastWindowsErrorOnFail(command, success);
             LogEnd(command, success);
             return success;
@@ -438,14 +437,13 @@ namespace ServiceManager
 
         private void EnforceValidCommands(ServiceCommand commandSet)
         {
-            var none = ServiceCommand.None;
             if (!commandSet.IsValid())
             {
                 throw new ArgumentException($"The specified ServiceCommand code {commandSet} is not a valid ServiceCommand code.");
             }
             if (commandSet == ServiceCommand.None)
             {
-                throw new ArgumentException($"The command {none} is not valid as an operation.");
+                throw new ArgumentException($"The command {ServiceCommand.None} is not valid as an operation.");
             }
         }
         #endregion Precondition Enforcement
