@@ -640,7 +640,7 @@ namespace QuaveVia
 
         public void BeginClearConnectionLog()
         {
-            ((ICollection<ConnectionLogEntry>)ConnectionLog).Clear();
+            ConnectionLog.Clear();
         }
 
         public void RequestAllStatusNotifications()

@@ -501,7 +501,7 @@ namespace QuaveVia
                     var credentials = this.Resolve<IAuthManager>().GetCredentials("BeginOptimizeMtuTest");
                     credentials.UserName += username;
 
-                    var config2 = new ConnectionConfiguration
+                    var connectionConfiguration = new ConnectionConfiguration
                     {
                         Credentials = credentials,
                         VpnServer = server,
@@ -514,7 +514,7 @@ namespace QuaveVia
                     connectionManager.MtuOptimizationTestFailed += OnMtuTestError;
                     using (new ScopedSynchronizationContext())
                     {
-                        connectionManager.OptimizeMtuAsync(config2, config).Wait();
+                        connectionManager.OptimizeMtuAsync(connectionConfiguration, config).Wait();
                     }
                 }
                 catch (Exception ex)
@@ -2158,7 +2158,7 @@ namespace QuaveVia
             var accountSettings = this.Resolve<IAuthManager>().AccountSettingsBag;
 
             var connectionManager = this.Resolve<IFenlatecConnectionManager>();
-            if (accountSettings != null && ((accountSettings.IsNonrecurring && accountSettings.IsNonrecurringAccountExpired) || (accountSettings.IsUsageBased && accountSettings.RemainingBytes <= (ulong)0)))
+            if (accountSettings != null && ((accountSettings.IsNonrecurring && accountSettings.IsNonrecurringAccountExpired) || (accountSettings.IsUsageBased && accountSettings.RemainingBytes <= 0)))
             {
                 connectionManager.AutoReconnector.AccountUsedUp = true;
             }
@@ -2290,7 +2290,7 @@ namespace QuaveVia
                     // Stop topology monitoring and logging
                     this.GetServiceLocator().RemoveType<INetworkStateMonitor>();
                     _networkStateMonitor.Stop();
-                    ((IDisposable)_networkStateMonitor).Dispose();
+                    _networkStateMonitor.Dispose();
 
                     // force all items that haven't been sent to IPC (ex. critical shutdown updates) to get sent now
                     _publishQueue.CleanUp(waitForWorkers: true);

@@ -203,8 +203,8 @@ namespace DrasaVo.Core
                 // never left with no troubleshooting overlay between the two screens.
                 await overlayLayer.Clear(Overlays.TroubleShootConnectionStart)
                   .ConfigureAwait(false);
-                var result2 = await progressTask.ConfigureAwait(false);
-                switch (result2)
+                var progressResult = await progressTask.ConfigureAwait(false);
+                switch (progressResult)
                 {
                     case ProgressResult.Canceled:
                         logger.Log(AlertLevels.WARN, "Troubleshooting canceled");

@@ -709,7 +709,7 @@ namespace DrasaVo.ViewModels
             var isFastestServerSelected = this.TryResolve<ISimpleSettingsService>()?.FastestServerIsSelected ?? currentServer.Matches(ServersService.FastestServer);
             // The requested server can stay "fastest" even when the selected server is a specific
             // one.
-            RequestedServer = isFastestServerSelected ? (IServer)FastestServerViewModel : SelectedServer;
+            RequestedServer = isFastestServerSelected ? FastestServerViewModel : SelectedServer;
         }
 
         private readonly ManualResetEventSlim _timeConnectedUpdateMre;

@@ -659,10 +659,10 @@ namespace QuaveVia.Classes
                                 // A missing field makes this index return null and the call throw;
                                 // the catch below counts that as a failed attempt.
                                 var connected = responseObj["connected"].Value<bool>();
-                                var fqdn1 = responseObj["site"].Value<string>();
+                                var reportedSite = responseObj["site"].Value<string>();
                                 // Only the first label of the server FQDN is compared with the
                                 // reported site.
-                                var fqdn2 = this.Server.Fqdn.Split('.').First();
+                                var expectedSite = this.Server.Fqdn.Split('.').First();
 
                                 /* Store the result message */
 
@@ -682,7 +682,7 @@ namespace QuaveVia.Classes
                                 // Both connected and a matching site are needed. If the ip field
                                 // is missing or not a valid address, PublicIP keeps its prior
                                 // value.
-                                if (connected && fqdn1 == fqdn2)
+                                if (connected && reportedSite == expectedSite)
                                 {
                                     Logger.Log($"Connection {ConnectionId}: On attempt {attempt}," +
                                                " the connection/self API response has been validated as consistent with this connection");
@@ -699,8 +699,8 @@ namespace QuaveVia.Classes
                                 }
 
                                 Logger.Log($"Connection {ConnectionId}: Attempt {attempt} recieved a connection/self response that was unexpected." +
-                                           $" Connected {connected}; Site: {fqdn1}; Expected Site: {fqdn2}");
-                                debugMessage = "Connected: " + (connected ? "Yes" : "No") + ", Expecting: " + fqdn2 + ", Found: " + fqdn1;
+                                           $" Connected {connected}; Site: {reportedSite}; Expected Site: {expectedSite}");
+                                debugMessage = "Connected: " + (connected ? "Yes" : "No") + ", Expecting: " + expectedSite + ", Found: " + reportedSite;
                                 continue;
                             }
                             catch (Exception ex)

@@ -191,7 +191,7 @@ namespace DrasaVo.Core.Services
                 try
                 {
                     LoginResponseIpcMessage response = null;
-                    string username2;
+                    string confirmedUsername;
                     try
                     {
                         JaltaVan.Channels.ICommunicator communicator = this.Resolve<JaltaVan.Channels.ICommunicator>();
@@ -213,19 +213,19 @@ namespace DrasaVo.Core.Services
                     // UnknownError.
                     LoginResponseIpcMessage.LoginResult loginResult = response?.Result ?? LoginResponseIpcMessage.LoginResult.UnknownError;
                     // The service's spelling of the user name wins over what was typed.
-                    username2 = response?.Username ?? username;
-                    logger.Log(AlertLevels.Information, $"Publishing login-attempt message to UI subscribers (`{username2}`; {loginResult})");
-                    // Subscribers get the name as typed, not username2, along with the result.
+                    confirmedUsername = response?.Username ?? username;
+                    logger.Log(AlertLevels.Information, $"Publishing login-attempt message to UI subscribers (`{confirmedUsername}`; {loginResult})");
+                    // Subscribers get the name as typed, not confirmedUsername, along with the result.
                     DrasaVo.Messages.LoginAttemptedMessage.SendWith(Tuple.Create(username, loginResult, response?.AccountSettings), null);
                     logger.Log(AlertLevels.Information, "Published login-attempt message");
                     if (loginResult == LoginResponseIpcMessage.LoginResult.Success)
                     {
-                        logger.Log(AlertLevels.Information, "Successfully logged in user `" + username2 + "`");
+                        logger.Log(AlertLevels.Information, "Successfully logged in user `" + confirmedUsername + "`");
                         // Setting CurrentUser here sends LoggedInMessage and starts a state
                         // refresh.
-                        CurrentUser = username2;
+                        CurrentUser = confirmedUsername;
                     }
-                    logger.Log(AlertLevels.Information, $"{"LoginAsync"} returning {loginResult == LoginResponseIpcMessage.LoginResult.Success} for attempt to log in user `{username2}`");
+                    logger.Log(AlertLevels.Information, $"{"LoginAsync"} returning {loginResult == LoginResponseIpcMessage.LoginResult.Success} for attempt to log in user `{confirmedUsername}`");
                     return loginResult == LoginResponseIpcMessage.LoginResult.Success;
                 }
                 finally
@@ -261,8 +261,7 @@ namespace DrasaVo.Core.Services
             try
             {
                 ICommunicator communicator = this.Resolve<ICommunicator>();
-                CancellationToken? cancellationToken2 = cancellationToken;
-                await communicator.Send(new PublishAccountStateIpcMessage(), cancellationToken2.HasValue ? cancellationToken2.GetValueOrDefault() : CancellationToken.None, TimeSpan.FromSeconds(5.0)).ConfigureAwait(false);
+                await communicator.Send(new PublishAccountStateIpcMessage(), cancellationToken ?? CancellationToken.None, TimeSpan.FromSeconds(5.0)).ConfigureAwait(false);
             }
             catch (TimeoutException)
             {
@@ -286,9 +285,9 @@ namespace DrasaVo.Core.Services
             logger.Log(AlertLevels.Information, string.Format("Received login-event message ({0}) for user `{1}` while user `{2}` logged in", loginEvent, msg.Username, currentUser));
             if (loginEvent == LoginEvent.Login)
             {
-                string text = msg.Username;
+                string username = msg.Username;
                 // A login event with no name or for the user already shown only refreshes state.
-                if (text == null || text == currentUser)
+                if (username == null || username == currentUser)
                 {
                     logger.Log(AlertLevels.Information, "Received login-event message for null or logged-in user (`" + currentUser + "`)");
                     RefreshAccountStateAsync(default(CancellationToken?));
@@ -297,12 +296,12 @@ namespace DrasaVo.Core.Services
                 {
                     if (currentUser != null)
                     {
-                        logger.Log(AlertLevels.Warning, "Received login-event message while another user is logged in; logging out user `" + currentUser + "` to log in user `" + text + "`");
+                        logger.Log(AlertLevels.Warning, "Received login-event message while another user is logged in; logging out user `" + currentUser + "` to log in user `" + username + "`");
                         // Clearing first makes a logged-out message go out for the old user before
                         // the new login.
                         CurrentUser = null;
                     }
-                    CurrentUser = text;
+                    CurrentUser = username;
                 }
             }
             else
@@ -312,17 +311,17 @@ namespace DrasaVo.Core.Services
                 {
                     return;
                 }
-                string text2 = msg.Username;
+                string username = msg.Username;
                 // A logout for another user may mean this client is out of step, so state is
                 // refreshed instead of logging out.
-                if (text2 == null || text2 == currentUser)
+                if (username == null || username == currentUser)
                 {
                     logger.Log(AlertLevels.Information, "Logging out user `" + currentUser + "`");
                     CurrentUser = null;
                 }
                 else
                 {
-                    logger.Log(AlertLevels.Warning, "Updating account state after possible desync; logout event for user `" + text2 + "` while user `" + currentUser + "` logged in");
+                    logger.Log(AlertLevels.Warning, "Updating account state after possible desync; logout event for user `" + username + "` while user `" + currentUser + "` logged in");
                     RefreshAccountStateAsync(default(CancellationToken?));
                 }
             }

@@ -119,10 +119,9 @@ namespace DrasaVo.Core.Services
                 server ??= useFastestServer ? ServersService.FastestServer : this.ResolveOrDefault<IServersService>()?.CurrentServer;
 
                 //If we are connecting to the fastest server the server handling the vpn 
-                var f = server?.Matches(ServersService.FastestServer);
                 // A server that matches the fastest server is sent as null, leaving the choice of
                 // server to the helper service.
-                if(f == true)
+                if (server?.Matches(ServersService.FastestServer) == true)
                 {
                     server = null;
                 }

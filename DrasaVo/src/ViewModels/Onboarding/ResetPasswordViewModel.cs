@@ -45,7 +45,7 @@ namespace DrasaVo.ViewModels.Onboarding
         /// </summary>
         public void SignalPasswordReset()
         {
-            ((ISender)Resolve<ICommunicator>()).Send(new ResetPasswordIpcMessage(AccountName), CancellationToken.None, Timeout.InfiniteTimeSpan);
+            Resolve<ICommunicator>().Send(new ResetPasswordIpcMessage(AccountName), CancellationToken.None, Timeout.InfiniteTimeSpan);
             // Closing follows the send regardless of its outcome; the send's return value is
             // discarded.
             Resolve<ISecondaryLayer>().Close(this);

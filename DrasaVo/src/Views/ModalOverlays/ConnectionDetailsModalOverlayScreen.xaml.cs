@@ -24,9 +24,9 @@ namespace DrasaVo.Views.ModalOverlays
         private void CompareChangeIsProtectedColor(object sender, string header, string cmpText)
         {
             var textField = sender as Label;
-            var txt3 = new TextBlock();
-            txt3.TextWrapping = TextWrapping.Wrap;
-            txt3.TextAlignment = TextAlignment.Center;
+            var textBlock = new TextBlock();
+            textBlock.TextWrapping = TextWrapping.Wrap;
+            textBlock.TextAlignment = TextAlignment.Center;
 
             // Both sides are lower-cased so case is ignored; the runs keep the header's own
             // casing.
@@ -40,21 +40,21 @@ namespace DrasaVo.Views.ModalOverlays
                 Run runMatch = new Run(header.Substring(index, cmpText.Length));
                 Run runWhite2 = new Run(header.Substring(index + cmpText.Length));
 
-                var conyt = new BrushConverter();
+                var converter = new BrushConverter();
 
-                runMatch.Foreground = (Brush)conyt.ConvertFrom(HighlightForeground);
+                runMatch.Foreground = (Brush)converter.ConvertFrom(HighlightForeground);
 
-                txt3.Inlines.Add(runWhite);
-                txt3.Inlines.Add(runMatch);
-                txt3.Inlines.Add(runWhite2);
-                textField.Content = txt3;
+                textBlock.Inlines.Add(runWhite);
+                textBlock.Inlines.Add(runMatch);
+                textBlock.Inlines.Add(runWhite2);
+                textField.Content = textBlock;
             }
             else
             {
                 // With no match the whole header is shown unstyled.
                 Run runWhite = new Run(header);
-                txt3.Inlines.Add(runWhite);
-                textField.Content = txt3;
+                textBlock.Inlines.Add(runWhite);
+                textField.Content = textBlock;
             }
         }
 

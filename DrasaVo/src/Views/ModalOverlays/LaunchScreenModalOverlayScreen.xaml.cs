@@ -37,9 +37,9 @@ namespace DrasaVo.Views.ModalOverlays
         private void ChangeHeaderFontAndColorByCompare(object sender, string header, string cmpText)
         {
             Label lblHeader = sender as Label;
-            TextBlock txt3 = new TextBlock();
-            txt3.TextWrapping = TextWrapping.Wrap;
-            txt3.TextAlignment = TextAlignment.Center;
+            TextBlock textBlock = new TextBlock();
+            textBlock.TextWrapping = TextWrapping.Wrap;
+            textBlock.TextAlignment = TextAlignment.Center;
 
             // Case-insensitive; if part 2's text also occurs in part 1, that earlier occurrence is
             // styled.
@@ -51,24 +51,24 @@ namespace DrasaVo.Views.ModalOverlays
                 Run runMatch = new Run(header.Substring(index, cmpText.Length));
                 Run runWhite2 = new Run(header.Substring(index + cmpText.Length));
 
-                var conyt = new BrushConverter();
+                var converter = new BrushConverter();
 
-                runMatch.Foreground = (Brush)conyt.ConvertFrom(HighlightForeground);
+                runMatch.Foreground = (Brush)converter.ConvertFrom(HighlightForeground);
                 runMatch.FontSize = HighlightFontSize;
                 runMatch.FontWeight = FontWeights.Bold;
                 // The pack base URI makes the relative font path load from application resources.
                 runMatch.FontFamily = new FontFamily(new Uri("pack://application:,,,/"), HighlightFontFamily);
 
-                txt3.Inlines.Add(runWhite);
-                txt3.Inlines.Add(runMatch);
-                txt3.Inlines.Add(runWhite2);
-                lblHeader.Content = txt3;
+                textBlock.Inlines.Add(runWhite);
+                textBlock.Inlines.Add(runMatch);
+                textBlock.Inlines.Add(runWhite2);
+                lblHeader.Content = textBlock;
             }
             else
             {
                 Run runWhite = new Run(header);
-                txt3.Inlines.Add(runWhite);
-                lblHeader.Content = txt3;
+                textBlock.Inlines.Add(runWhite);
+                lblHeader.Content = textBlock;
             }
         }
     }
