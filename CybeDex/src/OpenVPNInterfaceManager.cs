@@ -82,10 +82,6 @@ namespace CybeDex
                     StartInfo = startInfo,
                     EnableRaisingEvents = true,
                 };
-                // Each output line, and the null end-of-stream event, sets the waiter, so the wait
-                // below can finish once the asynchronous output events have started arriving after
-                // exit.
-                process.OutputDataReceived += (_, __) => waiter.Signal();
                 process.OutputDataReceived += (a, args) =>
                 {
                     if (!string.IsNullOrWhiteSpace(args.Data))
@@ -93,6 +89,10 @@ namespace CybeDex
                         _ = output.Append(args.Data);
                     }
                 };
+                // Each output line, and the null end-of-stream event, sets the waiter after the
+                // line is kept, so the wait below can finish once the asynchronous output events
+                // have started arriving after exit, and never before a line that woke it is read.
+                process.OutputDataReceived += (_, __) => waiter.Signal();
                 process.Start();
                 process.BeginOutputReadLine();
 
