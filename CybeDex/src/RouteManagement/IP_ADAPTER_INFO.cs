@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Runtime.InteropServices;
 
 namespace CybeDex.RouteManagement
@@ -67,7 +68,7 @@ namespace CybeDex.RouteManagement
                 || lhs.AdapterName != rhs.AdapterName
                 || lhs.AdapterDescription != rhs.AdapterDescription
                 || lhs.AddressLength != rhs.AddressLength
-                || !AddressEquals(lhs.Address, rhs.Address)
+                || !StructuralComparisons.StructuralEqualityComparer.Equals(lhs.Address, rhs.Address)
                 || lhs.Index != rhs.Index
                 || lhs.Type != rhs.Type
                 || lhs.DhcpEnabled != rhs.DhcpEnabled 
@@ -85,17 +86,6 @@ namespace CybeDex.RouteManagement
         public static bool operator !=(IP_ADAPTER_INFO lhs, IP_ADAPTER_INFO rhs)
         {
             return !(lhs == rhs);
-        }
-
-        private static bool AddressEquals(Byte[] a, Byte[] b)
-        {
-            if (a == null || b == null) return a == b;
-            if (a.Length != b.Length) return false;
-            for (int i = 0; i < a.Length; i++)
-            {
-                if (a[i] != b[i]) return false;
-            }
-            return true;
         }
     }
 }

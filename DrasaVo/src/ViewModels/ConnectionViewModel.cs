@@ -385,7 +385,7 @@ namespace DrasaVo.ViewModels
         {
             var settingsService = this.TryResolve<ISimpleSettingsService>();
             var healthStatus = SystemAlertVM?.Status;
-            var dismissedAlerts = settingsService != null ? (settingsService.DismissedAlerts ?? string.Empty) : (DismissedAlerts ?? string.Empty);
+            var dismissedAlerts = (settingsService != null ? settingsService.DismissedAlerts : DismissedAlerts) ?? string.Empty;
             // Empty and whitespace pieces are dropped, so stray leading or trailing commas from
             // the joins elsewhere do no harm.
             var allIds = dismissedAlerts.Split(',')
