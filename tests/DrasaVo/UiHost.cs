@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
@@ -208,6 +210,46 @@ namespace Tests.DrasaVo
             foreach (var variable in _earlierEnvironment)
             {
                 Environment.SetEnvironmentVariable(variable.Key, variable.Value);
+            }
+            ForgetMessageRegistrations();
+        }
+
+        /// <summary>
+        /// The interface's objects stay registered for its messages while the process runs, as
+        /// its one interface does; here each test starts another, so the earlier ones' are dropped,
+        /// else their services would still act on the messages of the next (e.g. each would send
+        /// a connect request of its own).
+        /// </summary>
+        private static void ForgetMessageRegistrations()
+        {
+            foreach (var type in new[] { typeof(MessageWithoutData<>).Assembly, typeof(UiHost).Assembly }.SelectMany(LoadableTypes))
+            {
+                for (var message = type.BaseType; message != null; message = message.BaseType)
+                {
+                    if (message.IsGenericType && !message.ContainsGenericParameters && message.GetGenericTypeDefinition() == typeof(MessageBase<,>))
+                    {
+                        var registrations = (IList)message.GetField("Registrations", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                        lock (registrations)
+                        {
+                            registrations.Clear();
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The assembly's types that load here; those made on WPF's do not, under Mono.
+        /// </summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(type => type != null);
             }
         }
     }
