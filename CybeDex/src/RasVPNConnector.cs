@@ -1125,8 +1125,8 @@ namespace CybeDex
                         }
                         else if (status == ConnectionStatus.Connected)
                         {
-                            // Break out of loop, handle the connected event
-                            break;
+                            // The connected event is handled below; the loop goes on watching for
+                            // a later drop.
                         }
                     }
                     ProcessRasConnState(currentState);

@@ -203,8 +203,6 @@ namespace DrasaVo
                 var settingsService = ServiceLocator.Default.ResolveOrDefault<ISimpleSettingsService>();
                 Volatile.Write(ref _uiCrashReportsEnabled, settingsService != null && settingsService.CrashReportsAreEnabled ? 1 : 0);
 
-                // This registration is removed again in the handler's finally block, so only the
-                // first change after startup is seen.
                 SettingsMessages.CrashReportsAreEnabledChangedMessage.Register(this, OnCrashReportsAreEnabledChanged);
 
                 Logger.Log(AlertLevels.Debug, "Services initialized");
@@ -248,36 +246,28 @@ namespace DrasaVo
         {
             using (Logger.LogicalScope())
             {
-                try
+                // The lock keeps the flag write and the Sentry start/stop together when
+                // messages arrive on several threads.
+                lock (SettingsRefreshLockObject)
                 {
-                    // The lock keeps the flag write and the Sentry start/stop together when
-                    // messages arrive on several threads.
-                    lock (SettingsRefreshLockObject)
-                    {
-                        Volatile.Write(ref _uiCrashReportsEnabled, msg.Data ? 1 : 0);
+                    Volatile.Write(ref _uiCrashReportsEnabled, msg.Data ? 1 : 0);
 
-                        if (!msg.Data && SentryLogger.SentryActive)
-                        {
-                            // Shutdown a valid Active Sentry Session.
-                            Logger.Log(AlertLevels.System, "Sentry reporting: Disabling...");
-                            SentryLogger.CloseSessionAsNormal();
-                            SentryLogger.Shutdown();
-                            Logger.Log(AlertLevels.System, "Sentry reporting: Disabled");
-                        }
-                        else if (msg.Data && !SentryLogger.SentryActive)
-                        {
-                            // Try to restart the Sentry Session.
-                            Logger.Log(AlertLevels.System, "Sentry reporting: Enabling...");
-                            SentryLogger.Initialize(null);
-                            SentryLogger.StartSession();
-                            Logger.Log(AlertLevels.System, "Sentry reporting: Enabled");
-                        }
+                    if (!msg.Data && SentryLogger.SentryActive)
+                    {
+                        // Shutdown a valid Active Sentry Session.
+                        Logger.Log(AlertLevels.System, "Sentry reporting: Disabling...");
+                        SentryLogger.CloseSessionAsNormal();
+                        SentryLogger.Shutdown();
+                        Logger.Log(AlertLevels.System, "Sentry reporting: Disabled");
                     }
-                }
-                finally
-                {
-                    // Runs even if starting or stopping Sentry throws.
-                    SettingsMessages.CrashReportsAreEnabledChangedMessage.Unregister(this, OnCrashReportsAreEnabledChanged);
+                    else if (msg.Data && !SentryLogger.SentryActive)
+                    {
+                        // Try to restart the Sentry Session.
+                        Logger.Log(AlertLevels.System, "Sentry reporting: Enabling...");
+                        SentryLogger.Initialize(null);
+                        SentryLogger.StartSession();
+                        Logger.Log(AlertLevels.System, "Sentry reporting: Enabled");
+                    }
                 }
             }
         }

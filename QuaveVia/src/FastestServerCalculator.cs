@@ -170,10 +170,9 @@ namespace QuaveVia
                         {
                             if (MorePingsNeeded)
                             {
-                                serverHubPingsReturned++;
-
                                 if (pingCompletedEventArgs.Reply.Status == IPStatus.Success)
                                 {
+                                    serverHubPingsReturned++;
                                     // Keyed by the reply address as a string, which must equal the
                                     // string from GetIpFor for the entry to match the hub later.
                                     pingTimes[pingCompletedEventArgs.Reply.Address.ToString()] = pingCompletedEventArgs.Reply.RoundtripTime;
@@ -187,8 +186,8 @@ namespace QuaveVia
                             }
                             else
                             {
-                                // Replies arriving after the first one leave their hub's entry at
-                                // -1, so only one hub can ever carry a real time.
+                                // Replies arriving after the first successful one leave their
+                                // hub's entry at -1, so only one hub can ever carry a real time.
                                 Logger.Log(AlertLevels.Information, $"Fastest Server: Connection {connectionId} Recieved but not used: {pingCompletedEventArgs.Reply.Address} with {pingCompletedEventArgs.Reply.Status} in {pingCompletedEventArgs.Reply.RoundtripTime} ms");
                             }
                         }
@@ -215,8 +214,8 @@ namespace QuaveVia
             }
 
             /// <summary>
-            /// True until the first reply with a non-null Reply is counted, because MaxPingsNeeded
-            /// is 1; with no hubs, Math.Min gives 0 and no ping is needed.
+            /// True until the first successful reply is counted, because MaxPingsNeeded is 1; with
+            /// no hubs, Math.Min gives 0 and no ping is needed.
             /// </summary>
             private bool MorePingsNeeded => serverHubPingsReturned < Math.Min(MaxPingsNeeded, numServers);
 

@@ -62,7 +62,7 @@ typedef struct {
     int32_t dwSubEntry;
     GUID guidEntry;
     int32_t dwFlags;
-    GUID luid;
+    int64_t luid;
 } RASCONN;
 
 typedef struct {

@@ -92,10 +92,19 @@ namespace Tests.QuaveVia
                 return _lines.Any(line => line != null && line.Contains(text));
         }
 
+        /// <summary>
+        /// Ends the stand-in, as a backend that goes away does, with its VPN servers' connections.
+        /// </summary>
+        public void Stop()
+        {
+            if (!_process.HasExited)
+                _process.Kill();
+            _process.WaitForExit();
+        }
+
         public void Dispose()
         {
-            _process.Kill();
-            _process.WaitForExit();
+            Stop();
             _process.Dispose();
             if (_data != null)
                 Directory.Delete(_data, true);

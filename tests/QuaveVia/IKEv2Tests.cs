@@ -77,6 +77,20 @@ namespace Tests.QuaveVia
             _serversWithAnotherPassword.WaitForLine("vpn nl2.vpn.example alice refused");
         }
 
+        [Fact]
+        public async Task An_IKEv2_tunnel_that_the_server_closes_is_seen_to_drop()
+        {
+            await _service.Start();
+            await AlertTroubleshootingTests.SignIn(_service, Protocol.IKEv2);
+            var response = await Connect();
+            Assert.True(response.Succeeded, response.Error?.ToString());
+            var dropped = _service.WaitFor<PublishConnectionStateIpcMessage>(message => message.State.Status != ConnectionStatus.Connected);
+
+            _backend.Stop();
+
+            await dropped;
+        }
+
         private Task<ConnectResponseIpcMessage> Connect()
         {
             return _service.Communicator.Send<ConnectRequestIpcMessage, ConnectResponseIpcMessage>(

@@ -105,6 +105,9 @@ namespace Tests.QuaveVia
 
             await PerApp(App("Browser", PerAppBehavior.Bypass, "/no/browser.exe"), App("Mail", PerAppBehavior.Default, mail), App("Editor", PerAppBehavior.Bypass, "/no/editor.exe"));
             await PerApp(App("Browser", PerAppBehavior.VpnRequired, "/no/browser.exe"), App("Chat", PerAppBehavior.Bypass, "/no/chat.exe"));
+            // The interface sends an empty list when no app matches its choice; it changes nothing.
+            Assert.True((await _service.Communicator.Send<PerAppRequestIpcMessage, PerAppResponseIpcMessage>(new PerAppRequestIpcMessage(new ApplicationItemInfo[0]),
+                CancellationToken.None, ServiceHost.Timeout, _service.Communicator.GetNewTag())).Updated);
             var list = await PerApp();
 
             // Editor is gone: not in the second list, and its program does not exist.

@@ -126,6 +126,8 @@ namespace Tests.ServiceManager
             using (var repair = new ServiceRepair())
             {
                 Assert.True(repair.RepairService());
+                // A running service has no issue to repair.
+                Assert.True(repair.RepairService());
             }
 
             Assert.Equal(ServiceControllerStatus.Running, Service.Status);

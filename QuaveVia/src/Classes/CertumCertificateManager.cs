@@ -99,6 +99,11 @@ namespace QuaveVia.Classes
                         try
                         {
                             var cert = new X509Certificate2(certFilename);
+                            if (cert.GetNameInfo(X509NameType.SimpleName, false) != CertificateName)
+                            {
+                                Logger.Log(AlertLevels.Error, $"{certFilename} is not {CertificateName}; it is not installed.");
+                                return;
+                            }
                             AddCertToStore(StoreName.Root, cert);
                             AddCertToStore(StoreName.My, cert);
                             Logger.Log(AlertLevels.Info,

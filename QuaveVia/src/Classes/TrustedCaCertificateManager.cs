@@ -107,6 +107,11 @@ namespace QuaveVia.Classes
                         try
                         {
                             X509Certificate2 cert = new X509Certificate2(fullPath);
+                            if (cert.GetNameInfo(X509NameType.SimpleName, false) != CertificateName)
+                            {
+                                Logger.Log(Log.AlertLevels.Error, fullPath + " is not " + CertificateName + "; it is not installed.");
+                                return;
+                            }
                             AddCertToStore(StoreName.Root, cert);
                             AddCertToStore(StoreName.My, cert);
                             Logger.Log(Log.AlertLevels.Info, "Added " + CertificateName + " to Certificate stores ('Root' and 'My') successfully.");

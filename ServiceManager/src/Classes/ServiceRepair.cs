@@ -126,7 +126,8 @@ namespace ServiceManager.Classes {
         /// </remarks>
         public bool RepairService()
         {
-            return RepairService(DiagnoseService());
+            var diagnosis = DiagnoseService();
+            return diagnosis == ServiceDiagnosis.NoIssueFound || RepairService(diagnosis);
         }
 
         /// <summary>

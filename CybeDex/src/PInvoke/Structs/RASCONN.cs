@@ -37,10 +37,9 @@ namespace CybeDex.PInvoke.Structs
         public Guid guidEntry;
         public int dwFlags;
         /// <summary>
-        /// Sixteen bytes here, the same size as a Guid, so the offsets stay right even though the
-        /// field is typed as Guid.
+        /// A LUID, eight bytes; the struct ends here, as it does from Windows Vista on.
         /// </summary>
-        public Guid luid;
+        public long luid;
 
         const int RAS_MaxDeviceName = 128;
         const int RAS_MaxDeviceType = 16;

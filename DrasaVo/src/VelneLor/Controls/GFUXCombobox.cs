@@ -100,8 +100,9 @@ namespace VelneLor.Controls
             set
             {
                 SetValue(ItemsSourceProperty, value);
-                // Each item is added to the inner list at the time of setting, so SelectedItem can
-                // search and select them by index.
+                // The inner list is refilled with the items at the time of setting, so SelectedItem
+                // can search and select them by index.
+                cbo.Items.Clear();
                 foreach (var item in value)
                 {
                     cbo.Items.Add(item);

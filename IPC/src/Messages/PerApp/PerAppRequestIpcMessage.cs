@@ -55,10 +55,6 @@ namespace IPC.Messages.PerApp
             // GetBoolean throws if "_updated" is missing, so the sending side must always write
             // it.
             _updated = info.GetBoolean("_updated");
-            // An empty app list is refused on receipt, although the constructor taking apps
-            // accepts one.
-            if (this.PerApps != null && this.PerApps.Count <= 0)
-                throw new SerializationException("Servers must be non-empty or null");
         }
 
         protected override void Serialize(SerializationInfo info, StreamingContext context)

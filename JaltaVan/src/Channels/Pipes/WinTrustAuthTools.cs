@@ -58,8 +58,8 @@ namespace JaltaVan.Channels.Pipes
             using (var fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty))
             using (var guidPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid))), AllocMethod.HGlobal))
             using (var wintrustDataPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
+            using (var data = new WINTRUST_DATA(fileInfo))
             {
-                WINTRUST_DATA data = new WINTRUST_DATA(fileInfo);
                 var pGuid = (IntPtr)guidPtr;
                 var pData = (IntPtr)wintrustDataPtr;
                 
@@ -135,7 +135,7 @@ namespace JaltaVan.Channels.Pipes
         public WinTrustUIChoice dwUIChoice;
         public WinTrustUnionChoice fdwRevocationChecks;
         public uint dwUnionChoice;
-        public WINTRUST_FILE_INFO pFile;
+        public IntPtr pFile;
         public uint dwStateAction;
         public IntPtr hWVTStateData;
         [MarshalAs(UnmanagedType.LPWStr)]
@@ -151,7 +151,8 @@ namespace JaltaVan.Channels.Pipes
             dwUIChoice = WinTrustUIChoice.WTD_UI_NONE;
             fdwRevocationChecks = WinTrustUnionChoice.WTD_USE_ANY;
             dwUnionChoice = (uint)WinTrustMethod.WTD_CHOICE_FILE;
-            pFile = fileInfo;
+            pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            Marshal.StructureToPtr(fileInfo, pFile, false);
             dwProvFlags = WinTrustProviderFlags.WTD_CACHE_ONLY_URL_RETRIEVAL;
             dwStateAction = 0;
             hWVTStateData = IntPtr.Zero;
@@ -169,7 +170,8 @@ namespace JaltaVan.Channels.Pipes
             {
                 if (disposing)
                 {
-                    pFile.Dispose();
+                    Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+                    Marshal.FreeHGlobal(pFile);
                 }
                 
                 disposedValue = true;
